@@ -1,0 +1,16 @@
+namespace AlgoRtcRh850Rv40F
+{
+    /// <summary>
+    /// Id Auth modes.
+    /// </summary>
+    public enum IdAuthMode : byte
+    {
+        /// <summary>
+        /// Compared against the first byte of the EXTENDEDOPT2_SETTING reply; only 0x00 triggers
+        /// password entry.
+        /// </summary>
+        IdAuth = 0x00,
+        Incomplete = 0x55,
+        CmdProt = 0xFF
+    }
+}

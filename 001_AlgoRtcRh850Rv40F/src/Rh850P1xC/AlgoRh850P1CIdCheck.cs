@@ -1,0 +1,124 @@
+using AlgoSerialDesignRtcRh850Rv40F;
+using AlgoFoundation;
+using AlgoPhy;
+using AlbeRo.Logger;
+using System;
+using AlbeRo.Viper.DriverInterface.Driver;
+using LumenWorksCollection = System.Collections.ObjectModel.Collection<AlbeRo.Viper.DriverInterface.Driver.DriverValidationError>;
+using ViperExceptions;
+
+namespace AlgoRtcRh850Rv40F.Rh850P1xC
+{
+    /// <summary>
+    /// Run step that compares the chip's reported device type and 72-byte signature with the
+    /// expected values before anything is programmed.
+    /// </summary>
+    [Serializable]
+    public class AlgoRh850P1CIdCheck : IRun
+    {
+        private Rh850Rv40FParms _params = null;
+        private IAlgoFpgaApi _fpgaApi = null;
+        private AlgoRh850Rv40FData _deviceData = null;
+
+        public bool Enabled { get => _enabled; set => _enabled = value; }
+        public bool Optional => false;
+        public string Name => "ID Check";
+        public bool ModifiesDevice => false;
+        public bool RunSerial => false;
+
+        private bool _enabled = true;
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+
+        public AlgoRh850P1CIdCheck(IAlgoFpgaApi api, Rh850Rv40FParms parameter, AlgoRh850Rv40FData deviceData)
+        {
+            _fpgaApi = api;
+            _params = parameter;
+            _deviceData = deviceData;
+        }
+
+        public void Run()
+        {
+            const int bufLen = 72;
+            byte[] responseData = new byte[bufLen];
+
+            // The loop runs over the expected length, so the device data array must be at least
+            // that long or indexing throws.
+            for (var i = 0; i < _params.DeviceType.Length; i++)
+            {
+                var expectedDeviceType = _params.DeviceType[i];
+                var actualDeviceType = _deviceData.DeviceType[i];
+                if (actualDeviceType != expectedDeviceType)
+                {
+                    throw new ViperException(ErrorCodes.IdMisMatch,
+                        $" DUT{_params.DutId} Device Type mismatch at position {i}. Expected: 0x{expectedDeviceType:X2}, actual: 0x{actualDeviceType:X2}");
+                }
+            }
+
+            // Signature layout: 16 name bytes, then 7 bytes for each area setup entry. Up to 8
+            // entries fit in 72 bytes; more would overflow the array. Unused positions stay zero
+            // and must read back as zero.
+            var expectedSignature = new byte[72];
+            System.Array.Copy(_params.DeviceName, expectedSignature, 16);
+            for(int i = 0; i < _params.DeviceAreaSetup.Length; i++)
+            {
+                System.Array.Copy(_params.DeviceAreaSetup[i], 0, expectedSignature, 16 + i * 7, 7);
+            }            
+
+            var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ReadCodeFlashControlInformation, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+            if (response.Fail)
+            {
+                throw new ViperException(ErrorCodes.CommandFail, $"DUT{_params.DutId} {response.ResponseString}");
+            }
+
+            // The device name is stored before the comparison, so it is available in the debug
+            // output even when the signature check fails.
+            this._deviceData.DeviceName = new byte[16];
+            System.Array.Copy(responseData, this._deviceData.DeviceName, 16);
+            string deviceNameText = System.Text.Encoding.ASCII.GetString(_deviceData.DeviceName);
+            Rh850Rv40FHelper.WriteDebugLine($"DUT{this._params.DutId} Device Name: {deviceNameText}");
+
+            // The first differing byte stops the check, and its position is reported in the
+            // exception.
+            for (int i = 0; i < responseData.Length; i++)
+            {
+                if (responseData[i] != expectedSignature[i])
+                {
+                    throw new ViperException(ErrorCodes.IdMisMatch,
+                        $" DUT{_params.DutId} Device Signature mismatch at position {i}. Expected: 0x{expectedSignature[i]:X2}, actual: 0x{responseData[i]:X2}");
+                }
+            }
+        }
+
+        public bool Validate(LumenWorksCollection errors)
+        {
+            return false;
+        }
+
+        public virtual bool Test(LumenWorksCollection errors)
+        {
+            return default;
+        }
+        public byte[] GetData(byte[] dat) 
+        { 
+            return null; 
+        }
+
+        public byte[] PutData(byte[] dat) 
+        {  
+            return null; 
+        }
+
+        /// <summary>
+        /// This method has no implementation due to the Device not exposing a dut power control pin.
+        /// </summary>
+        public string Get(string msg) { 
+            return null; 
+        }
+        /// <summary>
+        /// This method has no implementation due to the Device not exposing a dut power control pin.
+        /// </summary>
+        public string Put(string cmd) { 
+            return null; 
+        }
+    }
+}
