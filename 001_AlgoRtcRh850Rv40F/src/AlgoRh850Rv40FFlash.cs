@@ -70,7 +70,7 @@ namespace AlgoRtcRh850Rv40F
                 if (!_currentRegion.Name.Contains("ICU-S"))
                 {
                     _params.AlgoSerialDesignRh850Rv40F.StartWriteFlashDma(
-                        AlgoSerialDesignRh850Rv40F.DeviceCommands.DataFlashProgram, _deviceStartAddress, _inputDataLength);
+                        AlgoSerialDesignRh850Rv40F.DeviceCommands.PROGRAM_CMD, _deviceStartAddress, _inputDataLength);
                 }
                 else
                 {
@@ -90,7 +90,7 @@ namespace AlgoRtcRh850Rv40F
                             // The ICU-S area is programmed synchronously, without DMA, so the
                             // status is checked right here and EndWrite has nothing to wait for.
                             deviceCrc = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(
-                                AlgoSerialDesignRh850Rv40F.DeviceCommands.DataFlashProgram, _deviceStartAddress,
+                                AlgoSerialDesignRh850Rv40F.DeviceCommands.PROGRAM_CMD, _deviceStartAddress,
                                 _inputDataLength, slice.Data);
                             // A nonzero return is a device status code, not a CRC. It is reported
                             // by its Rh850Rv40StatusCode name.
@@ -236,8 +236,8 @@ namespace AlgoRtcRh850Rv40F
                 // A data flash write unit of 16 selects the 4-byte extended verify command. Any
                 // other value uses the plain verify command.
                 AlgoSerialDesignRh850Rv40F.DeviceCommands command = _params.DataFlashWriteUnit == 16 ?
-                                    AlgoSerialDesignRh850Rv40F.DeviceCommands.DataFlashVerifyEx4bytes :
-                                    AlgoSerialDesignRh850Rv40F.DeviceCommands.DataFlashVerify;
+                                    AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_READ_CMD :
+                                    AlgoSerialDesignRh850Rv40F.DeviceCommands.READ_CMD;
 
                 if (!_currentRegion.Name.Contains("ICU-S"))
                 {
@@ -255,10 +255,10 @@ namespace AlgoRtcRh850Rv40F
                         }
                         else
                         {
-                            // In word-by-word mode on aligned data, the DataFlashTest command is
+                            // In word-by-word mode on aligned data, the VERIFY_CMD command is
                             // streamed instead of the verify command.
                             _params.AlgoSerialDesignRh850Rv40F.StartWriteFlashDma(
-                                AlgoSerialDesignRh850Rv40F.DeviceCommands.DataFlashTest, 
+                                AlgoSerialDesignRh850Rv40F.DeviceCommands.VERIFY_CMD, 
                                 _deviceStartAddress, _inputDataLength);
                         }
                     }
@@ -401,7 +401,7 @@ namespace AlgoRtcRh850Rv40F
 
                 // send it and get response.
                 MbApiResponse response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
-                    AlgoSerialDesignRh850Rv40F.DeviceCommands.Crc32Calculation,
+                    AlgoSerialDesignRh850Rv40F.DeviceCommands.CRC_CMD,
                     sendData, 8, 2000, false, replyData, 4);
 
                 // A failed response, such as no reply within the 2000 timeout, is raised as a
@@ -503,8 +503,8 @@ namespace AlgoRtcRh850Rv40F
                 }
 
                 AlgoSerialDesignRh850Rv40F.DeviceCommands command = _params.DataFlashWriteUnit == 16 ?
-                                    AlgoSerialDesignRh850Rv40F.DeviceCommands.DataFlashVerifyEx4bytes :
-                                    AlgoSerialDesignRh850Rv40F.DeviceCommands.DataFlashVerify;
+                                    AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_READ_CMD :
+                                    AlgoSerialDesignRh850Rv40F.DeviceCommands.READ_CMD;
 
                 if (!_currentRegion.Name.Contains("ICU-S"))
                 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoPhy;
 using AlgoRtcRh850Rv40F;

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 using AlgoPhy;
 using AlgoRtcRh850Rv40F;
@@ -13,7 +13,7 @@ namespace AlgoRtcRh850Rv40F
     [Serializable]
     public class AlgoRh850Rv40FPowerUpOperation : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private Rh850Rv40FParms _parms;
         #region Driver

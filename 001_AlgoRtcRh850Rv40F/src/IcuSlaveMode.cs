@@ -6,7 +6,7 @@ namespace AlgoRtcRh850Rv40F
     public enum IcuSlaveMode : byte
     {
         /// <summary>
-        /// Values match the argument byte sent in the GET_ICU_SLAVE_OPERATION_MODE probe.
+        /// Values match the argument byte sent in the ICU_S_MODE_CHECK_CMD probe.
         /// </summary>
         Valid = 0x00,
         Invalid = 0xFF

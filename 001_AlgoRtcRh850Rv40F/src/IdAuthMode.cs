@@ -6,7 +6,7 @@ namespace AlgoRtcRh850Rv40F
     public enum IdAuthMode : byte
     {
         /// <summary>
-        /// Compared against the first byte of the EXTENDEDOPT2_SETTING reply; only 0x00 triggers
+        /// Compared against the first byte of the ID_AUTH_MODE_GET_CMD reply; only 0x00 triggers
         /// password entry.
         /// </summary>
         IdAuth = 0x00,

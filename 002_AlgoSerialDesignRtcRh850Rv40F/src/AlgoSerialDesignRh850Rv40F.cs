@@ -1,7 +1,7 @@
 using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using System;
 using System.Threading;
 using ViperExceptions;

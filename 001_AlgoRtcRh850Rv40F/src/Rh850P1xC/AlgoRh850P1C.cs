@@ -6,8 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
 using ViperExceptions;
 
 using AlgoBase;
@@ -19,6 +19,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
     [Serializable]
     public class AlgoRh850P1C : AlgoRh850Rv40F
     {
+        // Start of the flash-options data within its memory range's stream, and the offset of the
+        // ICU-S selection byte in it.
+        private const uint AreaGrpPrgCaps = 0;
+        private const uint PRGCAP_OFFSET_F_ICU_FINE_CTRL_SUPPORT = Rh850Rv40FConst.ICU_S_OFFSET;
+
         #region Public Properties  
         public byte[][] DeviceAreaSetup { get; set; }
 
@@ -475,20 +480,20 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             {
                 if (preOperation.Enabled)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreOperation, preOperation, null));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperationInImplicitRunspace, preOperation, null));
                 }
             }
 
-            if (type == ExecutionFlowType.Standard)
+            if (type == ExecutionFlowType.DriverJob)
             {
                 #region program & verify
-                if (jobProcess == (int)JobProgVerifyProcess.Normal)
+                if (jobProcess == (int)JobProgVerifyProcess.ProgramOnly)
                 {
-                    // Erase is queued only when the blank-check-erase setting is Blank, and always
+                    // Erase is queued only when the blank-check-erase setting is EraseOnly, and always
                     // before any blank check or write.
-                    if (Convert.ToInt32(JobBceProcessEnum) == (int)JobBceProcess.Blank)
+                    if (Convert.ToInt32(JobBceProcessEnum) == (int)JobBceProcessErase.EraseOnly)
                     {
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, EraseOperation, null));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperationInGroupRunspace, EraseOperation, null));
                     }
                     // Code and data flash are blank-checked and written before the option block,
                     // so option settings that restrict further access are applied only once the
@@ -496,8 +501,8 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     if (enabledRegionsExceptFlashOptions != null && enabledRegionsExceptFlashOptions.Length != 0)
                     {
                         // code, data flash
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegionsExceptFlashOptions));
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Write, null, enabledRegionsExceptFlashOptions));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunBlankCheckImplicitRunspace, null, enabledRegionsExceptFlashOptions));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null, enabledRegionsExceptFlashOptions));
                     }
                     // This test is always true whenever enabledRegions is non-empty, because
                     // flashOptionsRegionNumber was taken from that same array; the option block is
@@ -505,8 +510,8 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     if (enabledRegions != null && enabledRegions.Contains(flashOptionsRegionNumber))
                     {
                         // flash options
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { flashOptionsRegionNumber }));
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Write, null, new int[] { flashOptionsRegionNumber }));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunBlankCheckImplicitRunspace, null, new int[] { flashOptionsRegionNumber }));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null, new int[] { flashOptionsRegionNumber }));
                     }
                 }
                 #endregion
@@ -519,22 +524,22 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     {
                         // In verify-only jobs the Write operation is queued without erase or blank
                         // check; the region's verify mode decides what the write step does.
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Write, null, enabledRegionsExceptFlashOptions));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null, enabledRegionsExceptFlashOptions));
                     }
                     // flash options
                     if (enabledRegions != null && enabledRegions.Contains(flashOptionsRegionNumber))
                     {
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Write, null, new int[] { flashOptionsRegionNumber }));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null, new int[] { flashOptionsRegionNumber }));
                     }
                 }
                 #endregion
             }
-            if (type == ExecutionFlowType.CheckSum)
+            if (type == ExecutionFlowType.DriverTest)
             {
                 //summing
                 if (enabledRegions != null && enabledRegions.Length != 0)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.GenerateCheckSum, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunDriverTest, null, enabledRegions));
                 }
                 else
                 {

@@ -1,4 +1,4 @@
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Runtime.InteropServices;
 using System.Collections.ObjectModel;
@@ -8,12 +8,10 @@ using ViperExceptions;
 using AlgoFoundation;
 using AlgoPhy;
 using AlgoSerialDesignRtcRh850Rv40F;
-using AlbeRo.Viper.DriverInterface.Driver.Descriptor;
 
 using static AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
 
-using AlbeRo.Logger;
-using AlgoRtc_Rh850_V40F;
+using DataIO.Logger;
 
 namespace AlgoRtcRh850Rv40F.Rh850P1xC
 {
@@ -32,7 +30,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
         private IRun _powerUp;
         private IRun _initProgMode;
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         public bool Enabled
         {
             get { return _enabled; }
@@ -111,7 +109,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     for (int iAreaInfo = 0; iAreaInfo < numberOfContinuousBlocks; iAreaInfo++)
                     {
                         Rh850Rv40FHelper.ByteArrayFromUintBigEndian(addressCounter, ref payload, 0);
-                        response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.EraseRow, payload, (UInt32)payload.Length, 10000u, false);
+                        response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, payload, (UInt32)payload.Length, 10000u, false);
 
                         if (response.Fail)
                         {
@@ -162,7 +160,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 Logger.Info(string.Format("DUT{0}: Config Clear called.", _params.DutId));
                 // The config clear gets a 70 s timeout, far longer than the 10 s allowed for each
                 // row erase.
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CongfigClear, null, 0u, 70000u, false);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CONFIG_CLEAR_CMD, null, 0u, 70000u, false);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.STARTMODE_HANDSHAKE_ERROR, String.Format("DUT{0} {1}", _params.DutId, response.ResponseString));

@@ -4,10 +4,10 @@ using System.Collections.ObjectModel;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
-using AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using static AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoRtcRh850Rv40F.Rh850P1xC
@@ -96,7 +96,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // total.
                     buffer[0] = i;
                     Array.Copy(slice.Data, 40 + i * 16, buffer, 1, 16);
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.WriteOptionBytes128Single, buffer, 17);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_SET_CMD, buffer, 17);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -115,7 +115,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     Array.Copy(slice.Data, 4608, idAuthBuffer, 0, 96);
                     // Only the first 96 bytes are sent. The two trailing bytes of idAuthBuffer
                     // stay zero and are not used.
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.WriteIdAuthInfo, idAuthBuffer, 96);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IDCODE_SET_CMD, idAuthBuffer, 96);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -127,7 +127,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         Array.Copy(slice.Data, 0, buffer, 0, 1);
                         Rh850Rv40FHelper.WriteDebugLine($" Protection Byte: 0x{buffer[0]:X2}");
                         buffer[0] = (byte)~buffer[0];
-                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.WriteProtectionControlByte, buffer, 1);
+                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.PROTECTION_SET_CMD, buffer, 1);
                         if (result.Fail)
                         {
                             throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -142,7 +142,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // The same 96-byte region at 4608 is used here as for the ID auth info. The
                     // mode byte decides which command receives it.
                     Array.Copy(slice.Data, 4608, buffer, 0, 96);
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.WriteCommandProt, buffer, 96);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ID_AUTH_SET_CMD, buffer, 96);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -154,7 +154,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 if (!Rh850Rv40FHelper.IsByteArrayBlank((byte[])slice.Data, 4096, 98))
                 {
                     Array.Copy(slice.Data, 4096, buffer, 0, 98);
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.WriteOptionByte, buffer, 98);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_SET_CMD, buffer, 98);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -165,7 +165,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 if (!Rh850Rv40FHelper.IsByteArrayBlank((byte[])slice.Data, 4352, 98))
                 {
                     Array.Copy(slice.Data, 4352, buffer, 0, 98);
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.WriteOtpData, buffer, 98);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_SET_CMD, buffer, 98);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -192,20 +192,20 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                             erase[i] = 0xFF;
                         }
                         // ProgramFlashNoDma returns a raw status code, not an MbApiResponse, so it
-                        // is compared against Rh850Rv40StatusCode.OK. The error reports the
+                        // is compared against Rh850Rv40StatusCode.STATUS_OK. The error reports the
                         // inclusive address range start..start+size-1.
-                        uint programResult = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(DeviceCommands.ProgramLsArea,
+                        uint programResult = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(DeviceCommands.PROGRAM_CMD,
                                                    _params.IcuSlaveAreaStartAddress, _params.IcuSlaveAreaSize, erase);
-                        if (programResult != (uint)Rh850Rv40StatusCode.OK)
+                        if (programResult != (uint)Rh850Rv40StatusCode.STATUS_OK)
                         {
                             throw new ViperException(ErrorCodes.ProgramFail, $"DUT{_params.DutId}: Program of ICU-S area failed with error " +
                                 $"{Enum.GetName(typeof(Rh850Rv40StatusCode), programResult)} (0x{programResult:X}) " +
                                 $"in address range 0x{_params.IcuSlaveAreaStartAddress:X}-0x{_params.IcuSlaveAreaStartAddress + _params.IcuSlaveAreaSize - 1:X}.");
                         }
 
-                        programResult = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(DeviceCommands.VerifyUserArea,
+                        programResult = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(DeviceCommands.VERIFY_CMD,
                                                   _params.IcuSlaveAreaStartAddress, _params.IcuSlaveAreaSize, erase);
-                        if (programResult != (uint)Rh850Rv40StatusCode.OK)
+                        if (programResult != (uint)Rh850Rv40StatusCode.STATUS_OK)
                         {
                             throw new ViperException(ErrorCodes.VerifyFail, $"DUT{_params.DutId}: Verify of ICU-S area failed with error " +
                                 $"{Enum.GetName(typeof(Rh850Rv40StatusCode), programResult)} (0x{programResult:X}) " +
@@ -221,7 +221,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         // This copies four bytes from file offset 76, which lies inside the OPBT3
                         // block (88 is its end). Read overwrites 72..103 with 0xFF before reading
                         // OPBT back.
-                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IcuSlaveConfig, buffer, 4);
+                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_OPTION_SET_CMD, buffer, 4);
                         if (result.Fail)
                         {
                             throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -230,7 +230,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                     // The session is opened only in the ICU-S branch, after the area erase and
                     // config. It must come after those commands.
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.SessionOpen, null, 0);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_VALIDATE_CMD, null, 0);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -245,7 +245,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 // it runs. It is triggered only by 0 at offset 5106.
                 if (slice.Data[5106] == 0) //Protection mode for all mode.
                 {
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OrphanMode, null, 0);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.SP_DISABLE_CMD, null, 0);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -362,7 +362,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     }
 
                     OpBytParam[0] = i;
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadOptionBytes128Single, OpBytParam, 1, 100, false,
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, OpBytParam, 1, 100, false,
                         opBytReadBuffer, 16);
                     if (result.Fail)
                     {
@@ -391,7 +391,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     {
 
                         //User config and ID code
-                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadCommandProt, null, 0, 100, false, opBytReadBuffer, 96);
+                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false, opBytReadBuffer, 96);
                         if (result.Fail)
                         {
                             throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -410,7 +410,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     }
 
                     //Protection byte
-                    if (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.JobProgram))
+                    if (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.ProgramVerify))
                     {
                         if (_deviceData.ProtectionByte != slice.Data[0])
                         {
@@ -421,7 +421,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //Option bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadOptionByte, null, 0, 100, false, opBytReadBuffer, 98);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, opBytReadBuffer, 98);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -441,7 +441,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //OTP bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadOtpData, null, 0, 100, false, opBytReadBuffer, 98);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, 100, false, opBytReadBuffer, 98);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -460,7 +460,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 //With ICUS settings, Verify OB normally but fail if OB ICUS selected bit is programmed
                 //object conflicts with job settings.
-                if (_params.SupportsIcuSlaveFunction && (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.JobProgram)))
+                if (_params.SupportsIcuSlaveFunction && (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.ProgramVerify)))
                 {
                     if (((byte)_deviceData.IcuSlaveMode == 0) && (_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer == false))
                     {
@@ -572,7 +572,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     OpBytParam[0] = i;
                     // Unlike Program and Verify, all four OPBT blocks are read here, with no blank
                     // or ICU-S skip.
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadOptionBytes128Single, OpBytParam, 1, 100, false, buffer, 16);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, OpBytParam, 1, 100, false, buffer, 16);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -582,7 +582,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //Option bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadOptionByte, null, 0, 100, false, buffer, 98);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, buffer, 98);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -591,7 +591,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 Array.Copy(buffer, 0, dataSlice.Data, 4096, 98);
 
                 //OTP bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadOtpData, null, 0, 100, false, buffer, 98);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, 100, false, buffer, 98);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -603,7 +603,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 if (_deviceData.ProtectionMode == IdAuthMode.CmdProt)
                 {
                     //Protection bytes
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadProtectionControlByte, null, 0, 100, false, buffer, 1);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.PROTECTION_GET_CMD, null, 0, 100, false, buffer, 1);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -615,7 +615,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     Array.Copy(buffer, 0, dataSlice.Data, 0, 1);
 
                     //User config and ID code
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ReadCommandProt, null, 0, 100, false, buffer, 96);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false, buffer, 96);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");

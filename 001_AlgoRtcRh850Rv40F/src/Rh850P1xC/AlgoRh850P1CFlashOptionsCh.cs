@@ -1,11 +1,11 @@
 using AlgoSerialDesignRtcRh850Rv40F;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
-using LumenWorksCollection = System.Collections.ObjectModel.Collection<AlbeRo.Viper.DriverInterface.Driver.DriverValidationError>;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using LumenWorksCollection = System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError>;
 using AlgoPhy;
 using ViperExceptions;
 using AlgoFoundation;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using System;
 using System.Collections.Generic;
 
@@ -63,7 +63,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
             private bool _enabled = true;
 
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
             public AlgoRh850Rv40FWriteFlashOptions(IAlgoFpgaApi api, Rh850Rv40FParms parameters, AlgoRh850Rv40FData deviceData, long pageSize)
             {
@@ -108,9 +108,9 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     }
 
                     // No Address 90 in Device 2L
-                    if (this._params.SupportsIcuSlaveFunction && (IcuSlaveMode)this._deviceData.IcuSlaveMode == IcuSlaveMode.Mode2L)
+                    if (this._params.SupportsIcuSlaveFunction && (IcuSlaveMode)this._deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                     {
-                        // In ICU slave mode 2L the block at 0x90 is never sent. This applies only
+                        // In the Valid ICU slave mode the block at 0x90 is never sent. This applies only
                         // when the parameters report ICU slave support.
                         if(inputData[3] == 0x90)
                         { 
@@ -123,7 +123,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     Array.Copy(slice.Data, (long)(64 + i), inputData, 4, 16);
 
                     var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
-                            AlgoSerialDesignRh850Rv40F.DeviceCommands.WriteFlashOptionsCode, inputData, 
+                            AlgoSerialDesignRh850Rv40F.DeviceCommands.CONFIG_WRITE_CMD, inputData, 
                             (UInt32)20, 1000);
 
                     // Any failed command aborts the whole program step. Blocks already written
@@ -141,7 +141,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // all-blank image leaves the device untouched. This copy overwrites the whole
                     // buffer, including the address bytes set by the loop.
                     Array.Copy(slice.Data, 8192, inputData, 0, 98);
-                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LockBits, inputData, (UInt32)98, 1000);
+                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, (UInt32)98, 1000);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -155,7 +155,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // image bytes are not blank. The same 98-byte buffer is reused here.
                     Array.Copy(slice.Data, 4096, inputData, 0, 98);
 
-                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ProgramProtocolOtpSettings, inputData, (UInt32)98, 1000);
+                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, (UInt32)98, 1000);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -223,7 +223,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             }
             private bool _enabled = true;
 
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
             public AlgoRh850Rv40FVerifyFlashOptions(IAlgoFpgaApi api, Rh850Rv40FParms parameters,
                                                         AlgoRh850Rv40FData deviceData, long pageSize)
@@ -266,7 +266,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     Array.Copy(slice.Data, (long)(64 + i), inputData, 4, 16);
 
                     var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
-                            AlgoSerialDesignRh850Rv40F.DeviceCommands.VerifyFlashOptionsCode, inputData, 
+                            AlgoSerialDesignRh850Rv40F.DeviceCommands.CONFIG_VERIFY_CMD, inputData, 
                             (UInt32)20, 1000);
 
                     if (response.Fail)
@@ -280,7 +280,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // The lock bits are always read and compared, even when the image block is
                     // blank. A blank block that was therefore not programmed must still match what
                     // the device returns.
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ReadLockBits, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
                     if (response.Fail)  
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -303,7 +303,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 {
                     // The same response buffer is reused. Every byte is overwritten by the full
                     // 98-byte read length requested.
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ProtocolOtpSettingsRead, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
                     if (response.Fail)  
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -379,7 +379,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
             private bool _enabled = true;
 
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
             public AlgoRh850Rv40FReadFlashOptions(IAlgoFpgaApi api, Rh850Rv40FParms parameters, AlgoRh850Rv40FData deviceData, long pageSize)
             {
@@ -397,7 +397,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId}: Entering Read Options: length {inputDataLength:X}");
 
-                var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ReadLockBits, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+                var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
                 if (response.Fail)  
                 {
                     throw new ViperException(ErrorCodes.CommandFail, $"DUT{_params.DutId} {response.ResponseString}");
@@ -406,7 +406,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 // The slice data must be at least 8290 bytes long, or this copy throws.
                 Array.Copy(responseData, 0, dataSlice.Data, 8192, 98);
 
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ProtocolOtpSettingsRead, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
                 if (response.Fail)  
                 {
                     throw new ViperException(ErrorCodes.CommandFail, $"DUT{_params.DutId} {response.ResponseString}");

@@ -1,10 +1,10 @@
 using AlgoSerialDesignRtcRh850Rv40F;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using System;
-using AlbeRo.Viper.DriverInterface.Driver;
-using LumenWorksCollection = System.Collections.ObjectModel.Collection<AlbeRo.Viper.DriverInterface.Driver.DriverValidationError>;
+using DataIO.Viper.DriverInterface.Driver;
+using LumenWorksCollection = System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError>;
 using ViperExceptions;
 
 namespace AlgoRtcRh850Rv40F.Rh850P1xC
@@ -27,7 +27,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
         public bool RunSerial => false;
 
         private bool _enabled = true;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public AlgoRh850P1CIdCheck(IAlgoFpgaApi api, Rh850Rv40FParms parameter, AlgoRh850Rv40FData deviceData)
         {
@@ -64,7 +64,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 System.Array.Copy(_params.DeviceAreaSetup[i], 0, expectedSignature, 16 + i * 7, 7);
             }            
 
-            var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ReadCodeFlashControlInformation, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+            var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.CommandFail, $"DUT{_params.DutId} {response.ResponseString}");

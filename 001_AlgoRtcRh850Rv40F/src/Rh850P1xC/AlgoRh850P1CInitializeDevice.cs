@@ -76,7 +76,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             };
 
             // Defaults are 32 bytes of 0xFF each, matching Rh850P1CConst.ID_CODE_LENGTH, which the
-            // ROM_SET_PROTOCOL copy below relies on.
+            // FLASH_ID_CHECK_CMD copy below relies on.
             CodeFlashId = new byte[]
             {
                 0xFF, 0xFF, 0xFF, 0xFF,
@@ -144,7 +144,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             /* Local variables */
             byte ack = 0;
             // Reused buffer: bytes 0-3 hold the OSC frequency and 4-7 the CPU frequency for
-            // SET_PROCESSING_FREQ, then byte 0 is reused as the ICU-S mode probe argument.
+            // FREQUENCY_SET_CMD, then byte 0 is reused as the ICU-S mode probe argument.
             var returnData = new byte[8];
 
             /* Use helper function for serial programming */
@@ -184,7 +184,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             _deviceData.DeviceType = new byte[Rh850Rv40FConst.DEVICE_TYPE_LENGTH];
             // Fills DEVICE_TYPE_LENGTH (24) bytes; the debug lines below read big-endian uints at
             // offsets 8, 12, 16 and 20 of this buffer.
-            var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.DEVICE_INFO_GET, null, 0x00,
+            var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.DEVICE_TYPE_GET_CMD, null, 0x00,
                 AlgoConst.ResponseDefaultTimeout, true, _deviceData.DeviceType, Rh850Rv40FConst.DEVICE_TYPE_LENGTH);
 
             if (response.Fail)
@@ -208,7 +208,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             // 1-32 and DFID bytes 33-64. An ID shorter than 32 bytes makes Array.Copy throw.
             Array.Copy(CodeFlashId.Reverse().ToArray(), 0, commandData, 1, Rh850P1CConst.ID_CODE_LENGTH);
             Array.Copy(DataFlashId.Reverse().ToArray(), 0, commandData, 1 + Rh850P1CConst.ID_CODE_LENGTH, Rh850P1CConst.ID_CODE_LENGTH);
-            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ROM_SET_PROTOCOL, commandData, (uint)(commandData.Length), AlgoConst.ResponseDefaultTimeout, true, null);
+            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.FLASH_ID_CHECK_CMD, commandData, (uint)(commandData.Length), AlgoConst.ResponseDefaultTimeout, true, null);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.HwGenericError, $"DUT{_params.DutId} {response.ResponseString}");
@@ -220,7 +220,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             // the command expects.
             Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.CpuFrequency, ref returnData, 4);
             var response1 = new byte[8];
-            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.SET_PROCESSING_FREQ, returnData, (uint)returnData.Length,
+            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.FREQUENCY_SET_CMD, returnData, (uint)returnData.Length,
                 AlgoConst.ResponseDefaultTimeout, true, response1, 8);
 
             if (response.Fail)
@@ -234,7 +234,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                                             $"COM clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(response1, 4)} Hz");
 
             /* Set Standard  mode */
-            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ID_AUTHENTICATION, null, 0,
+            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.INQUIRY_CMD, null, 0,
                 AlgoConst.ResponseDefaultTimeout * 10);
 
             // Authentication uses ten times the default timeout, the same as password entry and
@@ -247,7 +247,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             /* Get protection mode */
             var protection = new byte[4];
             // Only one byte is read; the remaining three bytes of protection are unused.
-            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.EXTENDEDOPT2_SETTING, null, 0x00,
+            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ID_AUTH_MODE_GET_CMD, null, 0x00,
                 AlgoConst.ResponseDefaultTimeout, false, protection, 1);
 
             if (response.Fail)
@@ -263,7 +263,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 // ProtectionMode changes from CmdProt only on this branch, so later operations can
                 // tell whether the password path was taken.
                 _deviceData.ProtectionMode = IdAuthMode.IdAuth;
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ENTER_PASSWORD,
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ID_AUTH_CHECK_CMD,
                     SerialPasswordId.Reverse().ToArray(), (uint)SerialPasswordId.Length, AlgoConst.ResponseDefaultTimeout * 10);
 
                 if (response.Fail)
@@ -274,7 +274,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             /* Get protection byte */
             else
             {
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.READ_PROTECTION_BYTE, null, 0x00,
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.PROTECTION_GET_CMD, null, 0x00,
                     AlgoConst.ResponseDefaultTimeout, false, protection, 1);
                 if (response.Fail)
                 {
@@ -295,7 +295,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 returnData[0] = 0xFF;
                 // Probing with 0xFF first: success means the device is in invalid mode; a failure
                 // is not an error yet, because the valid mode probe follows.
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.GET_ICU_SLAVE_OPERATION_MODE, returnData, 1,
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_MODE_CHECK_CMD, returnData, 1,
                     AlgoConst.ResponseDefaultTimeout * 10, false, null);
                 if (!response.Fail)
                 {
@@ -307,7 +307,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     returnData[0] = 0x00;
                     // Second probe with 0x00; if both probes fail the mode is unknown and the run
                     // is aborted.
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.GET_ICU_SLAVE_OPERATION_MODE, returnData, 1,
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_MODE_CHECK_CMD, returnData, 1,
                         AlgoConst.ResponseDefaultTimeout * 10, false, null);
 
                     if (!response.Fail)

@@ -7,7 +7,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
     internal class Rh850P1CConst
     {
         /// <summary>
-        /// Length of each of CFID, DFID and the serial password; the ROM_SET_PROTOCOL payload is
+        /// Length of each of CFID, DFID and the serial password; the FLASH_ID_CHECK_CMD payload is
         /// twice this plus one.
         /// </summary>
         public const uint ID_CODE_LENGTH = 32;

@@ -12,7 +12,6 @@ using DataIO.Viper.DriverInterface.Driver;
 using AlgoSerialDesignRtcRh850Rv40F;
 using Newtonsoft.Json;
 using DataIO.Logger;
-using DataIO.Viper.DriverInterface;
 
 namespace AlgoRtcRh850Rv40F.Rh850Std
 {
@@ -465,7 +464,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             if (type == ExecutionFlowType.DriverJob)
             {
-                if (jobProcess == Convert.ToInt32(JobProgVerifyProcess.BlankCheck))
+                if (jobProcess == Convert.ToInt32(JobProgVerifyProcess.ProgramOnly))
                 {
                     // A JobBceProcessEnum value of 1 requests an erase before blank check. The
                     // erase runs in the group runspace, ahead of the per-region checks.
@@ -487,7 +486,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     }
                 }
 
-                if (jobProcess == Convert.ToInt32(JobProgVerifyProcess.Program))
+                if (jobProcess == Convert.ToInt32(JobProgVerifyProcess.VerifyOnly))
                 {
                     if (enR?.Length > 0)    // устанавливаем режим работы RunJobProcessImplicitRunspace
                     {

@@ -108,7 +108,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
                     // In ICU-S mode, the highest block (2k) must be "protected" for that mode.
                     if (area == KindOfArea.DataFlash && _params.SupportsIcuSlaveFunction
-                                                     && (IcuSlaveMode)_deviceData.IcuSlaveMode == IcuSlaveMode.Explicit)
+                                                     && (IcuSlaveMode)_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                     {
                         // exclude the blocks of the ICU-S area from the block erase loop
                         numOfBlock -= _params.IcuSlaveAreaSize / sizeOfBlock;
@@ -121,7 +121,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         Rh850Rv40FHelper.ByteArrayFromUintBigEndian(startaddr, ref cmdParams);
                         // Each block start is sent big-endian in the 4-byte parameter with a 10 s
                         // timeout. Any failure aborts the whole erase, naming the block address.
-                        rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CMD_CHIP_ERASE_BLOCK, cmdParams, 4, 10000, false, null, 0);
+                        rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, cmdParams, 4, 10000, false, null, 0);
                         if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString} Blockstart=0x{startaddr:X8}");
 
                         // increase start address ("pointer") to the next block
@@ -134,15 +134,15 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             }
 
             // config clear depending on protection mode and protection byte
-            if ((ProtectionMode)_deviceData.ProtectionMode == ProtectionMode.ByLockBitControl || _deviceData.ProtectionByte != 0)
+            if (_deviceData.ProtectionMode == IdAuthMode.IdAuth || _deviceData.ProtectionByte != 0)
             {
                 doConfigClear = true;
                 doDeviceReset = true;
             }
 
-            // The ICU-S erase requires explicit mode and an erasable area. It runs when the
+            // The ICU-S erase requires the Valid ICU-S mode and an erasable area. It runs when the
             // customer data does not select ICU-S, or when a config clear is pending anyway.
-            if (_params.SupportsIcuSlaveFunction  && (IcuSlaveMode)_deviceData.IcuSlaveMode == IcuSlaveMode.Explicit)
+            if (_params.SupportsIcuSlaveFunction  && (IcuSlaveMode)_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                 if (_params.IcuSlaveAreaErasable)
                 if (!_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer || doConfigClear)
             {
@@ -159,13 +159,13 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 Logger.Info($"DUT{_params.DutId}: Config Clear called.");
                 var buf = new byte[32];
                 // read
-                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CMD_READ_OSCDIS_STATUS, null, 0, 100, false, buf, 32);
+                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, null, 0, 100, false, buf, 32);
                 if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString}");
 
-                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CMD_INIT, null, 0, 70000, false, null, 0);
+                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CONFIG_CLEAR_CMD, null, 0, 70000, false, null, 0);
                 if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString}");
                 // check
-                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CMD_CHECK_OSCDIS_STATUS, buf, 32, 1000, false, null, 0);
+                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_SET_CMD, buf, 32, 1000, false, null, 0);
                 if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString}");
 
             }

@@ -4,10 +4,10 @@ using System.Collections.ObjectModel;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.DriverInterface.Driver.SpecialFeature;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
 
 namespace AlgoRtcRh850Rv40F.Rh850Std
 {
@@ -76,7 +76,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 SliceSize = pageSize;
             }
 
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
             public void BeginWrite(IMultiSlice slice)
             {
@@ -95,7 +95,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 40, 32))
                 {
                     Array.Copy(slice.Data, 40, inputData, 0, 32);
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ProgramOptionBytesNoDma, inputData, 32, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_SET_CMD, inputData, 32, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
@@ -107,7 +107,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 if (slice.Data[5105] == 0xFF)  // ICAU feature present & selection is 0xFF (Protection via ID code)
                 {
                     Array.Copy(slice.Data, 4608, inputData, 0, 16); // set single APARAM setting in there
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ProgIdCodeNoDma, inputData, 16, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_SET_CMD, inputData, 16, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
 
                     // Protection Byte
@@ -119,7 +119,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         // complemented before sending; 0x80 in the image goes out as 0x7F. Read
                         // and Verify undo the same inversion.
                         inputData[0] = (byte)~inputData[0]; // bit inverted
-                        response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ProgProtectionByteNoDma, inputData, 1, 1000, false, null);
+                        response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_SET_CMD, inputData, 1, 1000, false, null);
                         if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     }
                 }
@@ -129,7 +129,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 {
                     Array.Copy(slice.Data, 4608, inputData, 0, 16); // set single APARAM setting in there
                     var response =
-                        _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ProgCIAuthCodeNoDma, inputData,
+                        _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTH_SET_CMD, inputData,
                             16, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
@@ -140,7 +140,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 {
                     Array.Copy(slice.Data, 4096, inputData, 0, 98);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ProgLockBitNoDma, inputData, 98, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, 98, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
@@ -149,7 +149,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 {
                     Array.Copy(slice.Data, 4352, inputData, 0, 98);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ProgOtpNoDma, inputData, 98, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, 98, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
 
                 }
@@ -161,7 +161,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     // 6.1 ICU-Flags
                     Array.Copy(slice.Data, 88, inputData, 0, 4);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.SetMasterMatching, inputData, 4, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION1_SET_CMD, inputData, 4, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     
                     // 6.2 ICU-S master initialization:
@@ -172,14 +172,14 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     inputData[13] = ((slice.Data[74] & 0xF0) == 0x00) ? (byte) 0x00 : (byte) 0xFF; // selection of enablemask2 from EEPROM
                     inputData[14] = ((slice.Data[73] & 0xF0) == 0x00) ? (byte) 0x00 : (byte) 0xFF; // selection of enablemask2 from EEPROM
 
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.InitializeIcuMaster, inputData, 15, 1000, false, null);
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION2_SET_CMD, inputData, 15, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
                 // 7.1. ICU-S selection 
                 Rh850Rv40FHelper.WriteDebugLine($" ICU_S select: 0x{slice.Data[5104]:X2}");
                 // Slave-area setup runs only when the part supports ICU-S, the device reports its
-                // slave mode as Invalid and the job selected ICU-S. A device already in Init mode
+                // slave mode as Invalid and the job selected ICU-S. A device already in Valid mode
                 // is left untouched here.
                 if (_params.SupportsIcuSlaveFunction && _deviceData.IcuSlaveMode == IcuSlaveMode.Invalid &&
                     _params.AlgoRef.IcuSlaveFunctionSelectedByCustomer)
@@ -194,7 +194,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         byte[] emptyData = new byte[_params.IcuSlaveAreaSize];
                         for (int i = 0; i < emptyData.Length; i++) emptyData[i] = 0xFF;
 
-                        UInt32 response = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ProgramDflashByteCount,
+                        UInt32 response = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROGRAM_CMD,
                             _params.IcuSlaveAreaStartAddress, _params.IcuSlaveAreaSize, emptyData);
                         if (response != 0)
                         {
@@ -202,7 +202,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                                 $"DUT{_params.DutId}: Program of ICU-S area failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), response)} (0x{response:X}) " +
                                 $"in address range 0x{_params.IcuSlaveAreaStartAddress:X}-0x{(_params.IcuSlaveAreaStartAddress + _params.IcuSlaveAreaSize - 1):X}.");
                         }
-                        response = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.VerifyDflashByteCount,
+                        response = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.VERIFY_CMD,
                             _params.IcuSlaveAreaStartAddress, _params.IcuSlaveAreaSize, emptyData);
                         if (response != 0)
                         {
@@ -219,12 +219,12 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         // slave mode is started.
                         Array.Copy(slice.Data, 76, inputData, 0, 4);
 
-                        var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.CmdSelSlaveMode, inputData, 4, 1000, false, null);
+                        var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_OPTION_SET_CMD, inputData, 4, 1000, false, null);
                         if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     }
 
                     // 7.4. ICU-S EEPROM needs to be written to obtain the correct settings
-                    var verResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.StartSlaveMode, null, 0, 1000, false, null);
+                    var verResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_VALIDATE_CMD, null, 0, 1000, false, null);
                     if (verResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {verResponse.ResponseString}");
                 }
 
@@ -236,7 +236,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 // earlier step that throws leaves serial programming available.
                 if (slice.Data[5106] == 0)
                 {
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.DisableSerialBootNoDma, null, 0, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.SP_DISABLE_CMD, null, 0, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
@@ -313,7 +313,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 SliceSize = pageSize;
             }
 
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
             public void BeginWrite(IMultiSlice slice)
             {
@@ -332,7 +332,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 {
                     // The option bytes are read back only when the image holds non-blank data
                     // there, which mirrors the condition used when programming.
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdOptionBytes, null, 0, 100, false,
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_GET_CMD, null, 0, 100, false,
                         resultData, 32);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     Array.Copy(slice.Data, 40, sliceData, 0, 32);
@@ -354,7 +354,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     if ((_deviceData.ProtectionByte & 0x80) == 0x00) // We do not have command protection - authentication via device ID!
                     {
                         // Read ID code, compare it and return an error if not matching!
-                        var idCodeResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdIdCode, null, 0, 100, false,
+                        var idCodeResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false,
                             resultData, 16);
                         if (idCodeResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {idCodeResponse.ResponseString}");
                         Array.Copy(slice.Data, 4608, sliceData, 0, 16);
@@ -384,7 +384,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     else
                     {
                         // Verify- normales Read für den Protection Byte
-                        var response1 = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdProtectionByte, null, 0,
+                        var response1 = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_GET_CMD, null, 0,
                             100, false, resultData, 1);
                         if (response1.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response1.ResponseString}");
                         // The read value is stored inverted, so it is complemented before
@@ -399,7 +399,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 }
 
                 // Lock Bits
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdLockBit, null, 0, 100, false,
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false,
                     resultData, 98);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(slice.Data, 4096, sliceData, 0, 98);
@@ -414,7 +414,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
 
                 // OTP
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdOtp, null, 0, 100, false,
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false,
                     resultData, 98);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(slice.Data, 4352, sliceData, 0, 98);
@@ -432,7 +432,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 if (_params.SupportsIcuSlaveFunction && _params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.ProgramVerify))
                 {
                     // We want to compare the value from flash with the setting in the job
-                    if (_deviceData.IcuSlaveMode == IcuSlaveMode.Init && !_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer)
+                    if (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid && !_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer)
                     {
                         throw new ViperExceptions.ViperException(ErrorCodes.ApiFseqDeviceFlashWriteFailed, $"DUT{_params.DutId}: ICU-S configuration is valid - it conflicts with the job settings!");
                     }
@@ -584,7 +584,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 SliceSize = pageSize;
             }
 
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
             public void Read(IMultiSlice dataSlice)
             {
@@ -610,17 +610,17 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 }
 
                 // 1. Optionbyte
-                var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdOptionBytes, null, 0, 100, false, resultData, 32);
+                var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_GET_CMD, null, 0, 100, false, resultData, 32);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(resultData, 0, dataSlice.Data, 40, 32);
 
                 // 2. Lockbit
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdLockBit, null, 0, 100, false, resultData, 98);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, resultData, 98);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(resultData, 0, dataSlice.Data, 4096, 98);
 
                 // 3. OTP
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdOtp, null, 0, 100, false, resultData, 98);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, resultData, 98);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(resultData, 0, dataSlice.Data, 4352, 98);
 
@@ -628,14 +628,14 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 // only if not blank 
                 if (_deviceData.ProtectionMode == IdAuthMode.CmdProt) // not DEFAULT_MODE
                 {
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdProtectionByte, null, 0, 100,
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_GET_CMD, null, 0, 100,
                         false, resultData, 1);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     resultData[0] = (byte)~resultData[0]; // bit inverted
                     Array.Copy(resultData, 0, dataSlice.Data, 0, 1);
 
                     // 5. ID code
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.MdIdCode, null, 0, 100, false,
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false,
                         resultData, 16);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     Array.Copy(resultData, 0, dataSlice.Data, 4608, 16);
@@ -645,7 +645,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 if (_params.SupportsIcuSlaveFunction)
                 {
                     // automatic protection decision by ICU-S function
-                    if (_deviceData.IcuSlaveMode == IcuSlaveMode.Init)
+                    if (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                     {
                         // 5104 ICU_S
                         dataSlice.Data[5104] = 0x00;

@@ -4,7 +4,6 @@ using System.Runtime.Serialization.Json;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
-using DataIO.Viper.DriverBase.Driver.TypeConverter;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.ViperApi;
 using AlgoSerialDesignRtcRh850Rv40F;
@@ -99,7 +98,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             byte[] expectedDeviceSignature = new byte[58];
             // The RD response fills the 58-byte buffer in the same layout as the reference built
             // above.
-            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.RD_COMMAND, null, 0, 100, false, expectedDeviceSignature, 58);
+            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, expectedDeviceSignature, 58);
             if (mbResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             _deviceData.DeviceName = new byte[16];

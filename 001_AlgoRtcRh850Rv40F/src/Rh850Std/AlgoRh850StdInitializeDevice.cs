@@ -104,7 +104,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             // Read the PE ver. command. This command reads the type information (eight bytes) that identifies the device.
             _deviceData.DeviceType = new byte[24];
-            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.PEVER_COMMAND, null, 0, 100, true, _deviceData.DeviceType, 24);
+            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.DEVICE_TYPE_GET_CMD, null, 0, 100, true, _deviceData.DeviceType, 24);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             Logger.Info($"DUT{_params.DutId} Device type: {Rh850Rv40FHelper.ConvertByteArrayToString(_deviceData.DeviceType, ",0x")}");
@@ -117,18 +117,18 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.CpuFrequency, ref txBuf, 4);
 
             byte[] rxBuf = new byte[8];
-            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.CLKSET_CONFIGURATION_COMMAND, txBuf, 8, 100, true, rxBuf, 8);
+            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.FREQUENCY_SET_CMD, txBuf, 8, 100, true, rxBuf, 8);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} CPU clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(rxBuf, 0)} Hz, COM clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(rxBuf, 4)} Hz");
 
             // Write the WRITE command. (Erase the flash memory)
-            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ERASE_COMMAND, null, 0, 1000, false, null, 0);
+            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.INQUIRY_CMD, null, 0, 1000, false, null, 0);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             // Write the PRAS command with a request for non-reset mode. Check protection mode
             byte[] resp = new byte[4];
-            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.PRAS_SET_COMMAND, null, 0, 100, false,
+            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTH_MODE_GET_CMD, null, 0, 100, false,
                 resp, 1);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
             Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} Protection Mode: 0x{resp[0]:X2}.");
@@ -141,13 +141,13 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 _deviceData.ProtectionMode = IdAuthMode.IdAuth;
                 // Reverse() yields a new array, so SerialPasswordId itself keeps MSB-first order
                 // for later runs.
-                mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTHENTICATION_COMMAND, 
+                mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTH_CHECK_CMD, 
                     SerialPasswordId.Reverse().ToArray(), (uint)SerialPasswordId.Length, 1000, false, null, 0);
                 if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
             }
             else // ICU-S protection mode, read number of allowed attempts
             {
-                mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ICUS_ALLOWED_ATTEMPTS_COMMAND, null, 0,
+                mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_GET_CMD, null, 0,
                     100, false, resp, 1);
                 if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
@@ -162,7 +162,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             {
                 // First check if ICU-S mode is already selected.
                 resp[0] = 0xFF;
-                mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ICUS_STATE_COMMAND, resp, 1, 1000, 
+                mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_MODE_CHECK_CMD, resp, 1, 1000, 
                     false, null, 0);
                 if (mbResponse.Fail) // Device has not been set to the ICU-S mode.
                 {
@@ -170,7 +170,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
                     // Check factory setting
                     resp[0] = 0x00;
-                    mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ICUS_STATE_COMMAND, 
+                    mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_MODE_CHECK_CMD, 
                         resp, 1, 1000, false, null, 0);
                     if (!mbResponse.Fail)
                         _deviceData.IcuSlaveMode = IcuSlaveMode.Valid;
