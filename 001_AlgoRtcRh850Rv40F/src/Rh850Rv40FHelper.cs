@@ -222,7 +222,7 @@ namespace AlgoRtcRh850Rv40F
             for (int start = 0; start < data.Length; start += 32)
             {
                 int length = Math.Min(32, data.Length - start);
-                var record = new byte[length + 5];
+                var record = new byte[length + 6];
                 record[0] = (byte)(length + 5);
                 ByteArrayFromUintBigEndian(Rh850Rv40FConst.CFG_AREA_START_IN_IMAGE + offset + (uint)start, ref record, 1);
                 Array.Copy(data, start, record, 5, length);
