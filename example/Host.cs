@@ -265,7 +265,7 @@ namespace Example
 
             foreach (var region in map.Where(r => r.HoldsData))
             {
-                algo.MemoryRanges.Add(new MemoryRange(region.Region, new MemoryStream(region.Data)));
+                algo.MemoryRanges.Add(new MemoryRange(new MemoryStream(region.Data)));
                 var features = region.Region.GetType().GetProperties().Where(p => typeof(ImageSpecialFeature).IsAssignableFrom(p.PropertyType));
                 foreach (var feature in features.Select(p => (ImageSpecialFeature)p.GetValue(region.Region)))
                 {

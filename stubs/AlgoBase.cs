@@ -39,12 +39,7 @@ namespace AlgoBase
         public ConfigurableAttribute(string displayName, ConfigurationAccess access, string description = "",
             ConfigurationPresentation presentation = ConfigurationPresentation.Default, string category = "")
         {
-            DisplayName = displayName;
-            Description = description;
         }
-
-        public string DisplayName { get; }
-        public string Description { get; }
     }
 
     /// <summary>Marks an Enum-typed job setting with the enum type its values come from.</summary>
@@ -83,12 +78,7 @@ namespace AlgoBase
     {
         public AlgoVersioning(string designVersion, string algoVersion = "")
         {
-            DesignVersion = designVersion;
-            AlgoVersion = algoVersion;
         }
-
-        public string DesignVersion { get; }
-        public string AlgoVersion { get; }
     }
 
     public class AlgoPerformance

@@ -72,13 +72,11 @@ namespace DataIO.Viper.DriverBase.AlgorithmFP
     /// <summary>The user's data for one enabled region: position 0 of the stream is the region start.</summary>
     public class MemoryRange
     {
-        public MemoryRange(MemoryRegionV4 region, Stream userDataStream)
+        public MemoryRange(Stream userDataStream)
         {
-            Region = region;
             UserDataStream = userDataStream;
         }
 
-        public MemoryRegionV4 Region { get; }
         public Stream UserDataStream { get; }
     }
 

@@ -8,11 +8,9 @@ namespace DataIO.Viper.DriverInterface.Driver
     {
         public DriverValidationError(int code, string message)
         {
-            Code = code;
             Message = message;
         }
 
-        public int Code { get; }
         public string Message { get; }
     }
 
@@ -88,11 +86,9 @@ namespace DataIO.Viper.DriverInterface.ViperApi
     {
         public DataBuffer(long offset, byte[] data)
         {
-            Offset = offset;
             Data = data;
         }
 
-        public long Offset { get; }
         public byte[] Data { get; }
     }
 }

@@ -8,9 +8,6 @@ namespace ViperExceptions
     {
         public ViperException(ErrorCodes errorCode, string message) : base(message)
         {
-            ErrorCode = errorCode;
         }
-
-        public ErrorCodes ErrorCode { get; }
     }
 }
