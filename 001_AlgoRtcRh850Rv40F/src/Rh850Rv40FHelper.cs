@@ -95,9 +95,8 @@ namespace AlgoRtcRh850Rv40F
                 return -1;
             }
 
-            string value = ReadRpiSections(filePath).TryGetValue("Checksum", out var lines)
-                ? lines.Select(l => l.Split('=')).Where(p => p.Length == 2 && p[0].Trim() == "Checksum").Select(p => p[1].Trim()).FirstOrDefault()
-                : null;
+            string value = text.Substring(sectionStart).Split('\n').Select(l => l.Trim())
+                .Where(l => l.StartsWith("Checksum=")).Select(l => l.Substring("Checksum=".Length)).FirstOrDefault();
             if (string.IsNullOrEmpty(value))
             {
                 return -1;
