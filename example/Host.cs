@@ -241,10 +241,18 @@ namespace Example
                 ? property.GetCustomAttribute<ProcessAttributesAttribute>().EnumType
                 : property.PropertyType;
             string value = setting.Value.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? setting.Value.Substring(2) : setting.Value;
-            object converted = type == typeof(byte[]) ? Convert.FromHexString(value)
-                : type.IsEnum ? Enum.Parse(type, value, true)
-                : value != setting.Value ? Convert.ChangeType(ulong.Parse(value, NumberStyles.HexNumber), type)
-                : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            object converted;
+            try
+            {
+                converted = type == typeof(byte[]) ? Convert.FromHexString(value)
+                    : type.IsEnum ? Enum.Parse(type, value, true)
+                    : value != setting.Value ? Convert.ChangeType(ulong.Parse(value, NumberStyles.HexNumber), type)
+                    : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is InvalidCastException)
+            {
+                throw new InvalidOperationException($"bad value '{setting.Value}' for setting '{setting.Key}'");
+            }
             property.SetValue(target, converted);
             return true;
         }

@@ -388,7 +388,8 @@ namespace DeviceStandIn
                     reply = new[] { _idAuthCode != null ? (byte)0x00 : (byte)0xFF };
                     break;
                 case ID_AUTH_CHECK_CMD:
-                    if (_idAuthCode != null && !prm.SequenceEqual(_idAuthCode.Take(prm.Length)))
+                    // The whole ID code must match: the 16 bytes set on the F1x, the first 32 of the 96 on the P1x-C.
+                    if (_idAuthCode != null && !prm.SequenceEqual(_idAuthCode.Take(32)))
                     {
                         error = SER_PROG_ID_ERROR;
                     }
