@@ -1,11 +1,15 @@
 using System;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using AlgoFoundation;
 using AlgoRtcRh850Rv40F;
 using AlgoRtcRh850Rv40F.Rh850P1xC;
 using AlgoRtcRh850Rv40F.Rh850Std;
+using AlgoSerialDesignRtcRh850Rv40F;
+using DataIO.Viper.DriverBase.AlgorithmFP;
 using DataIO.Viper.DriverInterface.Driver;
+using DeviceStandIn;
 using ViperExceptions;
 using Xunit;
 
@@ -13,6 +17,24 @@ namespace Tests
 {
     public class AlgorithmTests
     {
+        private class Slice : IMultiSlice
+        {
+            public long SliceOffset { get; set; }
+            public long NumberOfSlices { get; set; }
+            public byte[] Data { get; set; }
+        }
+
+        /// <summary>An initialised AlgoRh850Std on a powered stand-in device, as the example host sets them up.</summary>
+        private static (AlgoRh850Std, Rh850Device) PoweredStd()
+        {
+            var device = new Rh850Device();
+            var algo = new AlgoRh850Std { FpgaApi = device };
+            algo.Init();
+            device.Insert(algo.Rv40FParms.DeviceType, algo.Rv40FParms.DeviceName, algo.Rv40FParms.DeviceAreaSetup, algo.Rv40FParms.DeviceAreaStartAddress);
+            algo.PowerUp.Run();
+            return (algo, device);
+        }
+
         private static string Describe(AlgoRh850Rv40F algo) =>
             string.Join(" | ", algo.MemoryRegions.Select(r => $"{r.Name} 0x{r.MemoryMapOffset:X} {r.NumberOfSlices}x{r.SliceSize}"));
 
@@ -99,6 +121,54 @@ namespace Tests
             algo.Init();
 
             Assert.Throws<ViperException>(() => algo.ConstructOperationQueue(ExecutionFlowType.DriverTest, Array.Empty<int>()));
+        }
+    
+        [Theory]
+        [InlineData(typeof(AlgoRh850Std))]
+        [InlineData(typeof(AlgoRh850P1C))]
+        public void ValidateLeavesTheRangeStreamOpen(Type algorithm)
+        {
+            var algo = (AlgoRh850Rv40F)Activator.CreateInstance(algorithm);
+            algo.Init();
+            var stream = new MemoryStream(new byte[0x1400]);
+            algo.MemoryRanges.Add(new MemoryRange(stream));
+            var errors = new Collection<DriverValidationError>();
+
+            algo.Validate(ref errors);
+
+            Assert.True(stream.CanRead);
+        }
+
+        [Fact]
+        public void IcuSVerifyInCrc32ModeComparesEachAlignedSliceOnItsOwn()
+        {
+            var (algo, _) = PoweredStd();
+            algo.PreRegionOperations[0].Run();
+            var verify = algo.IcuSlaveArea.Operations.OfType<IConsumeDataV3>().First(o => o.Name == "Verify");
+            long firstSlice = algo.IcuSlaveArea.MemoryMapOffset / algo.IcuSlaveArea.SliceSize;
+
+            verify.BeginRange(algo.IcuSlaveArea, firstSlice);
+            for (long slice = firstSlice; slice < firstSlice + algo.IcuSlaveArea.NumberOfSlices; slice += 0x100)
+            {
+                var data = new Slice { SliceOffset = slice, NumberOfSlices = 0x100, Data = Enumerable.Repeat((byte)0xFF, 0x400).ToArray() };
+                verify.BeginWrite(data);
+                verify.EndWrite(data);
+            }
+            verify.EndRange(null);
+        }
+
+        [Fact]
+        public void NoDmaTransfersOfALengthThatIsNoMultipleOfFourKeepToTheArray()
+        {
+            var (_, device) = PoweredStd();
+            var design = new AlgoSerialDesignRh850Rv40F(device);
+            var data = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06 };
+            var read = new byte[6];
+
+            Assert.Equal(0u, design.ProgramFlashNoDma(AlgoSerialDesignRh850Rv40F.DeviceCommands.PROGRAM_CMD, 0xFF200000, 6, data));
+            Assert.Equal(0u, design.VerifyFlashNoDma(AlgoSerialDesignRh850Rv40F.DeviceCommands.READ_CMD, 0xFF200000, 6, data));
+            Assert.Equal(0u, design.ReadMemoryNoDma(AlgoSerialDesignRh850Rv40F.DeviceCommands.READ_CMD, 0xFF200000, 6, read));
+            Assert.Equal(data, read);
         }
     }
 }

@@ -53,6 +53,15 @@ namespace Tests
         }
 
         [Fact]
+        public void VerifyOnTheChMapSkipsTheSecurityBlockThatProgramSkipsInIcuSMode()
+        {
+            const string icuSDevice = "DeviceType=1120FD4000480300";
+            Assert.True(_host.Run(icuSDevice, "p1c_icus.rpi", "program"), _host.Output);
+
+            Assert.True(_host.Run(icuSDevice, "JobBceProcessEnum=NoErase", "p1c_ch.mot", "program", "verify"), _host.Output);
+        }
+
+        [Fact]
         public void ChecksumIsTheCrcOfEachRegionReadBack()
         {
             Assert.True(_host.Run("p1c.rpi", "program", "checksum"), _host.Output);

@@ -31,7 +31,8 @@ namespace Tests
             Assert.False(host.Run("read:" + System.IO.Path.GetTempPath()));
             Assert.Contains("DUT0 read protected! Address range 0x0-0xFFFF is not accessible.", host.Output);
 
-            Assert.True(host.Run("erase"), host.Output);
+            // The block erase stops at the address limit; the config clear that ends the protection still runs.
+            Assert.True(host.Run("HighestAddressForErasing=0x1000", "erase"), host.Output);
             host.ReadAll();
         }
 

@@ -281,9 +281,10 @@ namespace AlgoRtcRh850Rv40F
                             if ((_params.VerifyModeSelection == Rv40AlgoVerifyModeSelection.Crc32)
                                 && (_deviceStartAddress % 1024 == 0) && (_inputDataLength % 1024 == 0))
                             {
-                                // A software CRC is built over this slice alone, continuing from
-                                // _rangeCrc. It is then compared with the device CRC of the same
+                                // A software CRC is built over this slice alone, seeded like the
+                                // device CRC. It is then compared with the device CRC of the same
                                 // slice.
+                                _rangeCrc = 0xffffffff;
                                 for (int  i = 0; i < (long)_inputDataLength; i++)
                                 {
                                     _rangeCrc = Rh850Rv40FHelper.UpdateCrc(_rangeCrc,

@@ -991,10 +991,11 @@ namespace AlgoSerialDesignRtcRh850Rv40F
 				for (uint j = 0; j < currSize; j += 4)
 				{
 					var wordData = _api.MBReadMemory(MB_DATA_BUFFER_START_ADDRESS + j);
-					data[i + j + 0] = (byte)wordData;
-					data[i + j + 1] = (byte)(wordData >> 8);
-					data[i + j + 2] = (byte)(wordData >> 16);
-					data[i + j + 3] = (byte)(wordData >> 24);
+					// Only the bytes of the chunk are stored, so a partial last word stays within the area
+					for (int k = 0; k < 4 && j + k < currSize; k++)
+					{
+						data[i + j + k] = (byte)(wordData >> (k * 8));
+					}
 				}
 
 				// Update pointer
@@ -1036,7 +1037,12 @@ namespace AlgoSerialDesignRtcRh850Rv40F
 				{
 					// Every chunk is placed at the start of the data buffer. A full 1 KB chunk
 					// occupies bytes 0x20 to 0x41F, which also covers the parameter area at 0x120.
-					var wordData = (uint)(((data[i + j + 0]) << 0) | (data[i + j + 1] << 8) | (data[i + j + 2] << 16) | (data[i + j + 3] << 24));
+					// A partial last word takes only the bytes of the chunk; the rest is not sent.
+					uint wordData = 0;
+					for (int k = 0; k < 4 && j + k < currSize; k++)
+					{
+						wordData |= (uint)data[i + j + k] << (k * 8);
+					}
 					_api.MBWriteMemory(wordData, MB_DATA_BUFFER_START_ADDRESS + j);
 				}
 
@@ -1104,7 +1110,12 @@ namespace AlgoSerialDesignRtcRh850Rv40F
 				//Fill-in the buffer and write in Microblaze memory commands parameters
 				for (uint j = 0; j < currSize; j += 4)
 				{
-					var wordData = (uint)((data[i + j + 0] << 0) | (data[i + j + 1] << 8) | (data[i + j + 2] << 16) | (data[i + j + 3] << 24));
+					// A partial last word takes only the bytes of the chunk; the rest is not sent.
+					uint wordData = 0;
+					for (int k = 0; k < 4 && j + k < currSize; k++)
+					{
+						wordData |= (uint)data[i + j + k] << (k * 8);
+					}
 					_api.MBWriteMemory(wordData, MB_DATA_BUFFER_START_ADDRESS + j);
 				}
 

@@ -437,7 +437,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 var userstream = MemoryRanges[lastIndex].UserDataStream;
                 if (userstream != null)
                 {
-                    using (var stream = new BinaryReader(userstream, Encoding.UTF8))
+                    using (var stream = new BinaryReader(userstream, Encoding.UTF8, true))
                     {
                         // The stream is inspected only when its length equals the program
                         // capabilities area size; any other length leaves

@@ -73,6 +73,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             bool configClearIsRequired = false;
             bool deviceResetRequired = false;
             UInt32 blockSize = 0;
+            bool highestAddressPassed = false;
 
             MbApiResponse response;
 
@@ -106,7 +107,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         }
                     }
 
-                    for (int iAreaInfo = 0; iAreaInfo < numberOfContinuousBlocks; iAreaInfo++)
+                    for (int iAreaInfo = 0; iAreaInfo < numberOfContinuousBlocks && !highestAddressPassed; iAreaInfo++)
                     {
                         Rh850Rv40FHelper.ByteArrayFromUintBigEndian(addressCounter, ref payload, 0);
                         response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, payload, (UInt32)payload.Length, 10000u, false);
@@ -117,12 +118,9 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         }
                         addressCounter = addressCounter + blockSize;
 
-                        // Reaching the address limit ends the whole method, so the ICU-S erase,
-                        // config clear and reset below are not run on that path.
-                        if (addressCounter > _params.HighestAddressForErasing)
-                        {
-                            return;
-                        }
+                        // Reaching the address limit ends the block erase of this and the later
+                        // areas; the ICU-S erase, config clear and reset below still run.
+                        highestAddressPassed = addressCounter > _params.HighestAddressForErasing;
                     }
                 }
             }

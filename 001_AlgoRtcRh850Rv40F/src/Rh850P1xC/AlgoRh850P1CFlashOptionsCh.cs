@@ -258,8 +258,13 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     if ((inputData[3] == 0x70 || inputData[3] == 0x80) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (64 + i), 16))
                     {
                         // This skip rule matches the program step, so a skipped blank block at
-                        // 0x70 or 0x80 is also not verified. The 2L exclusion of 0x90 from the
-                        // program step is not repeated here.
+                        // 0x70 or 0x80 is also not verified.
+                        continue;
+                    }
+
+                    // No Address 90 in Device 2L: the program step does not send it either
+                    if (this._params.SupportsIcuSlaveFunction && (IcuSlaveMode)this._deviceData.IcuSlaveMode == IcuSlaveMode.Valid && inputData[3] == 0x90)
+                    {
                         continue;
                     }
 

@@ -418,7 +418,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 var sourceStream = MemoryRanges[lastDataRangeIndex].UserDataStream;
                 if (sourceStream != null)
                 {
-                    using BinaryReader br = new BinaryReader(sourceStream, System.Text.Encoding.UTF8);
+                    using BinaryReader br = new BinaryReader(sourceStream, System.Text.Encoding.UTF8, true);
                     sourceStream.Position = 0x00F00000;                 // area address, hardcoded is consistent with area query from device
                     _ = br.Read(buf);
 

@@ -86,6 +86,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             var doConfigClear = false;
             var doDeviceReset = false;
             uint sizeOfBlock = 0;
+            var highestAddressPassed = false;
 
             byte[] cmdParams = new byte[4];
 
@@ -115,7 +116,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     }
 
                     // block erase
-                    for (int i = 0; i < numOfBlock; i++)
+                    for (int i = 0; i < numOfBlock && !highestAddressPassed; i++)
                     {
                         // address of the block that will be erased
                         Rh850Rv40FHelper.ByteArrayFromUintBigEndian(startaddr, ref cmdParams);
@@ -127,8 +128,8 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         // increase start address ("pointer") to the next block
                         startaddr += sizeOfBlock;
 
-                        // stop erasing "later than" HighestAddress
-                        if (startaddr > _params.HighestAddressForErasing) return;
+                        // stop erasing "later than" HighestAddress; the steps after the block erase still run
+                        highestAddressPassed = startaddr > _params.HighestAddressForErasing;
                     }
                 }
             }
