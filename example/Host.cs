@@ -24,7 +24,8 @@ namespace Example
 {
     public class Host
     {
-        private class MultiSlice : IMultiSlice
+        /// <summary>The slices one transfer hands to an operation.</summary>
+        public class MultiSlice : IMultiSlice
         {
             public long SliceOffset { get; set; }
             public long NumberOfSlices { get; set; }

@@ -10,6 +10,7 @@ using AlgoSerialDesignRtcRh850Rv40F;
 using DataIO.Viper.DriverBase.AlgorithmFP;
 using DataIO.Viper.DriverInterface.Driver;
 using DeviceStandIn;
+using Example;
 using ViperExceptions;
 using Xunit;
 
@@ -17,13 +18,6 @@ namespace Tests
 {
     public class AlgorithmTests
     {
-        private class Slice : IMultiSlice
-        {
-            public long SliceOffset { get; set; }
-            public long NumberOfSlices { get; set; }
-            public byte[] Data { get; set; }
-        }
-
         /// <summary>An initialised AlgoRh850Std on a powered stand-in device, as the example host sets them up.</summary>
         private static (AlgoRh850Std, Rh850Device) PoweredStd()
         {
@@ -150,7 +144,7 @@ namespace Tests
             verify.BeginRange(algo.IcuSlaveArea, firstSlice);
             for (long slice = firstSlice; slice < firstSlice + algo.IcuSlaveArea.NumberOfSlices; slice += 0x100)
             {
-                var data = new Slice { SliceOffset = slice, NumberOfSlices = 0x100, Data = Enumerable.Repeat((byte)0xFF, 0x400).ToArray() };
+                var data = new Host.MultiSlice { SliceOffset = slice, NumberOfSlices = 0x100, Data = Enumerable.Repeat((byte)0xFF, 0x400).ToArray() };
                 verify.BeginWrite(data);
                 verify.EndWrite(data);
             }
