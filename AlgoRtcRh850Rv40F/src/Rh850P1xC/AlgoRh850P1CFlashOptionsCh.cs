@@ -1,7 +1,7 @@
 using AlgoSerialDesignRtcRh850Rv40F;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
-using LumenWorksCollection = System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError>;
+using System.Collections.ObjectModel;
 using AlgoPhy;
 using ViperExceptions;
 using AlgoFoundation;
@@ -177,7 +177,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             {
             }
 
-            public bool Validate(LumenWorksCollection errors)
+            public bool Validate(Collection<DriverValidationError> errors)
             {
                 return false;
             }
@@ -187,7 +187,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             public bool Enabled { get => _enabled; set => _enabled = value; }
             public string Name => "Program";
             public bool ModifiesDevice => true;
-            public virtual bool Test(LumenWorksCollection errors)
+            public virtual bool Test(Collection<DriverValidationError> errors)
             {
                 return false;
             }
@@ -349,11 +349,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             {
             }
 
-            public bool Validate(LumenWorksCollection errors)
+            public bool Validate(Collection<DriverValidationError> errors)
             {
                 return false;
             }
-            public virtual bool Test(LumenWorksCollection errors)
+            public virtual bool Test(Collection<DriverValidationError> errors)
             {
                 return false;
             }
@@ -437,11 +437,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             public bool Enabled { get => _enabled; set => _enabled = value; }
             public string Name => "Read";
             public bool ModifiesDevice => false;
-            public bool Validate(LumenWorksCollection errors)
+            public bool Validate(Collection<DriverValidationError> errors)
             {
                 return false;
             }
-            public virtual bool Test(LumenWorksCollection errors)
+            public virtual bool Test(Collection<DriverValidationError> errors)
             {
                 return false;
             }

@@ -4,7 +4,7 @@ using AlgoPhy;
 using DataIO.Logger;
 using System;
 using DataIO.Viper.DriverInterface.Driver;
-using LumenWorksCollection = System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError>;
+using System.Collections.ObjectModel;
 using ViperExceptions;
 
 namespace AlgoRtcRh850Rv40F.Rh850P1xC
@@ -89,12 +89,12 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             }
         }
 
-        public bool Validate(LumenWorksCollection errors)
+        public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
         }
 
-        public virtual bool Test(LumenWorksCollection errors)
+        public virtual bool Test(Collection<DriverValidationError> errors)
         {
             return default;
         }
