@@ -55,7 +55,7 @@ namespace AlgoRtcRh850Rv40F
 
             public void BeginWrite(IMultiSlice slice)
             {
-                uint deviceCrc = 0;
+                uint deviceStatus = 0;
                 // Slice indices are turned into a byte address and length by multiplying with
                 // SliceSize; e.g. offset 4, 2 slices of 0x400 give start 0x1000, length 0x800. The
                 // uint casts silently truncate values above 4 GB.
@@ -89,15 +89,15 @@ namespace AlgoRtcRh850Rv40F
 
                             // The ICU-S area is programmed synchronously, without DMA, so the
                             // status is checked right here and EndWrite has nothing to wait for.
-                            deviceCrc = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(
+                            deviceStatus = _params.AlgoSerialDesignRh850Rv40F.ProgramFlashNoDma(
                                 AlgoSerialDesignRh850Rv40F.DeviceCommands.PROGRAM_CMD, _deviceStartAddress,
                                 _inputDataLength, slice.Data);
                             // A nonzero return is a device status code, not a CRC. It is reported
                             // by its Rh850Rv40StatusCode name.
-                            if (deviceCrc != 0)
+                            if (deviceStatus != 0)
                             {
                                 throw new ViperException(ErrorCodes.FlashProgram,
-                                    $"DUT{_params.DutId}: Program Flash failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceCrc)} (0x{deviceCrc:X}) in address range 0x{_deviceStartAddress:X}-0x{_deviceStartAddress + _inputDataLength - 1:X}.");
+                                    $"DUT{_params.DutId}: Program Flash failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceStatus)} (0x{deviceStatus:X}) in address range 0x{_deviceStartAddress:X}-0x{_deviceStartAddress + _inputDataLength - 1:X}.");
                             }
 
                             // The area counts as initialized only after one write of exactly
@@ -122,11 +122,11 @@ namespace AlgoRtcRh850Rv40F
                 // must be called as a pair for every slice.
                 if (!_currentRegion.Name.Contains("ICU-S"))
                 {
-                    uint deviceCrc = _params.AlgoSerialDesignRh850Rv40F.MbWait4CommandExecution();
-                    if (deviceCrc != 0)
+                    uint deviceStatus = _params.AlgoSerialDesignRh850Rv40F.MbWait4CommandExecution();
+                    if (deviceStatus != 0)
                     {
                         throw new ViperException(ErrorCodes.FlashProgram,
-                            $"DUT{_params.DutId}: Program Flash failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceCrc)} (0x{deviceCrc:X}) in address range 0x{_deviceStartAddress:X}-0x{_deviceStartAddress + _inputDataLength - 1:X}.");
+                            $"DUT{_params.DutId}: Program Flash failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceStatus)} (0x{deviceStatus:X}) in address range 0x{_deviceStartAddress:X}-0x{_deviceStartAddress + _inputDataLength - 1:X}.");
                     }
                 }
 
@@ -303,12 +303,12 @@ namespace AlgoRtcRh850Rv40F
                             }
                             else
                             {
-                                uint deviceCrc = _params.AlgoSerialDesignRh850Rv40F.VerifyFlashNoDma(
+                                uint deviceStatus = _params.AlgoSerialDesignRh850Rv40F.VerifyFlashNoDma(
                                     command, _deviceStartAddress, _inputDataLength, slice.Data);
-                                if (deviceCrc != 0)
+                                if (deviceStatus != 0)
                                 {
                                     throw new ViperException(ErrorCodes.FlashVerification,
-                                        $"DUT{_params.DutId}: Verify Flash failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceCrc)} (0x{deviceCrc:X}) in address range 0x{_deviceStartAddress:X}-0x{_deviceStartAddress + _inputDataLength - 1:X}.");
+                                        $"DUT{_params.DutId}: Verify Flash failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceStatus)} (0x{deviceStatus:X}) in address range 0x{_deviceStartAddress:X}-0x{_deviceStartAddress + _inputDataLength - 1:X}.");
                                 }
                             }
                         }
@@ -328,20 +328,20 @@ namespace AlgoRtcRh850Rv40F
                 // non-CRC waits expect different pending commands.
                 if (!_currentRegion.Name.Contains("ICU-S"))
                 {
-                    uint deviceCrc;
+                    uint deviceStatus;
                     if (_params.VerifyModeSelection == Rv40AlgoVerifyModeSelection.Crc32
                         && (_deviceStartAddress % 1024 == 0) && (_inputDataLength % 1024 == 0))
                     {
-                        deviceCrc = _params.AlgoSerialDesignRh850Rv40F.MbWait4CrcCommandExecution(ref _rangeCrc);
+                        deviceStatus = _params.AlgoSerialDesignRh850Rv40F.MbWait4CrcCommandExecution(ref _rangeCrc);
                     }
                     else
                     {
-                        deviceCrc = _params.AlgoSerialDesignRh850Rv40F.MbWait4CommandExecution();
+                        deviceStatus = _params.AlgoSerialDesignRh850Rv40F.MbWait4CommandExecution();
                     }
-                    if (deviceCrc != 0)
+                    if (deviceStatus != 0)
                     {
                         throw new ViperException(ErrorCodes.FlashVerification,
-                            $"DUT{_params.DutId}: Verify Flash failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceCrc)} (0x{deviceCrc:X}) in address range 0x{_deviceStartAddress:X}-0x{_deviceStartAddress + _inputDataLength - 1:X}.");
+                            $"DUT{_params.DutId}: Verify Flash failed with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceStatus)} (0x{deviceStatus:X}) in address range 0x{_deviceStartAddress:X}-0x{_deviceStartAddress + _inputDataLength - 1:X}.");
                     }
                 }
                 Rh850Rv40FHelper.WriteDebugLine(
@@ -487,7 +487,7 @@ namespace AlgoRtcRh850Rv40F
 
             public void Read(IMultiSlice dataSlice)
             {
-                uint deviceCrc = 0;
+                uint deviceStatus = 0;
                 // Unlike program and verify, the read path adds the region's MemoryMapOffset to
                 // form the device address.
                 uint devAddr = (uint)(_currentRegion.MemoryMapOffset + dataSlice.SliceOffset * SliceSize);
@@ -509,7 +509,7 @@ namespace AlgoRtcRh850Rv40F
 
                 if (!_currentRegion.Name.Contains("ICU-S"))
                 {
-                    deviceCrc = _params.AlgoSerialDesignRh850Rv40F.ReadFlashDma(command, 
+                    deviceStatus = _params.AlgoSerialDesignRh850Rv40F.ReadFlashDma(command, 
                                     devAddr, sliceLength, dataSlice.Data);
                 }
                 else
@@ -523,14 +523,14 @@ namespace AlgoRtcRh850Rv40F
                     }
                     // The ICU-S area is read synchronously, without DMA. The read command is
                     // chosen by the same write-unit rule as verify.
-                    deviceCrc = _params.AlgoSerialDesignRh850Rv40F.ReadMemoryNoDma(command, devAddr, sliceLength, dataSlice.Data);
+                    deviceStatus = _params.AlgoSerialDesignRh850Rv40F.ReadMemoryNoDma(command, devAddr, sliceLength, dataSlice.Data);
                 }
                 // A nonzero return is a device status code, not a CRC. It is reported by name
                 // together with the address range.
-                if (deviceCrc != 0)
+                if (deviceStatus != 0)
                 {
                     throw new ViperException(ErrorCodes.FlashRead,
-                        $"DUT{_params.DutId}: Failed reading Flash with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceCrc)} (0x{deviceCrc:X}) in address range 0x{devAddr:X}-0x{devAddr + sliceLength - 1:X}.");
+                        $"DUT{_params.DutId}: Failed reading Flash with error {Enum.GetName(typeof(Rh850Rv40StatusCode), deviceStatus)} (0x{deviceStatus:X}) in address range 0x{devAddr:X}-0x{devAddr + sliceLength - 1:X}.");
                 }
                 Rh850Rv40FHelper.WriteDebugLine(
                     $"DUT{_params.DutId}: Leaving Read: addr {devAddr:X}, length {sliceLength:X}");

@@ -329,16 +329,16 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             // Bits 4..6 of DeviceType[5] give the data flash write unit exponent. With 0x48 they
             // are 4, giving 1<<4 = 16 bytes.
             this.Rv40FParms.DataFlashWriteUnit = (uint)1 << ((this.Rv40FParms.DeviceType[5] >> 4) & 0x07); // 16 bytes, 16=1<<4
-            uint blockCount;
             uint blockSize;
+            uint blockCount;
 
             //Code Flash 1
-            blockCount=Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[0], 1);
-            blockSize=Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[0], 5);
-            // Page count is the area size divided by the write unit. Area 1 setup holds blockCount
-            // 0x00000020 = 32 at offset 1 and blockSize 0x0008 at offset 5, so 32*8/256 = 1 page
-            // as the bytes stand; a product over uint range wraps silently.
-            uint pageCountCodeFlash = (blockCount * blockSize) / this.Rv40FParms.CodeFlashWriteUnit;
+            blockSize=Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[0], 1);
+            blockCount=Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[0], 5);
+            // Page count is the area size divided by the write unit. Area 1 setup holds blockSize
+            // 0x00002000 at offset 1 and blockCount 0x0008 at offset 5, so 0x2000*8/256 = 256
+            // pages; a product over uint range wraps silently.
+            uint pageCountCodeFlash = (blockSize * blockCount) / this.Rv40FParms.CodeFlashWriteUnit;
             this.CodeFlash1 = new AlgoRh850Rv40FFlash("Code Flash 1", DeviceAreaStartAddress[0], pageCountCodeFlash, this.Rv40FParms.CodeFlashWriteUnit, customProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
             this.MemoryRegions.Add(CodeFlash1);
 
@@ -349,9 +349,9 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             this.MemoryRegions.Add(CodeFlash1InCh);
 
             //Code Flash 2
-            blockCount = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[1], 1);
-            blockSize = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[1], 5);
-            pageCountCodeFlash = (blockCount * blockSize) / this.Rv40FParms.CodeFlashWriteUnit;
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[1], 1);
+            blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[1], 5);
+            pageCountCodeFlash = (blockSize * blockCount) / this.Rv40FParms.CodeFlashWriteUnit;
 
             this.CodeFlash2 = new AlgoRh850Rv40FFlash("Code Flash 2", DeviceAreaStartAddress[1], pageCountCodeFlash, this.Rv40FParms.CodeFlashWriteUnit, customProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
             this.MemoryRegions.Add(CodeFlash2);
@@ -360,13 +360,13 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             this.MemoryRegions.Add(CodeFlash2InCh);
 
             // Code Flash 3
-            blockCount = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[3], 1);
-            // Area 4 (index 3) has a zero block count in the default setup, so Code Flash 3 is not
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[3], 1);
+            // Area 4 (index 3) has a zero block size in the default setup, so Code Flash 3 is not
             // created and both its properties stay null.
-            if (blockCount != 0)
+            if (blockSize != 0)
             {
-              blockSize = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[3], 5);
-              pageCountCodeFlash = (blockCount * blockSize) / this.Rv40FParms.CodeFlashWriteUnit;
+              blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[3], 5);
+              pageCountCodeFlash = (blockSize * blockCount) / this.Rv40FParms.CodeFlashWriteUnit;
 
               this.CodeFlash3 = new AlgoRh850Rv40FFlash("Code Flash 3", DeviceAreaStartAddress[3], pageCountCodeFlash, this.Rv40FParms.CodeFlashWriteUnit, customProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
               this.MemoryRegions.Add(CodeFlash3);
@@ -376,11 +376,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             }
 
             // User Boot Flash
-            blockCount = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[4], 1);
-            if (blockCount != 0)
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[4], 1);
+            if (blockSize != 0)
             {
-              blockSize = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[4], 5);
-              pageCountCodeFlash = (blockCount * blockSize) / this.Rv40FParms.CodeFlashWriteUnit;
+              blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[4], 5);
+              pageCountCodeFlash = (blockSize * blockCount) / this.Rv40FParms.CodeFlashWriteUnit;
 
               this.CodeFlash4 = new AlgoRh850Rv40FFlash("User Boot Flash", DeviceAreaStartAddress[4], pageCountCodeFlash, this.Rv40FParms.CodeFlashWriteUnit, customProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
               this.MemoryRegions.Add(CodeFlash4);
@@ -390,9 +390,9 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             }
 
             //Data Flash 
-            blockCount = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[5], 1);
-            blockSize = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[5], 5);
-            uint pageCountDataFlash = (blockCount * blockSize) / this.Rv40FParms.DataFlashWriteUnit;
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[5], 1);
+            blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[5], 5);
+            uint pageCountDataFlash = (blockSize * blockCount) / this.Rv40FParms.DataFlashWriteUnit;
             this.DataFlash1 = new AlgoRh850Rv40FFlash("Data Flash", DeviceAreaStartAddress[5], pageCountDataFlash, this.Rv40FParms.DataFlashWriteUnit, customProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
             this.MemoryRegions.Add(DataFlash1);
 
@@ -400,11 +400,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             this.MemoryRegions.Add(DataFlash1InCh);
 
             // ICU-M Data Flash
-            blockCount = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[7], 1);
-            if (blockCount != 0)
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[7], 1);
+            if (blockSize != 0)
             {
-              blockSize = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[7], 5);
-              pageCountDataFlash = (blockCount * blockSize) / this.Rv40FParms.DataFlashWriteUnit;
+              blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(this.Rv40FParms.DeviceAreaSetup[7], 5);
+              pageCountDataFlash = (blockSize * blockCount) / this.Rv40FParms.DataFlashWriteUnit;
               this.DataFlash2 = new AlgoRh850Rv40FFlash("ICUM Data Flash", DeviceAreaStartAddress[7], pageCountDataFlash, this.Rv40FParms.DataFlashWriteUnit, customProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
               this.MemoryRegions.Add(DataFlash2);
 

@@ -145,7 +145,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             byte ack = 0;
             // Reused buffer: bytes 0-3 hold the OSC frequency and 4-7 the CPU frequency for
             // FREQUENCY_SET_CMD, then byte 0 is reused as the ICU-S mode probe argument.
-            var returnData = new byte[8];
+            var sendData = new byte[8];
 
             /* Use helper function for serial programming */
             MicroBlazeHandler.LoadByteCode(_params.AlgoSerialDesignRh850Rv40F, _fpgaApi);
@@ -162,21 +162,21 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             _deviceData.ProtectionByte = 0;
 
             /* Enter Programming mode */
-            var framework = _params.AlgoSerialDesignRh850Rv40F.InitializeDevice(ref ack, _params.MaxSckFrequency);
+            var status = _params.AlgoSerialDesignRh850Rv40F.InitializeDevice(ref ack, _params.MaxSckFrequency);
 
             // InitializeDevice returns a Rh850Rv40StatusCode value; anything other than STATUS_OK
             // aborts before ack is inspected.
-            if (framework != (byte)Rh850Rv40StatusCode.STATUS_OK)
+            if (status != (uint)Rh850Rv40StatusCode.STATUS_OK)
             {
                 throw new ViperException(ErrorCodes.HwGenericError, $"DUT{_params.DutId}: Error entering programming mode. " +
-                                                                    $"Error code {Enum.GetName(typeof(Rh850Rv40StatusCode), framework)} (0x{framework:X}).");
+                                                                    $"Error code {Enum.GetName(typeof(Rh850Rv40StatusCode), status)} (0x{status:X}).");
             }
 
             /* Check for successful connection */
             if (ack != 0xC1)
             {
-                // 0xC1 is the only ack accepted as a live connection even when the framework
-                // status was OK.
+                // 0xC1 is the only ack accepted as a live connection even when the status was
+                // OK.
                 throw new ViperException(ErrorCodes.HwGenericError, $"DUT{_params.DutId} failed: No communication with device.");
             }
 
@@ -200,8 +200,8 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
             // 32 + 32 = 64 bytes of IDs; commandData is one byte longer because byte 0 carries the
             // protocol selector 0x03.
-            byte commandLenght = (byte)(Rh850P1CConst.ID_CODE_LENGTH * 2); // CFID + DFID
-            var commandData = new byte[commandLenght + 1];
+            byte commandLength = (byte)(Rh850P1CConst.ID_CODE_LENGTH * 2); // CFID + DFID
+            var commandData = new byte[commandLength + 1];
 
             commandData[0] = 0x03;
             // Each ID is reversed so the MSB-first user entry goes out LSB first; CFID fills bytes
@@ -215,13 +215,13 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             }
 
             /* Set OSC freq value */
-            Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.OscFrequency, ref returnData, 0);
+            Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.OscFrequency, ref sendData, 0);
             // Both frequencies are packed big-endian, CPU at offset 4, giving the 8-byte parameter
             // the command expects.
-            Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.CpuFrequency, ref returnData, 4);
-            var response1 = new byte[8];
-            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.FREQUENCY_SET_CMD, returnData, (uint)returnData.Length,
-                AlgoConst.ResponseDefaultTimeout, true, response1, 8);
+            Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.CpuFrequency, ref sendData, 4);
+            var replyData = new byte[8];
+            response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.FREQUENCY_SET_CMD, sendData, (uint)sendData.Length,
+                AlgoConst.ResponseDefaultTimeout, true, replyData, 8);
 
             if (response.Fail)
             {
@@ -230,8 +230,8 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
             // The device replies with the clocks it actually set, CPU in bytes 0-3 and COM in
             // bytes 4-7.
-            Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} CPU clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(response1, 0)} Hz, " +
-                                            $"COM clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(response1, 4)} Hz");
+            Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} CPU clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(replyData, 0)} Hz, " +
+                                            $"COM clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(replyData, 4)} Hz");
 
             /* Set Standard  mode */
             response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.INQUIRY_CMD, null, 0,
@@ -292,10 +292,10 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             if (_params.SupportsIcuSlaveFunction)
             {
                 /* Check if in invalid mode */
-                returnData[0] = 0xFF;
+                sendData[0] = 0xFF;
                 // Probing with 0xFF first: success means the device is in invalid mode; a failure
                 // is not an error yet, because the valid mode probe follows.
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_MODE_CHECK_CMD, returnData, 1,
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_MODE_CHECK_CMD, sendData, 1,
                     AlgoConst.ResponseDefaultTimeout * 10, false, null);
                 if (!response.Fail)
                 {
@@ -304,10 +304,10 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 else
                 {
                     /* Check if in valid mode*/
-                    returnData[0] = 0x00;
+                    sendData[0] = 0x00;
                     // Second probe with 0x00; if both probes fail the mode is unknown and the run
                     // is aborted.
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_MODE_CHECK_CMD, returnData, 1,
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_MODE_CHECK_CMD, sendData, 1,
                         AlgoConst.ResponseDefaultTimeout * 10, false, null);
 
                     if (!response.Fail)
@@ -322,7 +322,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // Logs the argument of the probe that succeeded, so 0xFF means Invalid and 0x00
                 // means Valid.
-                Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} ICU-S mode: 0x{returnData[0]:X2}.");
+                Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} ICU-S mode: 0x{sendData[0]:X2}.");
             }
         }
         /// <summary>

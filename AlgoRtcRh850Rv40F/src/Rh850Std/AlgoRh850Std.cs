@@ -304,54 +304,54 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             // The bytes at offsets 1..4 of an area setup are read big-endian as a size, and the
             // bytes at offsets 5..6 as a count. The region length in write units is size * count /
             // unit. For area 1 defaults: 0x2000 * 8 / 256 = 256 units.
-            uint bcharge = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[0], 1);
-            uint charge = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[0], 5);
+            uint blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[0], 1);
+            uint blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[0], 5);
             // The product is computed in uint, so a size times count of 4 GB or more would wrap
             // before the division.
-            uint num = bcharge * charge / Rv40FParms.CodeFlashWriteUnit;
-            CodeFlash1 = new AlgoRh850Rv40FFlash("Code Flash 1", DeviceAreaStartAddress[0], num, Rv40FParms.CodeFlashWriteUnit, codeflash,
+            uint pageCount = blockSize * blockCount / Rv40FParms.CodeFlashWriteUnit;
+            CodeFlash1 = new AlgoRh850Rv40FFlash("Code Flash 1", DeviceAreaStartAddress[0], pageCount, Rv40FParms.CodeFlashWriteUnit, codeflash,
                 FpgaApi, Rv40FParms, AlgoRh850Rv40FData);
 
             MemoryRegions.Add(CodeFlash1);
 
             // Area 2 defaults: 0x8000 * 0x7E / 256 = 16128 units, starting at 0x10000 right after
             // area 1's 8 * 0x2000 = 0x10000 bytes.
-            bcharge = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[1], 1);
-            charge = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[1], 5);
-            num = bcharge * charge / Rv40FParms.CodeFlashWriteUnit;
-            CodeFlash2 = new AlgoRh850Rv40FFlash("Code Flash 2", DeviceAreaStartAddress[1], num, Rv40FParms.CodeFlashWriteUnit, codeflash,
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[1], 1);
+            blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[1], 5);
+            pageCount = blockSize * blockCount / Rv40FParms.CodeFlashWriteUnit;
+            CodeFlash2 = new AlgoRh850Rv40FFlash("Code Flash 2", DeviceAreaStartAddress[1], pageCount, Rv40FParms.CodeFlashWriteUnit, codeflash,
                 FpgaApi, Rv40FParms, AlgoRh850Rv40FData);
             MemoryRegions.Add(CodeFlash2);
 
 
             // DeviceAreaSetup[2] is skipped here. Its kind byte is 1 and its start address is 0,
             // so no region is built from it in this method.
-            bcharge = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[3], 1);
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[3], 1);
             // see if the device has an area 3
-            if (bcharge != 0)
+            if (blockSize != 0)
             {
-                charge = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[3], 5);
-                num = bcharge * charge / Rv40FParms.CodeFlashWriteUnit;
-                CodeFlash3 = new AlgoRh850Rv40FFlash("Code Flash 3", DeviceAreaStartAddress[3], num, Rv40FParms.CodeFlashWriteUnit, codeflash,
+                blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[3], 5);
+                pageCount = blockSize * blockCount / Rv40FParms.CodeFlashWriteUnit;
+                CodeFlash3 = new AlgoRh850Rv40FFlash("Code Flash 3", DeviceAreaStartAddress[3], pageCount, Rv40FParms.CodeFlashWriteUnit, codeflash,
                     FpgaApi, Rv40FParms, AlgoRh850Rv40FData);
                 MemoryRegions.Add(CodeFlash3);
             }
 
-            bcharge = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[4], 1);
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[4], 1);
             // see if the device has an area 4 (boot flash)
-            if (bcharge != 0)
+            if (blockSize != 0)
             {
-                charge = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[4], 5);
-                num = bcharge * charge / Rv40FParms.CodeFlashWriteUnit;
-                CodeFlash4 = new AlgoRh850Rv40FFlash("User Boot Flash", DeviceAreaStartAddress[4], num, Rv40FParms.CodeFlashWriteUnit, codeflash,
+                blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[4], 5);
+                pageCount = blockSize * blockCount / Rv40FParms.CodeFlashWriteUnit;
+                CodeFlash4 = new AlgoRh850Rv40FFlash("User Boot Flash", DeviceAreaStartAddress[4], pageCount, Rv40FParms.CodeFlashWriteUnit, codeflash,
                         FpgaApi, Rv40FParms, AlgoRh850Rv40FData); 
                 MemoryRegions.Add(CodeFlash4);
             }
 
             // Area 6 (index 5) is the data flash. Defaults: 0x40 * 0x400 = 0x10000 bytes at
             // 0xFF200000.
-            bcharge = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[5], 1);
-            charge = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[5], 5);
+            blockSize = Rh850Rv40FHelper.UintFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[5], 1);
+            blockCount = Rh850Rv40FHelper.WordFromByteArrayBigEndian(Rv40FParms.DeviceAreaSetup[5], 5);
 
             // in case of ICU-S Slave function, area 5 is reduced significantly (last 1k or 2k blocks)
             if (Rv40FParms.SupportsIcuSlaveFunction)
@@ -359,32 +359,32 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 // ICU-S region is available, and start addr. can be set according.
                 // assumption: it is at the end of the main (area 5) flash memory,
                 // i.e. ICU-S is assumed to couple with Data Flash.
-                uint dfcnt = bcharge * charge - Rv40FParms.IcuSlaveAreaSize;
+                uint dataFlashSize = blockSize * blockCount - Rv40FParms.IcuSlaveAreaSize;
 
                 // calc block count for defined block length
 
-                num = dfcnt / Rv40FParms.DataFlashWriteUnit;
-                DataFlash1 = new AlgoRh850Rv40FFlash("Data Flash", DeviceAreaStartAddress[5], num, Rv40FParms.DataFlashWriteUnit,
+                pageCount = dataFlashSize / Rv40FParms.DataFlashWriteUnit;
+                DataFlash1 = new AlgoRh850Rv40FFlash("Data Flash", DeviceAreaStartAddress[5], pageCount, Rv40FParms.DataFlashWriteUnit,
                                                 codeflash, FpgaApi, Rv40FParms, AlgoRh850Rv40FData);
                 MemoryRegions.Add(DataFlash1);
 
                 // determine ICU-S slave area start address; ICU-S is assumed to couple with DataFlash area
-                ulong icuSlaveAreaStartAddress = (ulong)DeviceAreaStartAddress[5] + dfcnt;
+                ulong icuSlaveAreaStartAddress = (ulong)DeviceAreaStartAddress[5] + dataFlashSize;
 
                 Rv40FParms.IcuSlaveAreaStartAddress = (uint)icuSlaveAreaStartAddress;
 
                 // calc block count for ICU-S area block length
-                num = Rv40FParms.IcuSlaveAreaSize / Rv40FParms.DataFlashWriteUnit;
+                pageCount = Rv40FParms.IcuSlaveAreaSize / Rv40FParms.DataFlashWriteUnit;
                 // ICU-S uses the read-only option set, so it is bound to the data algo and
                 // blank-space optimisation is off.
-                IcuSlaveArea = new AlgoRh850Rv40FFlash("ICU-S Area", (uint)icuSlaveAreaStartAddress, num, Rv40FParms.DataFlashWriteUnit,
+                IcuSlaveArea = new AlgoRh850Rv40FFlash("ICU-S Area", (uint)icuSlaveAreaStartAddress, pageCount, Rv40FParms.DataFlashWriteUnit,
                                                 readonlyarea, FpgaApi, Rv40FParms, AlgoRh850Rv40FData);
                 MemoryRegions.Add(IcuSlaveArea);
             }
             else
             {
-                num = bcharge * charge / Rv40FParms.DataFlashWriteUnit;
-                DataFlash1 = new AlgoRh850Rv40FFlash("Data Flash", DeviceAreaStartAddress[5], num, Rv40FParms.DataFlashWriteUnit, codeflash,
+                pageCount = blockSize * blockCount / Rv40FParms.DataFlashWriteUnit;
+                DataFlash1 = new AlgoRh850Rv40FFlash("Data Flash", DeviceAreaStartAddress[5], pageCount, Rv40FParms.DataFlashWriteUnit, codeflash,
                     FpgaApi, Rv40FParms, AlgoRh850Rv40FData);
                 MemoryRegions.Add(DataFlash1);
             }

@@ -86,25 +86,25 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             }
 
             // Check device signature
-            byte[] actualDeviceSignature = new byte[58];
+            byte[] expectedDeviceSignature = new byte[58];
             // The reference signature is 58 bytes: 16 bytes of device name followed by six 7-byte
             // area setups (16 + 6 * 7 = 58).
-            Array.Copy(_params.DeviceName, actualDeviceSignature, 16);
+            Array.Copy(_params.DeviceName, expectedDeviceSignature, 16);
             for (int loop = 0; loop < 6; loop++)
             {
-                Array.Copy(_params.DeviceAreaSetup[loop], 0, actualDeviceSignature, 16 + loop * 7, 7);
+                Array.Copy(_params.DeviceAreaSetup[loop], 0, expectedDeviceSignature, 16 + loop * 7, 7);
             }
 
-            byte[] expectedDeviceSignature = new byte[58];
+            byte[] actualDeviceSignature = new byte[58];
             // The RD response fills the 58-byte buffer in the same layout as the reference built
             // above.
-            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, expectedDeviceSignature, 58);
+            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, actualDeviceSignature, 58);
             if (mbResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             _deviceData.DeviceName = new byte[16];
             // The first 16 response bytes are kept as the device name before the comparison, so
             // they are logged even when the check then fails.
-            Array.Copy(expectedDeviceSignature, _deviceData.DeviceName, 16);
+            Array.Copy(actualDeviceSignature, _deviceData.DeviceName, 16);
 
             // Device name is given as ASCII string
             string devName = System.Text.Encoding.ASCII.GetString(_deviceData.DeviceName);
@@ -113,11 +113,11 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             for (int loop = 0; loop < 58; loop++)
             {
-                if (expectedDeviceSignature[loop] != actualDeviceSignature[loop])
+                if (actualDeviceSignature[loop] != expectedDeviceSignature[loop])
                 {
                     // The message labels the configured value as expected and the device value as
                     // actual.
-                    throw new ViperExceptions.ViperException(ErrorCodes.DeviceTypeMismatch, $" DUT{_params.DutId} Device Signature mismatch at position {loop}. Expected: 0x{actualDeviceSignature[loop]:X2}, actual: 0x{expectedDeviceSignature[loop]:X2}");
+                    throw new ViperExceptions.ViperException(ErrorCodes.DeviceTypeMismatch, $" DUT{_params.DutId} Device Signature mismatch at position {loop}. Expected: 0x{expectedDeviceSignature[loop]:X2}, actual: 0x{actualDeviceSignature[loop]:X2}");
                 }
             }
         }

@@ -74,7 +74,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
         {            
             // Receives the acknowledge byte from InitializeDevice; 0xC1 is the only value accepted
             // as a live device.
-            byte val = 0;
+            byte ack = 0;
             byte[] txBuf = new byte[8];
 
             // Load byte code
@@ -90,14 +90,14 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             _deviceData.ProtectionByte = 0;
 
             // A nonzero status is reported by its Rh850Rv40StatusCode name plus the raw hex value.
-            uint status = _params.AlgoSerialDesignRh850Rv40F.InitializeDevice(ref val, _params.MaxSckFrequency);
+            uint status = _params.AlgoSerialDesignRh850Rv40F.InitializeDevice(ref ack, _params.MaxSckFrequency);
             if (status != 0)
             {
                 throw new ViperException(ErrorCodes.SerialCommunicationError,
                     $"DUT{_params.DutId}: Error entering programming mode. Error code {Enum.GetName(typeof(Rh850Rv40StatusCode), status)} (0x{status:X}).");
             }
 
-            if (val != 0xC1)
+            if (ack != 0xC1)
             {
                 throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} failed: No communication with device.");
             }
@@ -197,18 +197,18 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             const int DATA_MASTER_INIT = 0x6700AA55;
 
             // This read's result is overwritten by the polling loop before it is tested.
-            uint tmp = _fpgaApi.MBReadMemory(ADDR_CHECKBYTE, false);
+            uint mbLifeSign = _fpgaApi.MBReadMemory(ADDR_CHECKBYTE, false);
 
             // At most 20 polls with no delay between them; the wait is bounded only by the read
             // time.
             for (int i = 0; i < 20; i++)
             {
-                tmp = _fpgaApi.MBReadMemory(CHECKBYTE_RSV_40F, false);
-                if (tmp == CODE_StartUP)
+                mbLifeSign = _fpgaApi.MBReadMemory(CHECKBYTE_RSV_40F, false);
+                if (mbLifeSign == CODE_StartUP)
                     break;
             }
 
-            if (tmp != CODE_StartUP)
+            if (mbLifeSign != CODE_StartUP)
             {
                 throw new ViperException(ErrorCodes.MbHandshakeError, $"Dut {_params.DutId}: RH850-RV40F-CSI MB - ByteCode did not start up. ");
             }
@@ -216,18 +216,18 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             for (int i = 0; i < 10; i++)
             {
-                tmp = _fpgaApi.MBReadMemory(CHECKBYTE_RSV_40F, false);
-                if (tmp == DATA_MASTER_INIT)
+                mbLifeSign = _fpgaApi.MBReadMemory(CHECKBYTE_RSV_40F, false);
+                if (mbLifeSign == DATA_MASTER_INIT)
                     break;
             }
-            if (tmp != DATA_MASTER_INIT)
+            if (mbLifeSign != DATA_MASTER_INIT)
             {
                 throw new ViperException(ErrorCodes.MbHandshakeError, $"Dut {_params.DutId}: RH850-RV40F-CSI MB - ByteCode did not react to first initial handshake. ");
             }
 
             // Clearing the command word keeps the firmware from seeing master-init again.
             _fpgaApi.MBWriteMemory(0, ADDR_MB_CMD, false);
-            tmp = _fpgaApi.MBReadMemory(CHECKBYTE_RSV_40F, false);
+            mbLifeSign = _fpgaApi.MBReadMemory(CHECKBYTE_RSV_40F, false);
         }
 
         public bool Validate(Collection<DriverValidationError> errors)
