@@ -285,7 +285,7 @@ namespace AlgoRtcRh850Rv40F
                                 // device CRC. It is then compared with the device CRC of the same
                                 // slice.
                                 _rangeCrc = 0xffffffff;
-                                for (int  i = 0; i < (long)_inputDataLength; i++)
+                                for (int  i = 0; i < _inputDataLength; i++)
                                 {
                                     _rangeCrc = Rh850Rv40FHelper.UpdateCrc(_rangeCrc,
                                                                 Convert.ToChar(slice.Data[i]));
@@ -376,7 +376,7 @@ namespace AlgoRtcRh850Rv40F
                         // The end address is inclusive and uses the slice count, not the last
                         // address. For example, start 0x0 with 8 slices of 0x400 gives 0x1FFF.
                         uint rangeEndAddress = _rangeStartAddress +
-                                                (uint) ((long) _totalNrOfSlicesInRange * SliceSize - 1);
+                                                (uint)(_totalNrOfSlicesInRange * SliceSize - 1);
                         uint deviceCrc = GetDeviceCrc32(_rangeStartAddress, rangeEndAddress);
                         if (_rangeCrc != deviceCrc)
                         {

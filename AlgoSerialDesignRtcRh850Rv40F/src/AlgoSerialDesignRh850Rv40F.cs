@@ -535,10 +535,9 @@ namespace AlgoSerialDesignRtcRh850Rv40F
 		public byte[] GetByteCode()
 		{
             //Get ifuApiResource binary file
-            byte[] byteCodeData = Properties.Resources.SdkSerialDesignRh850Rv40F;
 			// This is the soft processor program image stored in the assembly resources. The
 			// resource getter casts with a null-safe cast, so a missing resource returns null.
-			return byteCodeData;
+			return Properties.Resources.SdkSerialDesignRh850Rv40F;
         }
 
         /// <summary>
@@ -554,7 +553,7 @@ namespace AlgoSerialDesignRtcRh850Rv40F
 			// The status word is polled every 5 ms. For example, timeoutMs 1000 gives 201 reads.
 			// Zero means the command is done. If it never reaches zero, the last nonzero value is
 			// returned instead of an error being raised.
-			var retry = (long)(timeoutMs / sleepTime) + 1;
+			var retry = timeoutMs / sleepTime + 1;
 			for (int i = 0; i < retry; i++)
 			{
 				status = _api.MBReadMemory(MbRegister.MB_STATUS_WORD);
@@ -583,7 +582,7 @@ namespace AlgoSerialDesignRtcRh850Rv40F
             int sleepTime = 1;
             // The command word is polled once per millisecond until the soft processor clears it
             // to zero, which shows it has taken the command. The default of 100 gives 101 reads.
-            var retry = (long)(timeoutMs / sleepTime) + 1; 
+            var retry = timeoutMs / sleepTime + 1; 
             for (int i = 0; i < retry; i++)
             {
                 ctrl = _api.MBReadMemory(MbRegister.MB_COMMAND_WORD);
@@ -707,7 +706,7 @@ namespace AlgoSerialDesignRtcRh850Rv40F
 			_api.MBWriteMemory(MB_DATA_BUFFER_START_ADDRESS + MB_DATA_BUFFER_CMD_PRM_OFFSET, MbRegister.MB_PARAM_A);
 
 			//Write device command paramenter count in MB_PARAM_B
-			_api.MBWriteMemory((uint)prmCount, MbRegister.MB_PARAM_B);
+			_api.MBWriteMemory(prmCount, MbRegister.MB_PARAM_B);
 
 			//Fill-in the buffer and write in Microblaze memory commands parameters
 			if ((prmBuffer != null) && prmCount != 0x00000000)
@@ -716,13 +715,13 @@ namespace AlgoSerialDesignRtcRh850Rv40F
 				// example, prmCount 5 gives 4 + 4 = 8 bytes, and prmCount 8 gives 8 + 4 = 12. The
 				// copy therefore always has at least prmCount bytes, is a multiple of four, and
 				// zero-pads the tail.
-				var byteOffsetCnt = ((int)((long)prmCount / 4)) * 4;
+				var byteOffsetCnt = (int)(prmCount / 4) * 4;
 
 				byteOffsetCnt += 4;
 				var prmBufferCopy = new byte[byteOffsetCnt];
 
 				//Copy command data into buffer
-				Array.Copy(prmBuffer, prmBufferCopy, (long)prmCount);
+				Array.Copy(prmBuffer, prmBufferCopy, prmCount);
 
 				// The loop steps over the padded copy rather than prmBuffer, so reading four bytes
 				// at a time never runs past the end even when prmCount is not a multiple of four.

@@ -444,12 +444,12 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         // IcuSlaveFunctionSelectedByCustomer unchanged.
                         if (userstream.Length == AlgoRh850Rv40FData.fsPRGCaps.areaSize)
                         {
-                            userstream.Position = (long)AreaGrpPrgCaps;
+                            userstream.Position = AreaGrpPrgCaps;
                             byte[] EntireData = new byte[AlgoRh850Rv40FData.fsPRGCaps.areaSize];
                             stream.Read(EntireData);
                             // A byte other than 0xFF at the ICU fine-control offset means the
                             // option was set, since 0xFF is taken as the unprogrammed value.
-                            if (EntireData[(int)PRGCAP_OFFSET_F_ICU_FINE_CTRL_SUPPORT] != 0xFF)
+                            if (EntireData[PRGCAP_OFFSET_F_ICU_FINE_CTRL_SUPPORT] != 0xFF)
                             {
                                 this.IcuSlaveFunctionSelectedByCustomer = true;
                             }

@@ -97,7 +97,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         numberOfContinuousBlocks = numberOfContinuousBlocks - 11;
                         if (_params.SupportsIcuSlaveFunction)
                         {
-                          if ((byte)_deviceData.IcuSlaveMode == 0)//ICU-S is enabled? Then do no erase the data flash area that belongs to ICU-S.
+                          if (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)//ICU-S is enabled? Then do no erase the data flash area that belongs to ICU-S.
                             {
                                 // When the ICU-S area is kept, its size in whole blocks comes off
                                 // the end of the range; a size that is not a multiple of blockSize
@@ -127,7 +127,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
             // Protection mode 0 or any nonzero protection byte means the configuration has to be
             // cleared and the device restarted afterwards.
-            if ((byte)_deviceData.ProtectionMode == 0 || _deviceData.ProtectionByte != 0)
+            if (_deviceData.ProtectionMode == IdAuthMode.IdAuth || _deviceData.ProtectionByte != 0)
             {
                 configClearIsRequired = true;
                 deviceResetRequired = true;
@@ -137,7 +137,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             {
                 // The ICU-S region is erased only while it is enabled and erasable, and only when
                 // the customer did not select it or a config clear is already due.
-                if ((byte)_deviceData.IcuSlaveMode == 0 && _params.IcuSlaveAreaErasable && (!_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer || configClearIsRequired))
+                if (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid && _params.IcuSlaveAreaErasable && (!_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer || configClearIsRequired))
                 {
                     Logger.Info(string.Format("DUT{0}: Erase ICU-S region.", _params.DutId));
                     // blockSize still holds the value from the last erasable area in the loop, and

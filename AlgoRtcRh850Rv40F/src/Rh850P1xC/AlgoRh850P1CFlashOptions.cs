@@ -80,13 +80,13 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // OPBT0 and OPBT1 are skipped when their 16-byte block in the file is blank.
                     // OPBT2 and OPBT3 are always written unless the ICU-S rule below applies. Each
                     // OPBT index i maps to file offset 40 + i*16, so OPBT3 is at 88..103.
-                    if ((i == 0 || i == 1) && Rh850Rv40FHelper.IsByteArrayBlank((byte[])slice.Data, (uint)(40 + i * 16), 16))
+                    if ((i == 0 || i == 1) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (uint)(40 + i * 16), 16))
                     {
                         continue;
                     }
 
                     //When MY00157-01 data file with SPD_OFFSET = 0xFD and ICU-S area data, ICU-S select bit shall be 0.
-                    if (_params.SupportsIcuSlaveFunction && ((byte)_deviceData.IcuSlaveMode == 0) && (i == 2))
+                    if (_params.SupportsIcuSlaveFunction && (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid) && (i == 2))
                     {
                         Rh850Rv40FHelper.WriteDebugLine("Writing IDCODE. (Skipped for OPBT2, ICU-S Area)");
                         continue;
@@ -151,7 +151,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // The option byte and OTP blocks are written only when at least one of their 98
                 // bytes is non-blank. Verify, however, always compares all 98 bytes.
-                if (!Rh850Rv40FHelper.IsByteArrayBlank((byte[])slice.Data, 4096, 98))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 4096, 98))
                 {
                     Array.Copy(slice.Data, 4096, buffer, 0, 98);
                     result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_SET_CMD, buffer, 98);
@@ -162,7 +162,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //OTP setting
-                if (!Rh850Rv40FHelper.IsByteArrayBlank((byte[])slice.Data, 4352, 98))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 4352, 98))
                 {
                     Array.Copy(slice.Data, 4352, buffer, 0, 98);
                     result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_SET_CMD, buffer, 98);
@@ -349,13 +349,13 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 {
                     // The skip rules here mirror those in Program, so unwritten OPBT blocks are
                     // not compared.
-                    if ((i == 0 || i == 1) && Rh850Rv40FHelper.IsByteArrayBlank((byte[])slice.Data, (uint)(40 + i * 16), 16))
+                    if ((i == 0 || i == 1) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (uint)(40 + i * 16), 16))
                     {
                         continue;
                     }
 
                     //When MY00157-01 data file with SPD_OFFSET = 0xFD and ICU-S area data, ICU-S select bit shall be 0.
-                    if (_params.SupportsIcuSlaveFunction && ((byte)_deviceData.IcuSlaveMode == 0) && (i == 2))
+                    if (_params.SupportsIcuSlaveFunction && (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid) && (i == 2))
                     {
                         Rh850Rv40FHelper.WriteDebugLine("Writing IDCODE. (Skipped for OPBT2, ICU-S Area)");
                         continue;
@@ -462,7 +462,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 //object conflicts with job settings.
                 if (_params.SupportsIcuSlaveFunction && (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.ProgramVerify)))
                 {
-                    if (((byte)_deviceData.IcuSlaveMode == 0) && (_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer == false))
+                    if ((_deviceData.IcuSlaveMode == IcuSlaveMode.Valid) && (_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer == false))
                     {
                         throw new ViperException(ErrorCodes.ProgramFail, $"DUT{_params.DutId}: ICU-S configuration is valid - it conflicts with the job settings!");
                     }
@@ -631,7 +631,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 {
                     // When the device reports ICU-S mode 0, offset 5104 becomes 0 in place of the
                     // 0xFF default.
-                    if ((byte)_deviceData.IcuSlaveMode == 0)
+                    if (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                     {
                         dataSlice.Data[5104] = 0;
                     }

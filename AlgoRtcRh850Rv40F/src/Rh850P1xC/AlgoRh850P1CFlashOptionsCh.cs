@@ -108,7 +108,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     }
 
                     // No Address 90 in Device 2L
-                    if (this._params.SupportsIcuSlaveFunction && (IcuSlaveMode)this._deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
+                    if (this._params.SupportsIcuSlaveFunction && this._deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                     {
                         // In the Valid ICU slave mode the block at 0x90 is never sent. This applies only
                         // when the parameters report ICU slave support.
@@ -120,11 +120,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                     // For example, i = 32 gives address 0x60 and copies image bytes 96 to 111 into
                     // buffer positions 4 to 19.
-                    Array.Copy(slice.Data, (long)(64 + i), inputData, 4, 16);
+                    Array.Copy(slice.Data, 64 + i, inputData, 4, 16);
 
                     var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
                             AlgoSerialDesignRh850Rv40F.DeviceCommands.CONFIG_WRITE_CMD, inputData, 
-                            (UInt32)20, 1000);
+                            20, 1000);
 
                     // Any failed command aborts the whole program step. Blocks already written
                     // stay written.
@@ -141,7 +141,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // all-blank image leaves the device untouched. This copy overwrites the whole
                     // buffer, including the address bytes set by the loop.
                     Array.Copy(slice.Data, 8192, inputData, 0, 98);
-                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, (UInt32)98, 1000);
+                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, 98, 1000);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -155,7 +155,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // image bytes are not blank. The same 98-byte buffer is reused here.
                     Array.Copy(slice.Data, 4096, inputData, 0, 98);
 
-                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, (UInt32)98, 1000);
+                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, 98, 1000);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -263,16 +263,16 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     }
 
                     // No Address 90 in Device 2L: the program step does not send it either
-                    if (this._params.SupportsIcuSlaveFunction && (IcuSlaveMode)this._deviceData.IcuSlaveMode == IcuSlaveMode.Valid && inputData[3] == 0x90)
+                    if (this._params.SupportsIcuSlaveFunction && this._deviceData.IcuSlaveMode == IcuSlaveMode.Valid && inputData[3] == 0x90)
                     {
                         continue;
                     }
 
-                    Array.Copy(slice.Data, (long)(64 + i), inputData, 4, 16);
+                    Array.Copy(slice.Data, 64 + i, inputData, 4, 16);
 
                     var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
                             AlgoSerialDesignRh850Rv40F.DeviceCommands.CONFIG_VERIFY_CMD, inputData, 
-                            (UInt32)20, 1000);
+                            20, 1000);
 
                     if (response.Fail)
                     {

@@ -455,10 +455,10 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             // Preregion operations, i.e. HW Init
             foreach (var op in PreRegionOperations)
             {
-                if (((IOperation)op).Enabled)
+                if (op.Enabled)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.RunOperationInImplicitRunspace,
-                        (IOperation)op));
+                        op));
                 }
             }
 
@@ -470,7 +470,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     // erase runs in the group runspace, ahead of the per-region checks.
                     if (Convert.ToInt32(JobBceProcessEnum) == 0x01)
                     {
-                        queue.Enqueue(new DriverOperation(DriverOperationType.RunOperationInGroupRunspace, (IOperation)EraseOperation));
+                        queue.Enqueue(new DriverOperation(DriverOperationType.RunOperationInGroupRunspace, EraseOperation));
                     }
                     if (enR?.Length > 0)    // устанавливаем режим работы RunBlankCheck
                     {

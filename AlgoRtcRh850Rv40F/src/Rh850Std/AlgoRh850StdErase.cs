@@ -109,7 +109,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
                     // In ICU-S mode, the highest block (2k) must be "protected" for that mode.
                     if (area == KindOfArea.DataFlash && _params.SupportsIcuSlaveFunction
-                                                     && (IcuSlaveMode)_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
+                                                     && _deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                     {
                         // exclude the blocks of the ICU-S area from the block erase loop
                         numOfBlock -= _params.IcuSlaveAreaSize / sizeOfBlock;
@@ -143,7 +143,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             // The ICU-S erase requires the Valid ICU-S mode and an erasable area. It runs when the
             // customer data does not select ICU-S, or when a config clear is pending anyway.
-            if (_params.SupportsIcuSlaveFunction  && (IcuSlaveMode)_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
+            if (_params.SupportsIcuSlaveFunction  && _deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                 if (_params.IcuSlaveAreaErasable)
                 if (!_params.AlgoRef.IcuSlaveFunctionSelectedByCustomer || doConfigClear)
             {
