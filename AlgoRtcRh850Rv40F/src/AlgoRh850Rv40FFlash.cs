@@ -244,7 +244,7 @@ namespace AlgoRtcRh850Rv40F
                     // The fast paths need the start address and the length both to be multiples of
                     // 1024. For example, start 0x800 with length 0x400 qualifies, but start 0x200
                     // falls back to the byte-wise StartVerifyFlashDma.
-                    if ((_deviceStartAddress % 1024 == 0) && (_inputDataLength % 1024 == 0))
+                    if ((_deviceStartAddress % Rh850Rv40FConst.DATA_PACKET_MAX_SIZE_1KB == 0) && (_inputDataLength % Rh850Rv40FConst.DATA_PACKET_MAX_SIZE_1KB == 0))
                     {
                         if (_params.VerifyModeSelection == Rv40AlgoVerifyModeSelection.Crc32)
                         {
@@ -279,7 +279,7 @@ namespace AlgoRtcRh850Rv40F
                             || _inputDataLength == _params.IcuSlaveAreaSize)
                         {
                             if ((_params.VerifyModeSelection == Rv40AlgoVerifyModeSelection.Crc32)
-                                && (_deviceStartAddress % 1024 == 0) && (_inputDataLength % 1024 == 0))
+                                && (_deviceStartAddress % Rh850Rv40FConst.DATA_PACKET_MAX_SIZE_1KB == 0) && (_inputDataLength % Rh850Rv40FConst.DATA_PACKET_MAX_SIZE_1KB == 0))
                             {
                                 // A software CRC is built over this slice alone, seeded like the
                                 // device CRC. It is then compared with the device CRC of the same
@@ -330,7 +330,7 @@ namespace AlgoRtcRh850Rv40F
                 {
                     uint deviceStatus;
                     if (_params.VerifyModeSelection == Rv40AlgoVerifyModeSelection.Crc32
-                        && (_deviceStartAddress % 1024 == 0) && (_inputDataLength % 1024 == 0))
+                        && (_deviceStartAddress % Rh850Rv40FConst.DATA_PACKET_MAX_SIZE_1KB == 0) && (_inputDataLength % Rh850Rv40FConst.DATA_PACKET_MAX_SIZE_1KB == 0))
                     {
                         deviceStatus = _params.AlgoSerialDesignRh850Rv40F.MbWait4CrcCommandExecution(ref _rangeCrc);
                     }
@@ -371,7 +371,7 @@ namespace AlgoRtcRh850Rv40F
                     // This alignment check uses only the last slice's start and length. The
                     // whole-range compare therefore depends on the final slice being 1024-aligned.
                     if (_params.VerifyModeSelection == Rv40AlgoVerifyModeSelection.Crc32
-                        && (_deviceStartAddress % 1024 == 0) && (_inputDataLength % 1024 == 0))
+                        && (_deviceStartAddress % Rh850Rv40FConst.DATA_PACKET_MAX_SIZE_1KB == 0) && (_inputDataLength % Rh850Rv40FConst.DATA_PACKET_MAX_SIZE_1KB == 0))
                     {
                         // The end address is inclusive and uses the slice count, not the last
                         // address. For example, start 0x0 with 8 slices of 0x400 gives 0x1FFF.
@@ -498,7 +498,7 @@ namespace AlgoRtcRh850Rv40F
 
                 // When bit 7 of the protection byte is set, all reads are refused before any
                 // command is sent.
-                if ((_deviceData.ProtectionByte & (1 << 7)) != 0)
+                if ((_deviceData.ProtectionByte & Rh850Rv40FConst.PROT_BYTE_READPROT_MSK) != 0)
                 {
                     throw new ViperException(ErrorCodes.FlashRead, $"DUT{_params.DutId} read protected! Address range 0x{devAddr:X}-0x{devAddr + sliceLength - 1:X} is not accessible.");
                 }

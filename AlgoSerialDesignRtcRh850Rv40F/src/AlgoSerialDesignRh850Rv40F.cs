@@ -576,7 +576,7 @@ namespace AlgoSerialDesignRtcRh850Rv40F
         /// mainly used because of low_speed_communcation 
         /// consideration 
         /// </summary>
-        public void MbGetControlWord(long timeoutMs = 100)
+        public void MbGetControlWord(long timeoutMs = TIMEOUT_100_MSEC)
         {
             uint ctrl = 1;
             int sleepTime = 1;
@@ -643,9 +643,8 @@ namespace AlgoSerialDesignRtcRh850Rv40F
 		/// <returns>Microblaze status.</returns>
 		public uint InitializeDevice(ref byte bootCode, uint sckFreq)
 		{
-			// The data buffer address is set before DEVICE_INIT is issued. This value is the same
-			// as MB_DATA_BUFFER_START_ADDRESS.
-			_api.MBWriteMemory(0x00000020, MbRegister.MB_ADDRESS);
+			// The data buffer address is set before DEVICE_INIT is issued.
+			_api.MBWriteMemory(MB_DATA_BUFFER_START_ADDRESS, MbRegister.MB_ADDRESS);
 			_api.MBWriteMemory(sckFreq, MbRegister.MB_PARAM_A);
 			// The command word is written last, after the address and parameter registers, because
 			// it triggers execution.

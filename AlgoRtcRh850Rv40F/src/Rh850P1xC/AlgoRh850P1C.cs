@@ -212,14 +212,14 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
         {
             // Start addresses are fixed per area index; entries 0, 2 and 6 are zero and areas 3
             // and 7 in setup (indexes 2 and 6) never become regions here.
-            DeviceAreaStartAddress = new long[8];
+            DeviceAreaStartAddress = new long[Rh850P1CConst.DEVICE_AREA_COUNT];
 
             // only for BCE
             DeviceAreaStartAddress[0] = 0x00000000;
             DeviceAreaStartAddress[1] = 0x00010000;
             DeviceAreaStartAddress[2] = 0x00000000;
             DeviceAreaStartAddress[3] = 0x00800000;
-            DeviceAreaStartAddress[4] = 0x01000000;
+            DeviceAreaStartAddress[4] = Rh850Rv40FConst.USER_BOOT_START_ADDR;
             DeviceAreaStartAddress[5] = 0xFF200000;
             DeviceAreaStartAddress[6] = 0x00000000;
             DeviceAreaStartAddress[7] = 0xFF300000;
@@ -254,38 +254,38 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             #region Device Type Check
             // Upper nibble of DeviceType[0] must be 1 for an RH850 device; with the default 0x11
             // this passes.
-            if ((this.Rv40FParms.DeviceType[0] & 0xF0) != 0x10)
+            if ((this.Rv40FParms.DeviceType[0] & Rh850Rv40FConst.DEVICE_TYPE1_DEVICE_CODE_MSK) != 0x10)
             {
                 throw new ViperException(ErrorCodes.ConstraintViolation, $"Device Type 0x{this.Rv40FParms.DeviceType[0]:X2} not supported (it is not an RH850 device)!");
             }
             // Upper nibble of DeviceType[1] selects the boot revision branch; only 0x2_ belongs to
             // this P1xC driver.
-            if ((this.Rv40FParms.DeviceType[1] & 0xF0) != 0x20)
+            if ((this.Rv40FParms.DeviceType[1] & Rh850Rv40FConst.DEVICE_TYPE2_BOOT_REV_MSK) != 0x20)
             {
                 throw new ViperException(ErrorCodes.ConstraintViolation, $"Boot Revision of 0x{this.Rv40FParms.DeviceType[1]:X2} belongs not to Rh850P1xC algo-branch! Fix the setup!!!");
             }
             // Bits of DeviceType[6] enable ICU features. If both bit 0 and bit 2 are set, the
             // later check wins and the slave area size ends as 2048. The default 0x02 sets only
             // the master flag.
-            if ((this.Rv40FParms.DeviceType[6] & 0x01) == 0x01)
+            if ((this.Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUS_1K_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUS_1K_MSK)
             {
                 this.Rv40FParms.SupportsIcuSlaveFunction = true;
                 this.Rv40FParms.IcuSlaveAreaSize = 1024;
             }
-            if ((this.Rv40FParms.DeviceType[6] & 0x02) == 0x02)
+            if ((this.Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUM_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUM_MSK)
             {
                 this.Rv40FParms.SupportsIcuMasterFunction = true;
             }
-            if ((this.Rv40FParms.DeviceType[6] & 0x04) == 0x04)
+            if ((this.Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUS_2K_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUS_2K_MSK)
             {
                 this.Rv40FParms.SupportsIcuSlaveFunction = true;
                 this.Rv40FParms.IcuSlaveAreaSize = 2048;
             }
-            if ((this.Rv40FParms.DeviceType[6] & 0x08) == 0x08)
+            if ((this.Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUS_OPT_CMD_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUS_OPT_CMD_MSK)
             {
                 this.Rv40FParms.IcuSlaveOptionByCommand = true;
             }
-            if ((this.Rv40FParms.DeviceType[6] & 0x20) == 0x20)
+            if ((this.Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUS_NO_ERASE_CMD_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUS_NO_ERASE_CMD_MSK)
             {
                 this.Rv40FParms.IcuSlaveAreaErasable = false;
             }
@@ -414,12 +414,12 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
             // Flash Options must be the last regions added, since ConstructOperationQueue treats
             // the last enabled region number as the option block.
-            FlashOptions = new AlgoRh850P1CFlashOptions("Flash Options", 0xF00000L, 1, 0x1400L, dataProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
+            FlashOptions = new AlgoRh850P1CFlashOptions("Flash Options", Rh850Rv40FConst.CFG_AREA_START_IN_IMAGE, 1, Rh850Rv40FConst.CFG_AREA_SIZE, dataProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
             this.MemoryRegions.Add(FlashOptions);
 
             // The CH option region uses its own class, base address 0xFF00000 and a 0x100000-byte
             // page, unlike the 0x1400-byte page of the normal option region.
-            FlashOptionsInCh = new AlgoRh850P1CFlashOptionsCh("Flash Options", 0xFF00000L, 1, 0x100000L, dataProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
+            FlashOptionsInCh = new AlgoRh850P1CFlashOptionsCh("Flash Options", Rh850P1CConst.CFG_AREA_START_IN_CH, 1, Rh850P1CConst.CFG_AREA_SIZE_IN_CH, dataProperties, FpgaApi, this.Rv40FParms, this.AlgoRh850Rv40FData);
             this.MemoryRegions.Add(FlashOptionsInCh);
             #endregion
         }

@@ -77,7 +77,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
             MbApiResponse response;
 
-            byte[] payload = new byte[4];
+            byte[] payload = new byte[Rh850Rv40FConst.ADDRESS_PRM_LENGTH];
 
             for (int iArea = 0; iArea < _params.DeviceAreaStartAddress.Length; iArea++)
             {
@@ -93,8 +93,8 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         // The first 11 blocks of the data flash area are skipped, so erasing
                         // starts 11 * blockSize past the area start; with blockSize 0x40 the first
                         // erased block is at start + 0x2C0.
-                        addressCounter = addressCounter + 11 * blockSize;//Do not erase the position of user configuration block
-                        numberOfContinuousBlocks = numberOfContinuousBlocks - 11;
+                        addressCounter = addressCounter + Rh850P1CConst.ERASE_COUNTER_STORAGE_BLOCK_CNT * blockSize;//Do not erase the position of user configuration block
+                        numberOfContinuousBlocks = numberOfContinuousBlocks - Rh850P1CConst.ERASE_COUNTER_STORAGE_BLOCK_CNT;
                         if (_params.SupportsIcuSlaveFunction)
                         {
                           if (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)//ICU-S is enabled? Then do no erase the data flash area that belongs to ICU-S.

@@ -80,7 +80,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // OPBT0 and OPBT1 are skipped when their 16-byte block in the file is blank.
                     // OPBT2 and OPBT3 are always written unless the ICU-S rule below applies. Each
                     // OPBT index i maps to file offset 40 + i*16, so OPBT3 is at 88..103.
-                    if ((i == 0 || i == 1) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (uint)(40 + i * 16), 16))
+                    if ((i == 0 || i == 1) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (uint)(Rh850Rv40FConst.OPBT_OFFSET + i * 16), 16))
                     {
                         continue;
                     }
@@ -95,7 +95,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // Command payload is one index byte followed by the 16 data bytes, 17 bytes in
                     // total.
                     buffer[0] = i;
-                    Array.Copy(slice.Data, 40 + i * 16, buffer, 1, 16);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OPBT_OFFSET + i * 16, buffer, 1, 16);
                     result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_SET_CMD, buffer, 17);
                     if (result.Fail)
                     {
@@ -105,14 +105,14 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // Protected mode (ID authentication mode for cut 1.0)
                 // Use the bit 7 of protection byte to avoid the condition $FF
-                Rh850Rv40FHelper.WriteDebugLine($" ID_AUTH_OFFSET: 0x{slice.Data[5105]:X2}");
+                Rh850Rv40FHelper.WriteDebugLine($" ID_AUTH_OFFSET: 0x{slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET]:X2}");
                 // Offset 5105 selects the mode. 0xFF writes the ID authentication info and
                 // optionally the protection byte. 0 writes command protection instead. Any other
                 // value writes neither.
-                if (slice.Data[5105] == 0xFF)
+                if (slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] == 0xFF)
                 {
                     byte[] idAuthBuffer = new byte[96 + 2]; // 96 for USER_CFG and IDCODE, 2 for ICST_SEL_CODE.
-                    Array.Copy(slice.Data, 4608, idAuthBuffer, 0, 96);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, idAuthBuffer, 0, 96);
                     // Only the first 96 bytes are sent. The two trailing bytes of idAuthBuffer
                     // stay zero and are not used.
                     result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IDCODE_SET_CMD, idAuthBuffer, 96);
@@ -137,11 +137,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // Option byte setting
                 //Command mode (BOTP mode for cut 1.0, command protection mode for cut 2.0)
-                if (slice.Data[5105] == 0)
+                if (slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] == 0)
                 {
                     // The same 96-byte region at 4608 is used here as for the ID auth info. The
                     // mode byte decides which command receives it.
-                    Array.Copy(slice.Data, 4608, buffer, 0, 96);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, buffer, 0, 96);
                     result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ID_AUTH_SET_CMD, buffer, 96);
                     if (result.Fail)
                     {
@@ -151,10 +151,10 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // The option byte and OTP blocks are written only when at least one of their 98
                 // bytes is non-blank. Verify, however, always compares all 98 bytes.
-                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 4096, 98))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH))
                 {
-                    Array.Copy(slice.Data, 4096, buffer, 0, 98);
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_SET_CMD, buffer, 98);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, buffer, 0, Rh850Rv40FConst.LB_LENGTH);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_SET_CMD, buffer, Rh850Rv40FConst.LB_LENGTH);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -162,10 +162,10 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //OTP setting
-                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 4352, 98))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH))
                 {
-                    Array.Copy(slice.Data, 4352, buffer, 0, 98);
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_SET_CMD, buffer, 98);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, buffer, 0, Rh850Rv40FConst.LB_LENGTH);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_SET_CMD, buffer, Rh850Rv40FConst.LB_LENGTH);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -174,7 +174,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // This logs offset 5104, while the decision below depends on the device's ICU-S
                 // state and the job setting, not on this byte.
-                Rh850Rv40FHelper.WriteDebugLine($" ICU_S select: 0x{slice.Data[5104]:X2}");
+                Rh850Rv40FHelper.WriteDebugLine($" ICU_S select: 0x{slice.Data[Rh850Rv40FConst.ICU_S_OFFSET]:X2}");
                 //For code flash whole area code erasing.
                 if ((_params.SupportsIcuSlaveFunction) &&
                     (_deviceData.IcuSlaveMode == IcuSlaveMode.Invalid) &&
@@ -217,11 +217,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     if (_params.IcuSlaveOptionByCommand)
                     {
                         //ICU-S selected IC setting.
-                        Array.Copy(slice.Data, 76, buffer, 0, 4);
+                        Array.Copy(slice.Data, Rh850Rv40FConst.OPBT9_OFFSET, buffer, 0, Rh850Rv40FConst.OPBT_LENGTH);
                         // This copies four bytes from file offset 76, which lies inside the OPBT3
                         // block (88 is its end). Read overwrites 72..103 with 0xFF before reading
                         // OPBT back.
-                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_OPTION_SET_CMD, buffer, 4);
+                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ICU_S_OPTION_SET_CMD, buffer, Rh850Rv40FConst.OPBT_LENGTH);
                         if (result.Fail)
                         {
                             throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -239,11 +239,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // Option byte setting
                 //Orphan mode (0x01 "reset and disable ID auth" for cut 1.0 and mass production for cut2.0)
-                Rh850Rv40FHelper.WriteDebugLine($" SPD_OFFSET: 0x{slice.Data[5104]:X2}");
+                Rh850Rv40FHelper.WriteDebugLine($" SPD_OFFSET: 0x{slice.Data[Rh850Rv40FConst.ICU_S_OFFSET]:X2}");
 
                 // Orphan mode is issued last, so all other configuration is already written when
                 // it runs. It is triggered only by 0 at offset 5106.
-                if (slice.Data[5106] == 0) //Protection mode for all mode.
+                if (slice.Data[Rh850Rv40FConst.SPD_OFFSET] == 0) //Protection mode for all mode.
                 {
                     result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.SP_DISABLE_CMD, null, 0);
                     if (result.Fail)
@@ -341,7 +341,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 // The read buffer is shared by every readback, and each comparison only covers the
                 // length that was just read.
                 byte[] opBytReadBuffer = new byte[2 + 96]; //2 for IC code, 96 for OPBT, IDCODE, return
-                byte[] opBytVerifyBuffer = new byte[98]; //OPBT, IDCODE, option bytes and OTP bytes
+                byte[] opBytVerifyBuffer = new byte[Rh850Rv40FConst.LB_LENGTH]; //OPBT, IDCODE, option bytes and OTP bytes
 
                 //OPBT0 to OPBT3
                 byte[] OpBytParam = new byte[1];
@@ -349,7 +349,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 {
                     // The skip rules here mirror those in Program, so unwritten OPBT blocks are
                     // not compared.
-                    if ((i == 0 || i == 1) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (uint)(40 + i * 16), 16))
+                    if ((i == 0 || i == 1) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (uint)(Rh850Rv40FConst.OPBT_OFFSET + i * 16), 16))
                     {
                         continue;
                     }
@@ -369,7 +369,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
                     }
 
-                    Array.Copy(slice.Data, 40 + i * 16, opBytVerifyBuffer, 0, 16);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OPBT_OFFSET + i * 16, opBytVerifyBuffer, 0, 16);
                     for (int j = 0; j < 16; j++)
                     {
                         if (opBytReadBuffer[j] != opBytVerifyBuffer[j])
@@ -383,11 +383,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //Read and Verify only if protection byte has no protection mode.
-                if (slice.Data[5105] == 0xFF)
+                if (slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] == 0xFF)
                 {
                     // The ID code is read back only while bit 7 of the cached protection byte is
                     // clear. When the device is protected, this readback is skipped.
-                    if ((_deviceData.ProtectionByte & 0x80) == 0)
+                    if ((_deviceData.ProtectionByte & Rh850Rv40FConst.PROT_BYTE_READPROT_MSK) == 0)
                     {
 
                         //User config and ID code
@@ -397,7 +397,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                             throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
                         }
 
-                        Array.Copy(slice.Data, 4608, opBytVerifyBuffer, 0, 96);
+                        Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, opBytVerifyBuffer, 0, 96);
 
                         for (int i = 0; i < 96; i++)
                         {
@@ -421,7 +421,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //Option bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, opBytReadBuffer, 98);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, opBytReadBuffer, Rh850Rv40FConst.LB_LENGTH);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -429,9 +429,9 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // All 98 bytes are compared even when Program skipped a blank block. A blank block
                 // in the file therefore only passes if the device holds the same blank value.
-                Array.Copy(slice.Data, 4096, opBytVerifyBuffer, 0, 98);
+                Array.Copy(slice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, opBytVerifyBuffer, 0, Rh850Rv40FConst.LB_LENGTH);
 
-                for (int i = 0; i < 98; i++)
+                for (int i = 0; i < Rh850Rv40FConst.LB_LENGTH; i++)
                 {
                     if (opBytReadBuffer[i] != opBytVerifyBuffer[i])
                     {
@@ -441,15 +441,15 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //OTP bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, 100, false, opBytReadBuffer, 98);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, 100, false, opBytReadBuffer, Rh850Rv40FConst.LB_LENGTH);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
                 }
 
-                Array.Copy(slice.Data, 4352, opBytVerifyBuffer, 0, 98);
+                Array.Copy(slice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, opBytVerifyBuffer, 0, Rh850Rv40FConst.LB_LENGTH);
 
-                for (int i = 0; i < 98; i++)
+                for (int i = 0; i < Rh850Rv40FConst.LB_LENGTH; i++)
                 {
                     if (opBytReadBuffer[i] != opBytVerifyBuffer[i])
                     {
@@ -552,17 +552,17 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 //FS Preparation
                 dataSlice.Data[0] = 0;
-                dataSlice.Data[5104] = 0xFF;
-                dataSlice.Data[5105] = 0xFF;
-                dataSlice.Data[5106] = 0xFF;
-                dataSlice.Data[5119] = 0xFF;
+                dataSlice.Data[Rh850Rv40FConst.ICU_S_OFFSET] = 0xFF;
+                dataSlice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] = 0xFF;
+                dataSlice.Data[Rh850Rv40FConst.SPD_OFFSET] = 0xFF;
+                dataSlice.Data[Rh850Rv40FConst.IDSEL_OFFSET] = 0xFF;
 
                 // This clears 72..103 before the OPBT readback. The readback then overwrites
                 // 72..103 (OPBT2 and OPBT3 occupy 72..103), so the prefill only matters if that
                 // readback fails partway.
                 for (int j = 0; j < 32; j++)
                 {
-                    dataSlice.Data[72 + j] = 0xFF;
+                    dataSlice.Data[Rh850Rv40FConst.OPBT8_OFFSET + j] = 0xFF;
                 }
 
                 //OPBT0 to OPBT3
@@ -578,26 +578,26 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
                     }
 
-                    Array.Copy(buffer, 0, dataSlice.Data, 40 + i * 16, 16);
+                    Array.Copy(buffer, 0, dataSlice.Data, Rh850Rv40FConst.OPBT_OFFSET + i * 16, 16);
                 }
 
                 //Option bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, buffer, 98);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, buffer, Rh850Rv40FConst.LB_LENGTH);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
                 }
 
-                Array.Copy(buffer, 0, dataSlice.Data, 4096, 98);
+                Array.Copy(buffer, 0, dataSlice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH);
 
                 //OTP bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, 100, false, buffer, 98);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, 100, false, buffer, Rh850Rv40FConst.LB_LENGTH);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
                 }
 
-                Array.Copy(buffer, 0, dataSlice.Data, 4352, 98);
+                Array.Copy(buffer, 0, dataSlice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH);
 
                 //ID authentication mode of the device can be protected or not.
                 if (_deviceData.ProtectionMode == IdAuthMode.CmdProt)
@@ -621,7 +621,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
                     }
 
-                    Array.Copy(buffer, 0, dataSlice.Data, 4608, 96);
+                    Array.Copy(buffer, 0, dataSlice.Data, Rh850Rv40FConst.ID_OFFSET, 96);
 
                 }
 
@@ -633,7 +633,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // 0xFF default.
                     if (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                     {
-                        dataSlice.Data[5104] = 0;
+                        dataSlice.Data[Rh850Rv40FConst.ICU_S_OFFSET] = 0;
                     }
                 }
 

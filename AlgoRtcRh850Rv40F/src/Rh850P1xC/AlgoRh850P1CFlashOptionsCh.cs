@@ -89,7 +89,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId}: Entering BeginWrite (Program): start addr {_deviceStartAddress:X}, length {_inputDataLength:X}");
 
                 ////Device Code Flash Security Bits
-                for (uint i = 0; i < 192; i += 16)
+                for (uint i = 0; i < Rh850P1CConst.CFG_DATA_SIZE_IN_CH; i += 16)
                 {
                     // Each security bits command takes a 4-byte big-endian address followed by 16
                     // data bytes. The loop covers 12 blocks at addresses 0x40 to 0xF0, taken from
@@ -97,10 +97,10 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     inputData[0] = 0x00;
                     inputData[1] = 0x00;
                     inputData[2] = 0x00;
-                    inputData[3] = (byte)(0x40 + i);
+                    inputData[3] = (byte)(Rh850P1CConst.CFG_DATA_OFFSET_IN_CH + i);
 
                     // Address 70h/80h are not writable, but the bits should be cleared (and verified) once fully programmed
-                    if ((inputData[3] == 0x70 || inputData[3] == 0x80) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (64 + i), 16))
+                    if ((inputData[3] == 0x70 || inputData[3] == 0x80) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (Rh850P1CConst.CFG_DATA_OFFSET_IN_CH + i), 16))
                     {
                         // A blank block at 0x70 or 0x80 is skipped so nothing is sent for it.
                         // Non-blank data at those addresses is still written.
@@ -120,7 +120,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                     // For example, i = 32 gives address 0x60 and copies image bytes 96 to 111 into
                     // buffer positions 4 to 19.
-                    Array.Copy(slice.Data, 64 + i, inputData, 4, 16);
+                    Array.Copy(slice.Data, Rh850P1CConst.CFG_DATA_OFFSET_IN_CH + i, inputData, Rh850Rv40FConst.ADDRESS_PRM_LENGTH, 16);
 
                     var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
                             AlgoSerialDesignRh850Rv40F.DeviceCommands.CONFIG_WRITE_CMD, inputData, 
@@ -135,13 +135,13 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 // OTP lock bits
-                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 8192, 98))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850P1CConst.LBF_OFFSET_IN_CH, Rh850Rv40FConst.LB_LENGTH))
                 {
                     // The lock bits are sent only when their 98 image bytes are not blank, so an
                     // all-blank image leaves the device untouched. This copy overwrites the whole
                     // buffer, including the address bytes set by the loop.
-                    Array.Copy(slice.Data, 8192, inputData, 0, 98);
-                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, 98, 1000);
+                    Array.Copy(slice.Data, Rh850P1CConst.LBF_OFFSET_IN_CH, inputData, 0, Rh850Rv40FConst.LB_LENGTH);
+                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, 1000);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -149,13 +149,13 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 // OTP settings        
-                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 4096, 98))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850P1CConst.OTPF_OFFSET_IN_CH, Rh850Rv40FConst.LB_LENGTH))
                 {
                     // The OTP settings are programmed after the lock bits and only when their
                     // image bytes are not blank. The same 98-byte buffer is reused here.
-                    Array.Copy(slice.Data, 4096, inputData, 0, 98);
+                    Array.Copy(slice.Data, Rh850P1CConst.OTPF_OFFSET_IN_CH, inputData, 0, Rh850Rv40FConst.LB_LENGTH);
 
-                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, 98, 1000);
+                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, 1000);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -247,15 +247,15 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
 
                 ////Device Code Flash Security Bits
-                for (uint i = 0; i < 192; i += 16)
+                for (uint i = 0; i < Rh850P1CConst.CFG_DATA_SIZE_IN_CH; i += 16)
                 {
                     inputData[0] = 0x00;
                     inputData[1] = 0x00;
                     inputData[2] = 0x00;
-                    inputData[3] = (byte)(0x40 + i);
+                    inputData[3] = (byte)(Rh850P1CConst.CFG_DATA_OFFSET_IN_CH + i);
 
                     // Address 70h/80h are not writable, but the bits should be cleared (and verified) once fully programmed
-                    if ((inputData[3] == 0x70 || inputData[3] == 0x80) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (64 + i), 16))
+                    if ((inputData[3] == 0x70 || inputData[3] == 0x80) && Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, (Rh850P1CConst.CFG_DATA_OFFSET_IN_CH + i), 16))
                     {
                         // This skip rule matches the program step, so a skipped blank block at
                         // 0x70 or 0x80 is also not verified.
@@ -268,7 +268,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         continue;
                     }
 
-                    Array.Copy(slice.Data, 64 + i, inputData, 4, 16);
+                    Array.Copy(slice.Data, Rh850P1CConst.CFG_DATA_OFFSET_IN_CH + i, inputData, Rh850Rv40FConst.ADDRESS_PRM_LENGTH, 16);
 
                     var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
                             AlgoSerialDesignRh850Rv40F.DeviceCommands.CONFIG_VERIFY_CMD, inputData, 
@@ -293,7 +293,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                     // The comparison covers all 98 bytes and stops at the first mismatching
                     // position, which is reported in the exception.
-                    Array.Copy(slice.Data, 8192, expData, 0, 98);
+                    Array.Copy(slice.Data, Rh850P1CConst.LBF_OFFSET_IN_CH, expData, 0, Rh850Rv40FConst.LB_LENGTH);
                     for (int i = 0; i < responseData.Length; i++)
                     {
                         if (responseData[i] != expData[i])
@@ -316,7 +316,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                     // As with the lock bits, the expected values come straight from the image at
                     // offset 4096, with no blank check.
-                    Array.Copy(slice.Data, 4096, expData, 0, 98);
+                    Array.Copy(slice.Data, Rh850P1CConst.OTPF_OFFSET_IN_CH, expData, 0, Rh850Rv40FConst.LB_LENGTH);
                     for (int i = 0; i < responseData.Length; i++)
                     {
                         if (responseData[i] != expData[i])
@@ -409,7 +409,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 // The slice data must be at least 8290 bytes long, or this copy throws.
-                Array.Copy(responseData, 0, dataSlice.Data, 8192, 98);
+                Array.Copy(responseData, 0, dataSlice.Data, Rh850P1CConst.LBF_OFFSET_IN_CH, Rh850Rv40FConst.LB_LENGTH);
 
                 response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
                 if (response.Fail)  
@@ -419,7 +419,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 // The lock bits are read before the OTP settings. If either read fails, an
                 // exception is raised and later parts of the slice are not filled.
-                Array.Copy(responseData, 0, dataSlice.Data, 4096, 98);
+                Array.Copy(responseData, 0, dataSlice.Data, Rh850P1CConst.OTPF_OFFSET_IN_CH, Rh850Rv40FConst.LB_LENGTH);
 
                 Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId}: Leaving Read Options: length {inputDataLength:X}");
             }

@@ -38,8 +38,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
         public void Run()
         {
-            const int bufLen = 72;
-            byte[] responseData = new byte[bufLen];
+            byte[] responseData = new byte[Rh850P1CConst.SIGNATURE_LENGTH];
 
             // The loop runs over the expected length, so the device data array must be at least
             // that long or indexing throws.
@@ -57,11 +56,11 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             // Signature layout: 16 name bytes, then 7 bytes for each area setup entry. Up to 8
             // entries fit in 72 bytes; more would overflow the array. Unused positions stay zero
             // and must read back as zero.
-            var expectedSignature = new byte[72];
-            System.Array.Copy(_params.DeviceName, expectedSignature, 16);
+            var expectedSignature = new byte[Rh850P1CConst.SIGNATURE_LENGTH];
+            System.Array.Copy(_params.DeviceName, expectedSignature, Rh850Rv40FConst.DEVICE_NAME_LENGTH);
             for(int i = 0; i < _params.DeviceAreaSetup.Length; i++)
             {
-                System.Array.Copy(_params.DeviceAreaSetup[i], 0, expectedSignature, 16 + i * 7, 7);
+                System.Array.Copy(_params.DeviceAreaSetup[i], 0, expectedSignature, Rh850Rv40FConst.DEVICE_NAME_LENGTH + i * Rh850Rv40FConst.DEVICE_AREA_INFO_LENGTH, Rh850Rv40FConst.DEVICE_AREA_INFO_LENGTH);
             }            
 
             var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
@@ -72,8 +71,8 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
             // The device name is stored before the comparison, so it is available in the debug
             // output even when the signature check fails.
-            this._deviceData.DeviceName = new byte[16];
-            System.Array.Copy(responseData, this._deviceData.DeviceName, 16);
+            this._deviceData.DeviceName = new byte[Rh850Rv40FConst.DEVICE_NAME_LENGTH];
+            System.Array.Copy(responseData, this._deviceData.DeviceName, Rh850Rv40FConst.DEVICE_NAME_LENGTH);
             string deviceNameText = System.Text.Encoding.ASCII.GetString(_deviceData.DeviceName);
             Rh850Rv40FHelper.WriteDebugLine($"DUT{this._params.DutId} Device Name: {deviceNameText}");
 

@@ -145,7 +145,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             byte ack = 0;
             // Reused buffer: bytes 0-3 hold the OSC frequency and 4-7 the CPU frequency for
             // FREQUENCY_SET_CMD, then byte 0 is reused as the ICU-S mode probe argument.
-            var sendData = new byte[8];
+            var sendData = new byte[Rh850Rv40FConst.FREQ_INFO_LENGTH];
 
             /* Use helper function for serial programming */
             MicroBlazeHandler.LoadByteCode(_params.AlgoSerialDesignRh850Rv40F, _fpgaApi);
@@ -219,9 +219,9 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
             // Both frequencies are packed big-endian, CPU at offset 4, giving the 8-byte parameter
             // the command expects.
             Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.CpuFrequency, ref sendData, 4);
-            var replyData = new byte[8];
+            var replyData = new byte[Rh850Rv40FConst.FREQ_INFO_LENGTH];
             response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.FREQUENCY_SET_CMD, sendData, (uint)sendData.Length,
-                AlgoConst.ResponseDefaultTimeout, true, replyData, 8);
+                AlgoConst.ResponseDefaultTimeout, true, replyData, Rh850Rv40FConst.FREQ_INFO_LENGTH);
 
             if (response.Fail)
             {
@@ -334,42 +334,42 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
         public void HandshakeWithMbCodeAtStartup()
         {
             // This first read's value is overwritten in the loop and never checked.
-            uint MbLifeSign = _fpgaApi.MBReadMemory(0x1FEC, false);
+            uint MbLifeSign = _fpgaApi.MBReadMemory(MbRegister.MB_DATA, false);
 
             for (int retry = 0; retry < 20; retry++)
             {
-                MbLifeSign = _fpgaApi.MBReadMemory(0x1FFC, false);
-                if (MbLifeSign == 0x120055AA)
+                MbLifeSign = _fpgaApi.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (MbLifeSign == MbRegister.HS_CODE1)
                 {
                     break;
                 }
             }
-            if (MbLifeSign != 0x120055AA)
+            if (MbLifeSign != MbRegister.HS_CODE1)
             {
                 throw new ViperException(ErrorCodes.HwCommError, $"Dut {_params.DutId}: RH850-RV40F-CSI MB - ByteCode did not start up. ");
             }
 
             /* Clear DONE_FLAG */
-            _fpgaApi.MBWriteMemory(0xF, 0x1FF8, false);
+            _fpgaApi.MBWriteMemory(0xF, MbRegister.MB_COMMAND_WORD, false);
             // Firmware must replace the startup signature with the acknowledge value after the
             // flag write.
             for (int retry = 0; retry < 10; retry++)
             {
-                MbLifeSign = _fpgaApi.MBReadMemory(0x1FFC, false);
-                if (MbLifeSign == 0x6700AA55)
+                MbLifeSign = _fpgaApi.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (MbLifeSign == MbRegister.HS_CODE2)
                 {
                     break;
                 }
             }
-            if (MbLifeSign != 0x6700AA55)
+            if (MbLifeSign != MbRegister.HS_CODE2)
             {
                 throw new ViperException(ErrorCodes.HwCommError, $"Dut {_params.DutId}: RH850-RV40F-CSI MB - ByteCode did not react to first initial handshake. ");
             }
             /* Exit first branch for one handshake back */
-            _fpgaApi.MBWriteMemory(0x0, 0x1FF8, false);
+            _fpgaApi.MBWriteMemory(0x0, MbRegister.MB_COMMAND_WORD, false);
 
             // The value read here is not used.
-            MbLifeSign = _fpgaApi.MBReadMemory(0x1FFC, false);
+            MbLifeSign = _fpgaApi.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
         }
 
 

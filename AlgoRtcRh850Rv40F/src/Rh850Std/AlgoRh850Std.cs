@@ -178,12 +178,12 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
         {
             // Index k here lines up with DeviceAreaSetup[k] and with the erase loop. Both arrays
             // must stay six long and in the same order.
-            DeviceAreaStartAddress = new long[6];
+            DeviceAreaStartAddress = new long[Rh850Rv40FConst.DEVICE_AREA_COUNT];
             DeviceAreaStartAddress[0] = 0;
             DeviceAreaStartAddress[1] = 0x10000;
             DeviceAreaStartAddress[2] = 0;
             DeviceAreaStartAddress[3] = 0x800000;
-            DeviceAreaStartAddress[4] = 0x1000000;
+            DeviceAreaStartAddress[4] = Rh850Rv40FConst.USER_BOOT_START_ADDR;
             DeviceAreaStartAddress[5] = 0xFF200000;
 
             // create simpler device setup data for communication and region definitons (checker)
@@ -213,7 +213,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             // verify whether the correct algo of the Rh850Rv40F group has been selected
 
             // bits 7-4 are identical for all Rh850RV40F
-            if ((Rv40FParms.DeviceType[0] & 0xf0) != 0x10)
+            if ((Rv40FParms.DeviceType[0] & Rh850Rv40FConst.DEVICE_TYPE1_DEVICE_CODE_MSK) != 0x10)
             {
                 throw new ViperException(ErrorCodes.SystemError,
                     $"Device Type 0x{Rv40FParms.DeviceType[0]:X2} not supported (it is not an RH850 device)!");
@@ -221,7 +221,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             // verify whether this is an 1st gen (C1,D1,E1, F1x) device
             // 1st generation algo requires Boot Revision bits 7-4 === 0000b
-            if ((Rv40FParms.DeviceType[1] & 0xf0) != 0x00)
+            if ((Rv40FParms.DeviceType[1] & Rh850Rv40FConst.DEVICE_TYPE2_BOOT_REV_MSK) != 0x00)
             {
                 throw new ViperException(ErrorCodes.SystemError,
                     $"Boot Revision of 0x{Rv40FParms.DeviceType[1]:X2} belongs to Rh850P1xC algo-branch! Fix the setup!!!");
@@ -229,7 +229,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             // bit 0 (ICU-S Slave) in Device Setup (Device Category) byte
             // Device Category (Device Type [6]) = | x | Flash Security | Flash Options | ICU-S Slave | ICU-M
-            if ((Rv40FParms.DeviceType[6] & 0x01) == 0x01)
+            if ((Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUS_1K_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUS_1K_MSK)
             {
                 // resp. 1k block of ICU-S flash memory is used
                 Rv40FParms.SupportsIcuSlaveFunction = true;
@@ -237,11 +237,11 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             }
 
             // bit 1 (ICU-M) in Device Type byte
-            if ((Rv40FParms.DeviceType[6] & 0x02) == 0x02)
+            if ((Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUM_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUM_MSK)
                 Rv40FParms.SupportsIcuMasterFunction = true;
 
             // bit 2 (2k block is available)
-            if ((Rv40FParms.DeviceType[6] & 0x04) == 0x04)
+            if ((Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUS_2K_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUS_2K_MSK)
             {
                 Rv40FParms.SupportsIcuSlaveFunction = true;
                 Rv40FParms.IcuSlaveAreaSize = 0x0800;
@@ -250,13 +250,13 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             // bit 3 (ICU Slave option byte) in Device Type byte
             // ICU-S mode: explicit (values carried as parameter of the CMD_PROGRAM_ICU_S_AREA 
             //                                      and CMD_VERIFY_ICU_S_AREA commands)
-            if ((Rv40FParms.DeviceType[6] & 0x08) == 0x08)
+            if ((Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUS_OPT_CMD_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUS_OPT_CMD_MSK)
             {
                 Rv40FParms.IcuSlaveOptionByCommand = true;
             }
 
             // bit 5 --> ICU-S Area Erasable
-            if ((Rv40FParms.DeviceType[6] & 0x20) == 0x20)
+            if ((Rv40FParms.DeviceType[6] & Rh850Rv40FConst.DEVICE_TYPE7_ICUS_NO_ERASE_CMD_MSK) == Rh850Rv40FConst.DEVICE_TYPE7_ICUS_NO_ERASE_CMD_MSK)
             {
                 Rv40FParms.IcuSlaveAreaErasable = false;
             }
@@ -391,7 +391,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             // Flash Options is always added last. ConstructOperationQueue relies on this order,
             // treating the last enabled region index as this one.
-            FlashOptions = new AlgoRh850StdFlashOptions("Flash Options", 0x00F00000, 0x01, 0x1400, readonlyarea, FpgaApi, Rv40FParms, AlgoRh850Rv40FData);
+            FlashOptions = new AlgoRh850StdFlashOptions("Flash Options", Rh850Rv40FConst.CFG_AREA_START_IN_IMAGE, 0x01, Rh850Rv40FConst.CFG_AREA_SIZE, readonlyarea, FpgaApi, Rv40FParms, AlgoRh850Rv40FData);
             MemoryRegions.Add(FlashOptions);
         }
 
@@ -412,18 +412,18 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 // The buffer matches the Flash Options region length of 0x1400. The last data
                 // range's stream is positioned at the option-area address, so absolute addresses
                 // act as stream offsets.
-                var buf = new byte[0x1400];
+                var buf = new byte[Rh850Rv40FConst.CFG_AREA_SIZE];
 
                 int lastDataRangeIndex = MemoryRanges.Count - 1;
                 var sourceStream = MemoryRanges[lastDataRangeIndex].UserDataStream;
                 if (sourceStream != null)
                 {
                     using BinaryReader br = new BinaryReader(sourceStream, System.Text.Encoding.UTF8, true);
-                    sourceStream.Position = 0x00F00000;                 // area address, hardcoded is consistent with area query from device
+                    sourceStream.Position = Rh850Rv40FConst.CFG_AREA_START_IN_IMAGE;                 // area address, hardcoded is consistent with area query from device
                     _ = br.Read(buf);
 
                     // if any value different from 0xff is found, the ICU-S Function has been set.
-                    if (buf[5104] != 0xFF)                       // address FF18_DFD8
+                    if (buf[Rh850Rv40FConst.ICU_S_OFFSET] != 0xFF)                       // address FF18_DFD8
                         IcuSlaveFunctionSelectedByCustomer = true;
                 }
             }
@@ -468,7 +468,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 {
                     // A JobBceProcessEnum value of 1 requests an erase before blank check. The
                     // erase runs in the group runspace, ahead of the per-region checks.
-                    if (Convert.ToInt32(JobBceProcessEnum) == 0x01)
+                    if (Convert.ToInt32(JobBceProcessEnum) == (int)JobBceProcessErase.EraseOnly)
                     {
                         queue.Enqueue(new DriverOperation(DriverOperationType.RunOperationInGroupRunspace, EraseOperation));
                     }

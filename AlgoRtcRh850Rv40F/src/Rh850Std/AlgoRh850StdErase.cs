@@ -88,7 +88,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             uint sizeOfBlock = 0;
             var highestAddressPassed = false;
 
-            byte[] cmdParams = new byte[4];
+            byte[] cmdParams = new byte[Rh850Rv40FConst.ADDRESS_PRM_LENGTH];
 
             AlgoPhy.MbApiResponse rsp;
 
@@ -122,7 +122,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         Rh850Rv40FHelper.ByteArrayFromUintBigEndian(startaddr, ref cmdParams);
                         // Each block start is sent big-endian in the 4-byte parameter with a 10 s
                         // timeout. Any failure aborts the whole erase, naming the block address.
-                        rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, cmdParams, 4, 10000, false, null, 0);
+                        rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, cmdParams, Rh850Rv40FConst.ADDRESS_PRM_LENGTH, 10000, false, null, 0);
                         if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString} Blockstart=0x{startaddr:X8}");
 
                         // increase start address ("pointer") to the next block

@@ -34,7 +34,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             // Only bits 7..5 of the protection byte may be set; for example 0xE0 passes and 0xE1
             // is rejected.
-            if ( (protByte & 0x1F) != 0)
+            if ( (protByte & Rh850Rv40FConst.PROT_BYTE_RESERVED_MSK) != 0)
             {
                 errors.Add(new DriverValidationError(200,
                     $"Invalid value in Protection Byte (=0x{protByte:X2}). Bits 4..0 are reserved and should be left 0."));
@@ -82,7 +82,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             {
                 // One 98-byte scratch buffer is shared by every step; 98 is the largest block
                 // sent, the lock-bit and OTP data. Each step overwrites only its leading bytes.
-                byte[] inputData = new byte[98]; // local data array
+                byte[] inputData = new byte[Rh850Rv40FConst.LB_LENGTH]; // local data array
                 // Length and start address are used only in the debug trace; the offsets used
                 // below are fixed positions within the slice image.
                 _inputDataLength = (UInt32) (slice.NumberOfSlices * SliceSize);
@@ -92,22 +92,22 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
 
                 // 1. Option bytes
-                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 40, 32))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850Rv40FConst.OPBT_OFFSET, 32))
                 {
-                    Array.Copy(slice.Data, 40, inputData, 0, 32);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OPBT_OFFSET, inputData, 0, 32);
                     var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_SET_CMD, inputData, 32, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
                 // 2. IdCode 
-                Rh850Rv40FHelper.WriteDebugLine($" ID_AUTH_OFFSET: 0x{slice.Data[5105]:X2}");
+                Rh850Rv40FHelper.WriteDebugLine($" ID_AUTH_OFFSET: 0x{slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET]:X2}");
                 // Offset 5105 is the ID authentication mode byte; 0xFF selects ID-code protection,
                 // so only then are the 16 ID-code bytes at 4608 and the protection byte
                 // programmed.
-                if (slice.Data[5105] == 0xFF)  // ICAU feature present & selection is 0xFF (Protection via ID code)
+                if (slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] == 0xFF)  // ICAU feature present & selection is 0xFF (Protection via ID code)
                 {
-                    Array.Copy(slice.Data, 4608, inputData, 0, 16); // set single APARAM setting in there
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_SET_CMD, inputData, 16, 1000, false, null);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, inputData, 0, Rh850Rv40FConst.ID_CODE_LENGTH); // set single APARAM setting in there
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_SET_CMD, inputData, Rh850Rv40FConst.ID_CODE_LENGTH, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
 
                     // Protection Byte
@@ -125,31 +125,31 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 }
 
                 // 4. ICAU Selection
-                if (slice.Data[5105] == 0) // ICAU feature present & ICAU flag programmed in case of ICAU selection
+                if (slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] == 0) // ICAU feature present & ICAU flag programmed in case of ICAU selection
                 {
-                    Array.Copy(slice.Data, 4608, inputData, 0, 16); // set single APARAM setting in there
+                    Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, inputData, 0, Rh850Rv40FConst.ID_CODE_LENGTH); // set single APARAM setting in there
                     var response =
                         _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTH_SET_CMD, inputData,
-                            16, 1000, false, null);
+                            Rh850Rv40FConst.ID_CODE_LENGTH, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
 
                 // 3. LockBit (only for RAM based API, since the flash is disabled during flash programming)
-                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 4096, 98))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH))
                 {
-                    Array.Copy(slice.Data, 4096, inputData, 0, 98);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, inputData, 0, Rh850Rv40FConst.LB_LENGTH);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, 98, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
                 // 4. OTP settings
-                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 4352, 98))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH))
                 {
-                    Array.Copy(slice.Data, 4352, inputData, 0, 98);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, inputData, 0, Rh850Rv40FConst.LB_LENGTH);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, 98, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
 
                 }
@@ -159,25 +159,25 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 if (_params.SupportsIcuMasterFunction)
                 {
                     // 6.1 ICU-Flags
-                    Array.Copy(slice.Data, 88, inputData, 0, 4);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OPBT12_OFFSET, inputData, 0, Rh850Rv40FConst.OPBT_LENGTH);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION1_SET_CMD, inputData, 4, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION1_SET_CMD, inputData, Rh850Rv40FConst.OPBT_LENGTH, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     
                     // 6.2 ICU-S master initialization:
                     inputData[0] = ((slice.Data[75] & 0xF0) == 0x00) ? (byte) 0x00 : (byte) 0xFF; // selection of enablemask2 from EEPROM
-                    Array.Copy(slice.Data, 80, inputData, 1, 4); // DAP
-                    Array.Copy(slice.Data, 84, inputData, 5, 4); // DIP
-                    Array.Copy(slice.Data, 76, inputData, 9, 4); // EN1
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OPBT10_OFFSET, inputData, 1, Rh850Rv40FConst.OPBT_LENGTH); // DAP
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OPBT11_OFFSET, inputData, 5, Rh850Rv40FConst.OPBT_LENGTH); // DIP
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OPBT9_OFFSET, inputData, 9, Rh850Rv40FConst.OPBT_LENGTH); // EN1
                     inputData[13] = ((slice.Data[74] & 0xF0) == 0x00) ? (byte) 0x00 : (byte) 0xFF; // selection of enablemask2 from EEPROM
                     inputData[14] = ((slice.Data[73] & 0xF0) == 0x00) ? (byte) 0x00 : (byte) 0xFF; // selection of enablemask2 from EEPROM
 
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION2_SET_CMD, inputData, 15, 1000, false, null);
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION2_SET_CMD, inputData, Rh850Rv40FConst.EXTENDED_OPTION2_SET_CMD_PRM_LENGTH, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
                 // 7.1. ICU-S selection 
-                Rh850Rv40FHelper.WriteDebugLine($" ICU_S select: 0x{slice.Data[5104]:X2}");
+                Rh850Rv40FHelper.WriteDebugLine($" ICU_S select: 0x{slice.Data[Rh850Rv40FConst.ICU_S_OFFSET]:X2}");
                 // Slave-area setup runs only when the part supports ICU-S, the device reports its
                 // slave mode as Invalid and the job selected ICU-S. A device already in Valid mode
                 // is left untouched here.
@@ -217,9 +217,9 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     {
                         // In command mode the 4 bytes at offset 76 choose the slave mode before
                         // slave mode is started.
-                        Array.Copy(slice.Data, 76, inputData, 0, 4);
+                        Array.Copy(slice.Data, Rh850Rv40FConst.OPBT9_OFFSET, inputData, 0, Rh850Rv40FConst.OPBT_LENGTH);
 
-                        var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_OPTION_SET_CMD, inputData, 4, 1000, false, null);
+                        var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_OPTION_SET_CMD, inputData, Rh850Rv40FConst.OPBT_LENGTH, 1000, false, null);
                         if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     }
 
@@ -231,10 +231,10 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
 
                 // 5. Serial (boot mode) programming: Disable it when yes is selected
-                Rh850Rv40FHelper.WriteDebugLine($" SPD_OFFSET: 0x{slice.Data[5106]:X2}");
+                Rh850Rv40FHelper.WriteDebugLine($" SPD_OFFSET: 0x{slice.Data[Rh850Rv40FConst.SPD_OFFSET]:X2}");
                 // Serial boot is disabled last because it only runs when byte 5106 is 0x00; any
                 // earlier step that throws leaves serial programming available.
-                if (slice.Data[5106] == 0)
+                if (slice.Data[Rh850Rv40FConst.SPD_OFFSET] == 0)
                 {
                     var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.SP_DISABLE_CMD, null, 0, 1000, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
@@ -318,8 +318,8 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             public void BeginWrite(IMultiSlice slice)
             {
                 MbApiResponse response;
-                byte[] resultData = new byte[98];
-                byte[] sliceData = new byte[98];
+                byte[] resultData = new byte[Rh850Rv40FConst.LB_LENGTH];
+                byte[] sliceData = new byte[Rh850Rv40FConst.LB_LENGTH];
 
                 _inputDataLength = (UInt32)(slice.NumberOfSlices * SliceSize);
                 _deviceStartAddress = (UInt32)(slice.SliceOffset * SliceSize);
@@ -328,14 +328,14 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
 
                 // Option byte
-                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, 40, 32))
+                if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850Rv40FConst.OPBT_OFFSET, 32))
                 {
                     // The option bytes are read back only when the image holds non-blank data
                     // there, which mirrors the condition used when programming.
                     response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_GET_CMD, null, 0, 100, false,
                         resultData, 32);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
-                    Array.Copy(slice.Data, 40, sliceData, 0, 32);
+                    Array.Copy(slice.Data, Rh850Rv40FConst.OPBT_OFFSET, sliceData, 0, 32);
 
                     // Compare the values
                     for (int i = 0; i < 32; i++)
@@ -347,19 +347,19 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     }
                 }
 
-                if (slice.Data[5105] == 0xFF) // ICAU present & ICAU feature selected (by device ID code)
+                if (slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] == 0xFF) // ICAU present & ICAU feature selected (by device ID code)
                 {
                     // Bit 7 of the device's protection byte marks command protection; the ID code
                     // is only read back and compared when that bit is clear.
-                    if ((_deviceData.ProtectionByte & 0x80) == 0x00) // We do not have command protection - authentication via device ID!
+                    if ((_deviceData.ProtectionByte & Rh850Rv40FConst.PROT_BYTE_READPROT_MSK) == 0x00) // We do not have command protection - authentication via device ID!
                     {
                         // Read ID code, compare it and return an error if not matching!
                         var idCodeResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false,
-                            resultData, 16);
+                            resultData, Rh850Rv40FConst.ID_CODE_LENGTH);
                         if (idCodeResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {idCodeResponse.ResponseString}");
-                        Array.Copy(slice.Data, 4608, sliceData, 0, 16);
+                        Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, sliceData, 0, Rh850Rv40FConst.ID_CODE_LENGTH);
                         // Compare the values
-                        for (int i = 0; i < 16; i++)
+                        for (int i = 0; i < Rh850Rv40FConst.ID_CODE_LENGTH; i++)
                         {
                             if (resultData[i] != sliceData[i])
                                 throw new ViperExceptions.ViperException(ErrorCodes.ApiFseqDeviceFlashVerifyFailed,
@@ -400,11 +400,11 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
                 // Lock Bits
                 response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false,
-                    resultData, 98);
+                    resultData, Rh850Rv40FConst.LB_LENGTH);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
-                Array.Copy(slice.Data, 4096, sliceData, 0, 98);
+                Array.Copy(slice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, sliceData, 0, Rh850Rv40FConst.LB_LENGTH);
                 // Compare the values
-                for (int i = 0; i < 98; i++)
+                for (int i = 0; i < Rh850Rv40FConst.LB_LENGTH; i++)
                 {
                     if (resultData[i] != sliceData[i])
                         throw new ViperExceptions.ViperException(ErrorCodes.ApiFseqDeviceFlashVerifyFailed,
@@ -415,11 +415,11 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
                 // OTP
                 response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false,
-                    resultData, 98);
+                    resultData, Rh850Rv40FConst.LB_LENGTH);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
-                Array.Copy(slice.Data, 4352, sliceData, 0, 98);
+                Array.Copy(slice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, sliceData, 0, Rh850Rv40FConst.LB_LENGTH);
                 // Compare the values
-                for (int i = 0; i < 98; i++)
+                for (int i = 0; i < Rh850Rv40FConst.LB_LENGTH; i++)
                 {
                     if (resultData[i] != sliceData[i])
                         throw new ViperExceptions.ViperException(ErrorCodes.ApiFseqDeviceFlashVerifyFailed,
@@ -515,44 +515,44 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             ProtectionByte = new ImageSpecialFeature(protByte, memoryMapOffset + 0x00, 1);
 
             //40 OPBT0-15
-            Opbt0 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 0 * 4, 4);
-            Opbt1 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 1 * 4, 4);
-            Opbt2 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 2 * 4, 4);
-            Opbt3 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 3 * 4, 4);
-            Opbt4 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 4 * 4, 4);
-            Opbt5 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 5 * 4, 4);
-            Opbt6 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 6 * 4, 4);
-            Opbt7 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 7 * 4, 4);
-            Opbt8 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 8 * 4, 4);
-            Opbt9 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 9 * 4, 4);
-            Opbt10 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 10 * 4, 4);
-            Opbt11 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 11 * 4, 4);
-            Opbt12 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 12 * 4, 4);
-            Opbt13 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 13 * 4, 4);
-            Opbt14 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 14 * 4, 4);
-            Opbt15 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + 0x28 + 15 * 4, 4);
+            Opbt0 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT0_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt1 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT1_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt2 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT2_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt3 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT3_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt4 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT4_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt5 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT5_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt6 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT6_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt7 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT7_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt8 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT8_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt9 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT9_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt10 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT10_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt11 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT11_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt12 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT12_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt13 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT13_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt14 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT14_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
+            Opbt15 = new ImageSpecialFeature(0xFFFFFFFF,  memoryMapOffset + Rh850Rv40FConst.OPBT15_OFFSET, Rh850Rv40FConst.OPBT_LENGTH);
 
             // 5105 IdAuthModeSelection/IdAuthCmdModeSelection
             byte[] settingDefault = new byte[] {0xFF};
 
 
-            IdAuthenticationModeSelection = new ImageSpecialFeature(settingDefault, memoryMapOffset + 5105, 1);
+            IdAuthenticationModeSelection = new ImageSpecialFeature(settingDefault, memoryMapOffset + Rh850Rv40FConst.ID_AUTH_OFFSET, 1);
 
             // 5119 IdSelection/IdSelection
-            IdSelection = new ImageSpecialFeature(settingDefault, memoryMapOffset + 5119, 1);
+            IdSelection = new ImageSpecialFeature(settingDefault, memoryMapOffset + Rh850Rv40FConst.IDSEL_OFFSET, 1);
 
             // 4608 Authentication code IdCode
-            Byte[] idCode = new byte[16];
+            Byte[] idCode = new byte[Rh850Rv40FConst.ID_CODE_LENGTH];
             for (int i = 0; i < idCode.Length; i++) idCode[i] = 0xFF;
             // Value needs to be reversed since the first byte of the input byte array needs to be present 
             // at the highest address. IdCode[0] needs to go to offset 4623.
-            IdCode = new ImageSpecialFeatureReversedByteArray(idCode, memoryMapOffset + 4608, 16);
+            IdCode = new ImageSpecialFeatureReversedByteArray(idCode, memoryMapOffset + Rh850Rv40FConst.ID_OFFSET, Rh850Rv40FConst.ID_CODE_LENGTH);
 
             // 5104 ICU_S
-            SetIcusOptionSelection = new ImageSpecialFeature(settingDefault, memoryMapOffset + 5104, 1);
+            SetIcusOptionSelection = new ImageSpecialFeature(settingDefault, memoryMapOffset + Rh850Rv40FConst.ICU_S_OFFSET, 1);
 
             // 5106 SetSerialProgMode
-            DisableSerialProgModeSelection = new ImageSpecialFeature(settingDefault, memoryMapOffset + 5106, 1);
+            DisableSerialProgModeSelection = new ImageSpecialFeature(settingDefault, memoryMapOffset + Rh850Rv40FConst.SPD_OFFSET, 1);
 
             // Add Operations
             Operations.Add(new AlgoRh850Rv40FWriteFlashOptions(api, Rv40Params, deviceData, sliceSizeBytes));
@@ -588,7 +588,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             public void Read(IMultiSlice dataSlice)
             {
-                byte[] resultData = new byte[98];
+                byte[] resultData = new byte[Rh850Rv40FConst.LB_LENGTH];
 
                 UInt32 readDataLength = (UInt32) (dataSlice.NumberOfSlices * SliceSize);
 
@@ -598,31 +598,31 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
                 // Default settings
                 dataSlice.Data[0] = 0x00; // Protection Byte
-                dataSlice.Data[5104] = 0xFF; // ICU-S selection
-                dataSlice.Data[5105] = 0xFF; // IdOperation & IdAuthModeSelection
-                dataSlice.Data[5106] = 0xFF; // Serial Programming selection
-                dataSlice.Data[5119] = 0xFF; // ID Authentication Code
+                dataSlice.Data[Rh850Rv40FConst.ICU_S_OFFSET] = 0xFF; // ICU-S selection
+                dataSlice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] = 0xFF; // IdOperation & IdAuthModeSelection
+                dataSlice.Data[Rh850Rv40FConst.SPD_OFFSET] = 0xFF; // Serial Programming selection
+                dataSlice.Data[Rh850Rv40FConst.IDSEL_OFFSET] = 0xFF; // ID Authentication Code
 
                 //0x0030 ON ;management mask
                 for (int i = 0; i < 32; i++)
                 {
-                    dataSlice.Data[40 + 32 + i] = 0xFF; // algo managements mask
+                    dataSlice.Data[Rh850Rv40FConst.OPBT_OFFSET + 32 + i] = 0xFF; // algo managements mask
                 }
 
                 // 1. Optionbyte
                 var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_GET_CMD, null, 0, 100, false, resultData, 32);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
-                Array.Copy(resultData, 0, dataSlice.Data, 40, 32);
+                Array.Copy(resultData, 0, dataSlice.Data, Rh850Rv40FConst.OPBT_OFFSET, 32);
 
                 // 2. Lockbit
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, resultData, 98);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, resultData, Rh850Rv40FConst.LB_LENGTH);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
-                Array.Copy(resultData, 0, dataSlice.Data, 4096, 98);
+                Array.Copy(resultData, 0, dataSlice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH);
 
                 // 3. OTP
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, resultData, 98);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, resultData, Rh850Rv40FConst.LB_LENGTH);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
-                Array.Copy(resultData, 0, dataSlice.Data, 4352, 98);
+                Array.Copy(resultData, 0, dataSlice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH);
 
                 // 4. Protection byte
                 // only if not blank 
@@ -636,9 +636,9 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
                     // 5. ID code
                     response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false,
-                        resultData, 16);
+                        resultData, Rh850Rv40FConst.ID_CODE_LENGTH);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
-                    Array.Copy(resultData, 0, dataSlice.Data, 4608, 16);
+                    Array.Copy(resultData, 0, dataSlice.Data, Rh850Rv40FConst.ID_OFFSET, Rh850Rv40FConst.ID_CODE_LENGTH);
                 }
 
                 // More logic for ICU-S based parts
@@ -648,7 +648,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     if (_deviceData.IcuSlaveMode == IcuSlaveMode.Valid)
                     {
                         // 5104 ICU_S
-                        dataSlice.Data[5104] = 0x00;
+                        dataSlice.Data[Rh850Rv40FConst.ICU_S_OFFSET] = 0x00;
                     }
                 }
 

@@ -73,7 +73,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
         public void Run()
         {
             // Verify device type
-            for (int loop = 0; loop < 8; loop++)
+            for (int loop = 0; loop < Rh850Rv40FConst.DEVICE_TYPE_CODE_LENGTH; loop++)
             {
                 // Only the first 8 bytes are compared, although initialization reads 24; the
                 // remaining bytes hold the oscillator and CPU frequency ranges.
@@ -86,32 +86,32 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             }
 
             // Check device signature
-            byte[] expectedDeviceSignature = new byte[58];
+            byte[] expectedDeviceSignature = new byte[Rh850Rv40FConst.SIGNATURE_LENGTH];
             // The reference signature is 58 bytes: 16 bytes of device name followed by six 7-byte
             // area setups (16 + 6 * 7 = 58).
-            Array.Copy(_params.DeviceName, expectedDeviceSignature, 16);
-            for (int loop = 0; loop < 6; loop++)
+            Array.Copy(_params.DeviceName, expectedDeviceSignature, Rh850Rv40FConst.DEVICE_NAME_LENGTH);
+            for (int loop = 0; loop < Rh850Rv40FConst.DEVICE_AREA_COUNT; loop++)
             {
-                Array.Copy(_params.DeviceAreaSetup[loop], 0, expectedDeviceSignature, 16 + loop * 7, 7);
+                Array.Copy(_params.DeviceAreaSetup[loop], 0, expectedDeviceSignature, Rh850Rv40FConst.DEVICE_NAME_LENGTH + loop * Rh850Rv40FConst.DEVICE_AREA_INFO_LENGTH, Rh850Rv40FConst.DEVICE_AREA_INFO_LENGTH);
             }
 
-            byte[] actualDeviceSignature = new byte[58];
+            byte[] actualDeviceSignature = new byte[Rh850Rv40FConst.SIGNATURE_LENGTH];
             // The RD response fills the 58-byte buffer in the same layout as the reference built
             // above.
-            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, actualDeviceSignature, 58);
+            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, actualDeviceSignature, Rh850Rv40FConst.SIGNATURE_LENGTH);
             if (mbResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
-            _deviceData.DeviceName = new byte[16];
+            _deviceData.DeviceName = new byte[Rh850Rv40FConst.DEVICE_NAME_LENGTH];
             // The first 16 response bytes are kept as the device name before the comparison, so
             // they are logged even when the check then fails.
-            Array.Copy(actualDeviceSignature, _deviceData.DeviceName, 16);
+            Array.Copy(actualDeviceSignature, _deviceData.DeviceName, Rh850Rv40FConst.DEVICE_NAME_LENGTH);
 
             // Device name is given as ASCII string
             string devName = System.Text.Encoding.ASCII.GetString(_deviceData.DeviceName);
 
             Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} Device Name: {devName}");
 
-            for (int loop = 0; loop < 58; loop++)
+            for (int loop = 0; loop < Rh850Rv40FConst.SIGNATURE_LENGTH; loop++)
             {
                 if (actualDeviceSignature[loop] != expectedDeviceSignature[loop])
                 {

@@ -75,7 +75,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             // Receives the acknowledge byte from InitializeDevice; 0xC1 is the only value accepted
             // as a live device.
             byte ack = 0;
-            byte[] txBuf = new byte[8];
+            byte[] txBuf = new byte[Rh850Rv40FConst.FREQ_INFO_LENGTH];
 
             // Load byte code
             MicroBlazeHandler.LoadByteCode(_params.AlgoSerialDesignRh850Rv40F, _fpgaApi);
@@ -103,8 +103,8 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             }
 
             // Read the PE ver. command. This command reads the type information (eight bytes) that identifies the device.
-            _deviceData.DeviceType = new byte[24];
-            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.DEVICE_TYPE_GET_CMD, null, 0, 100, true, _deviceData.DeviceType, 24);
+            _deviceData.DeviceType = new byte[Rh850Rv40FConst.DEVICE_TYPE_LENGTH];
+            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.DEVICE_TYPE_GET_CMD, null, 0, 100, true, _deviceData.DeviceType, Rh850Rv40FConst.DEVICE_TYPE_LENGTH);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             Logger.Info($"DUT{_params.DutId} Device type: {Rh850Rv40FHelper.ConvertByteArrayToString(_deviceData.DeviceType, ",0x")}");
@@ -116,8 +116,8 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.OscFrequency, ref txBuf, 0);
             Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.CpuFrequency, ref txBuf, 4);
 
-            byte[] rxBuf = new byte[8];
-            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.FREQUENCY_SET_CMD, txBuf, 8, 100, true, rxBuf, 8);
+            byte[] rxBuf = new byte[Rh850Rv40FConst.FREQ_INFO_LENGTH];
+            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.FREQUENCY_SET_CMD, txBuf, Rh850Rv40FConst.FREQ_INFO_LENGTH, 100, true, rxBuf, Rh850Rv40FConst.FREQ_INFO_LENGTH);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} CPU clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(rxBuf, 0)} Hz, COM clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(rxBuf, 4)} Hz");

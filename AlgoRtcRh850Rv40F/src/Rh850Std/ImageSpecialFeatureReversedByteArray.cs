@@ -14,7 +14,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
     /// </summary>
     public class ImageSpecialFeatureReversedByteArray : ImageSpecialFeature
     {
-        public ImageSpecialFeatureReversedByteArray() : base(new byte[16], 0x1200, 16)
+        public ImageSpecialFeatureReversedByteArray() : base(new byte[Rh850Rv40FConst.ID_CODE_LENGTH], Rh850Rv40FConst.ID_OFFSET, Rh850Rv40FConst.ID_CODE_LENGTH)
         {            
         }
 
