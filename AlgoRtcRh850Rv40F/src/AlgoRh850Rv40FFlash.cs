@@ -8,6 +8,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using AlgoSerialDesignRtcRh850Rv40F;
 using ViperExceptions;
+using static AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
 
 namespace AlgoRtcRh850Rv40F
 {
@@ -403,7 +404,7 @@ namespace AlgoRtcRh850Rv40F
                 // send it and get response.
                 MbApiResponse response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
                     AlgoSerialDesignRh850Rv40F.DeviceCommands.CRC_CMD,
-                    sendData, 8, 2000, false, replyData, 4);
+                    sendData, 8, TIMEOUT_2_SEC, false, replyData, 4);
 
                 // A failed response, such as no reply within the 2000 timeout, is raised as a
                 // command timeout.

@@ -110,7 +110,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     for (int iAreaInfo = 0; iAreaInfo < numberOfContinuousBlocks && !highestAddressPassed; iAreaInfo++)
                     {
                         Rh850Rv40FHelper.ByteArrayFromUintBigEndian(addressCounter, ref payload, 0);
-                        response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, payload, (UInt32)payload.Length, 10000u, false);
+                        response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, payload, (UInt32)payload.Length, TIMEOUT_10_SEC, false);
 
                         if (response.Fail)
                         {
@@ -142,7 +142,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     Logger.Info(string.Format("DUT{0}: Erase ICU-S region.", _params.DutId));
                     // blockSize still holds the value from the last erasable area in the loop, and
                     // stays 0 if there was none.
-                    response = _params.AlgoSerialDesignRh850Rv40F.EraseIcuSlaveRegion(_params.IcuSlaveAreaSize, blockSize, 1000);//1s
+                    response = _params.AlgoSerialDesignRh850Rv40F.EraseIcuSlaveRegion(_params.IcuSlaveAreaSize, blockSize, TIMEOUT_1_SEC);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.STARTMODE_HANDSHAKE_ERROR, String.Format("DUT{0} {1}", _params.DutId, response.ResponseString));
@@ -158,7 +158,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 Logger.Info(string.Format("DUT{0}: Config Clear called.", _params.DutId));
                 // The config clear gets a 70 s timeout, far longer than the 10 s allowed for each
                 // row erase.
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CONFIG_CLEAR_CMD, null, 0u, 70000u, false);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CONFIG_CLEAR_CMD, null, 0u, TIMEOUT_ERASE_OPERATION, false);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.STARTMODE_HANDSHAKE_ERROR, String.Format("DUT{0} {1}", _params.DutId, response.ResponseString));

@@ -362,7 +362,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     }
 
                     OpBytParam[0] = i;
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, OpBytParam, 1, 100, false,
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, OpBytParam, 1, TIMEOUT_100_MSEC, false,
                         opBytReadBuffer, 16);
                     if (result.Fail)
                     {
@@ -391,7 +391,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     {
 
                         //User config and ID code
-                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false, opBytReadBuffer, 96);
+                        result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IDCODE_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, opBytReadBuffer, 96);
                         if (result.Fail)
                         {
                             throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -421,7 +421,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //Option bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, opBytReadBuffer, Rh850Rv40FConst.LB_LENGTH);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, opBytReadBuffer, Rh850Rv40FConst.LB_LENGTH);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -441,7 +441,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //OTP bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, 100, false, opBytReadBuffer, Rh850Rv40FConst.LB_LENGTH);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, opBytReadBuffer, Rh850Rv40FConst.LB_LENGTH);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -572,7 +572,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     OpBytParam[0] = i;
                     // Unlike Program and Verify, all four OPBT blocks are read here, with no blank
                     // or ICU-S skip.
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, OpBytParam, 1, 100, false, buffer, 16);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, OpBytParam, 1, TIMEOUT_100_MSEC, false, buffer, 16);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -582,7 +582,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 }
 
                 //Option bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, buffer, Rh850Rv40FConst.LB_LENGTH);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.LOCKBIT_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, buffer, Rh850Rv40FConst.LB_LENGTH);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -591,7 +591,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 Array.Copy(buffer, 0, dataSlice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH);
 
                 //OTP bytes
-                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, 100, false, buffer, Rh850Rv40FConst.LB_LENGTH);
+                result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OTP_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, buffer, Rh850Rv40FConst.LB_LENGTH);
                 if (result.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -603,7 +603,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 if (_deviceData.ProtectionMode == IdAuthMode.CmdProt)
                 {
                     //Protection bytes
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.PROTECTION_GET_CMD, null, 0, 100, false, buffer, 1);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.PROTECTION_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, buffer, 1);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");
@@ -615,7 +615,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     Array.Copy(buffer, 0, dataSlice.Data, 0, 1);
 
                     //User config and ID code
-                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false, buffer, 96);
+                    result = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.IDCODE_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, buffer, 96);
                     if (result.Fail)
                     {
                         throw new ViperException(ErrorCodes.AlgoCommandError, $"DUT{_params.DutId} {result.ResponseString}");

@@ -8,6 +8,7 @@ using AlgoFoundation;
 using DataIO.Logger;
 using System;
 using System.Collections.Generic;
+using static AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
 
 namespace AlgoRtcRh850Rv40F.Rh850P1xC
 {
@@ -124,7 +125,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                     var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
                             AlgoSerialDesignRh850Rv40F.DeviceCommands.CONFIG_WRITE_CMD, inputData, 
-                            20, 1000);
+                            20, TIMEOUT_1_SEC);
 
                     // Any failed command aborts the whole program step. Blocks already written
                     // stay written.
@@ -141,7 +142,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // all-blank image leaves the device untouched. This copy overwrites the whole
                     // buffer, including the address bytes set by the loop.
                     Array.Copy(slice.Data, Rh850P1CConst.LBF_OFFSET_IN_CH, inputData, 0, Rh850Rv40FConst.LB_LENGTH);
-                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, 1000);
+                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, TIMEOUT_1_SEC);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -155,7 +156,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // image bytes are not blank. The same 98-byte buffer is reused here.
                     Array.Copy(slice.Data, Rh850P1CConst.OTPF_OFFSET_IN_CH, inputData, 0, Rh850Rv40FConst.LB_LENGTH);
 
-                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, 1000);
+                    var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, TIMEOUT_1_SEC);
                     if (response.Fail)
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -272,7 +273,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                     var response = this._params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(
                             AlgoSerialDesignRh850Rv40F.DeviceCommands.CONFIG_VERIFY_CMD, inputData, 
-                            20, 1000);
+                            20, TIMEOUT_1_SEC);
 
                     if (response.Fail)
                     {
@@ -285,7 +286,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                     // The lock bits are always read and compared, even when the image block is
                     // blank. A blank block that was therefore not programmed must still match what
                     // the device returns.
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, responseData, (UInt32)responseData.Length);
                     if (response.Fail)  
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -308,7 +309,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 {
                     // The same response buffer is reused. Every byte is overwritten by the full
                     // 98-byte read length requested.
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, responseData, (UInt32)responseData.Length);
                     if (response.Fail)  
                     {
                         throw new ViperException(ErrorCodes.CommandFail, $"DUT{this._params.DutId} {response.ResponseString}");
@@ -402,7 +403,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
 
                 Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId}: Entering Read Options: length {inputDataLength:X}");
 
-                var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+                var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, responseData, (UInt32)responseData.Length);
                 if (response.Fail)  
                 {
                     throw new ViperException(ErrorCodes.CommandFail, $"DUT{_params.DutId} {response.ResponseString}");
@@ -411,7 +412,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 // The slice data must be at least 8290 bytes long, or this copy throws.
                 Array.Copy(responseData, 0, dataSlice.Data, Rh850P1CConst.LBF_OFFSET_IN_CH, Rh850Rv40FConst.LB_LENGTH);
 
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, responseData, (UInt32)responseData.Length);
                 if (response.Fail)  
                 {
                     throw new ViperException(ErrorCodes.CommandFail, $"DUT{_params.DutId} {response.ResponseString}");

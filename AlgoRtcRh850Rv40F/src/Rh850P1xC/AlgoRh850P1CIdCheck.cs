@@ -6,6 +6,7 @@ using System;
 using DataIO.Viper.DriverInterface.Driver;
 using System.Collections.ObjectModel;
 using ViperExceptions;
+using static AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
 
 namespace AlgoRtcRh850Rv40F.Rh850P1xC
 {
@@ -63,7 +64,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 System.Array.Copy(_params.DeviceAreaSetup[i], 0, expectedSignature, Rh850Rv40FConst.DEVICE_NAME_LENGTH + i * Rh850Rv40FConst.DEVICE_AREA_INFO_LENGTH, Rh850Rv40FConst.DEVICE_AREA_INFO_LENGTH);
             }            
 
-            var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, responseData, (UInt32)responseData.Length);
+            var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, responseData, (UInt32)responseData.Length);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.CommandFail, $"DUT{_params.DutId} {response.ResponseString}");

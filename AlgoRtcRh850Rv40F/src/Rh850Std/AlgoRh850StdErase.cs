@@ -122,7 +122,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         Rh850Rv40FHelper.ByteArrayFromUintBigEndian(startaddr, ref cmdParams);
                         // Each block start is sent big-endian in the 4-byte parameter with a 10 s
                         // timeout. Any failure aborts the whole erase, naming the block address.
-                        rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, cmdParams, Rh850Rv40FConst.ADDRESS_PRM_LENGTH, 10000, false, null, 0);
+                        rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, cmdParams, Rh850Rv40FConst.ADDRESS_PRM_LENGTH, TIMEOUT_10_SEC, false, null, 0);
                         if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString} Blockstart=0x{startaddr:X8}");
 
                         // increase start address ("pointer") to the next block
@@ -160,13 +160,13 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 Logger.Info($"DUT{_params.DutId}: Config Clear called.");
                 var buf = new byte[32];
                 // read
-                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, null, 0, 100, false, buf, 32);
+                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, buf, 32);
                 if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString}");
 
-                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CONFIG_CLEAR_CMD, null, 0, 70000, false, null, 0);
+                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.CONFIG_CLEAR_CMD, null, 0, TIMEOUT_ERASE_OPERATION, false, null, 0);
                 if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString}");
                 // check
-                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_SET_CMD, buf, 32, 1000, false, null, 0);
+                rsp = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.OPTION_SET_CMD, buf, 32, TIMEOUT_1_SEC, false, null, 0);
                 if (rsp.Fail) throw new ViperException(ErrorCodes.HardwareError, $"DUT{_params.DutId} {rsp.ResponseString}");
 
             }

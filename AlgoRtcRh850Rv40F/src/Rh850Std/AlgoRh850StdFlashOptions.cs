@@ -8,6 +8,7 @@ using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
+using static AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
 
 namespace AlgoRtcRh850Rv40F.Rh850Std
 {
@@ -95,7 +96,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 if (!Rh850Rv40FHelper.IsByteArrayBlank(slice.Data, Rh850Rv40FConst.OPBT_OFFSET, 32))
                 {
                     Array.Copy(slice.Data, Rh850Rv40FConst.OPBT_OFFSET, inputData, 0, 32);
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_SET_CMD, inputData, 32, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_SET_CMD, inputData, 32, TIMEOUT_1_SEC, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
@@ -107,7 +108,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 if (slice.Data[Rh850Rv40FConst.ID_AUTH_OFFSET] == 0xFF)  // ICAU feature present & selection is 0xFF (Protection via ID code)
                 {
                     Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, inputData, 0, Rh850Rv40FConst.ID_CODE_LENGTH); // set single APARAM setting in there
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_SET_CMD, inputData, Rh850Rv40FConst.ID_CODE_LENGTH, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_SET_CMD, inputData, Rh850Rv40FConst.ID_CODE_LENGTH, TIMEOUT_1_SEC, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
 
                     // Protection Byte
@@ -119,7 +120,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         // complemented before sending; 0x80 in the image goes out as 0x7F. Read
                         // and Verify undo the same inversion.
                         inputData[0] = (byte)~inputData[0]; // bit inverted
-                        response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_SET_CMD, inputData, 1, 1000, false, null);
+                        response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_SET_CMD, inputData, 1, TIMEOUT_1_SEC, false, null);
                         if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     }
                 }
@@ -130,7 +131,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, inputData, 0, Rh850Rv40FConst.ID_CODE_LENGTH); // set single APARAM setting in there
                     var response =
                         _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTH_SET_CMD, inputData,
-                            Rh850Rv40FConst.ID_CODE_LENGTH, 1000, false, null);
+                            Rh850Rv40FConst.ID_CODE_LENGTH, TIMEOUT_1_SEC, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
@@ -140,7 +141,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 {
                     Array.Copy(slice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, inputData, 0, Rh850Rv40FConst.LB_LENGTH);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, TIMEOUT_1_SEC, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
@@ -149,7 +150,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 {
                     Array.Copy(slice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, inputData, 0, Rh850Rv40FConst.LB_LENGTH);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_SET_CMD, inputData, Rh850Rv40FConst.LB_LENGTH, TIMEOUT_1_SEC, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
 
                 }
@@ -161,7 +162,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     // 6.1 ICU-Flags
                     Array.Copy(slice.Data, Rh850Rv40FConst.OPBT12_OFFSET, inputData, 0, Rh850Rv40FConst.OPBT_LENGTH);
 
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION1_SET_CMD, inputData, Rh850Rv40FConst.OPBT_LENGTH, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION1_SET_CMD, inputData, Rh850Rv40FConst.OPBT_LENGTH, TIMEOUT_1_SEC, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     
                     // 6.2 ICU-S master initialization:
@@ -172,7 +173,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     inputData[13] = ((slice.Data[74] & 0xF0) == 0x00) ? (byte) 0x00 : (byte) 0xFF; // selection of enablemask2 from EEPROM
                     inputData[14] = ((slice.Data[73] & 0xF0) == 0x00) ? (byte) 0x00 : (byte) 0xFF; // selection of enablemask2 from EEPROM
 
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION2_SET_CMD, inputData, Rh850Rv40FConst.EXTENDED_OPTION2_SET_CMD_PRM_LENGTH, 1000, false, null);
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.EXTENDED_OPTION2_SET_CMD, inputData, Rh850Rv40FConst.EXTENDED_OPTION2_SET_CMD_PRM_LENGTH, TIMEOUT_1_SEC, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
@@ -219,12 +220,12 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                         // slave mode is started.
                         Array.Copy(slice.Data, Rh850Rv40FConst.OPBT9_OFFSET, inputData, 0, Rh850Rv40FConst.OPBT_LENGTH);
 
-                        var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_OPTION_SET_CMD, inputData, Rh850Rv40FConst.OPBT_LENGTH, 1000, false, null);
+                        var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_OPTION_SET_CMD, inputData, Rh850Rv40FConst.OPBT_LENGTH, TIMEOUT_1_SEC, false, null);
                         if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     }
 
                     // 7.4. ICU-S EEPROM needs to be written to obtain the correct settings
-                    var verResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_VALIDATE_CMD, null, 0, 1000, false, null);
+                    var verResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_VALIDATE_CMD, null, 0, TIMEOUT_1_SEC, false, null);
                     if (verResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {verResponse.ResponseString}");
                 }
 
@@ -236,7 +237,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 // earlier step that throws leaves serial programming available.
                 if (slice.Data[Rh850Rv40FConst.SPD_OFFSET] == 0)
                 {
-                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.SP_DISABLE_CMD, null, 0, 1000, false, null);
+                    var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.SP_DISABLE_CMD, null, 0, TIMEOUT_1_SEC, false, null);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 }
 
@@ -332,7 +333,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 {
                     // The option bytes are read back only when the image holds non-blank data
                     // there, which mirrors the condition used when programming.
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_GET_CMD, null, 0, 100, false,
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_GET_CMD, null, 0, TIMEOUT_100_MSEC, false,
                         resultData, 32);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     Array.Copy(slice.Data, Rh850Rv40FConst.OPBT_OFFSET, sliceData, 0, 32);
@@ -354,7 +355,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     if ((_deviceData.ProtectionByte & Rh850Rv40FConst.PROT_BYTE_READPROT_MSK) == 0x00) // We do not have command protection - authentication via device ID!
                     {
                         // Read ID code, compare it and return an error if not matching!
-                        var idCodeResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false,
+                        var idCodeResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_GET_CMD, null, 0, TIMEOUT_100_MSEC, false,
                             resultData, Rh850Rv40FConst.ID_CODE_LENGTH);
                         if (idCodeResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {idCodeResponse.ResponseString}");
                         Array.Copy(slice.Data, Rh850Rv40FConst.ID_OFFSET, sliceData, 0, Rh850Rv40FConst.ID_CODE_LENGTH);
@@ -385,7 +386,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     {
                         // Verify- normales Read für den Protection Byte
                         var response1 = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_GET_CMD, null, 0,
-                            100, false, resultData, 1);
+                            TIMEOUT_100_MSEC, false, resultData, 1);
                         if (response1.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response1.ResponseString}");
                         // The read value is stored inverted, so it is complemented before
                         // comparing with the image.
@@ -399,7 +400,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 }
 
                 // Lock Bits
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false,
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, TIMEOUT_100_MSEC, false,
                     resultData, Rh850Rv40FConst.LB_LENGTH);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(slice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, sliceData, 0, Rh850Rv40FConst.LB_LENGTH);
@@ -414,7 +415,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
 
                 // OTP
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false,
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, TIMEOUT_100_MSEC, false,
                     resultData, Rh850Rv40FConst.LB_LENGTH);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(slice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, sliceData, 0, Rh850Rv40FConst.LB_LENGTH);
@@ -610,17 +611,17 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 }
 
                 // 1. Optionbyte
-                var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_GET_CMD, null, 0, 100, false, resultData, 32);
+                var response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OPTION_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, resultData, 32);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(resultData, 0, dataSlice.Data, Rh850Rv40FConst.OPBT_OFFSET, 32);
 
                 // 2. Lockbit
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, 100, false, resultData, Rh850Rv40FConst.LB_LENGTH);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.LOCKBIT_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, resultData, Rh850Rv40FConst.LB_LENGTH);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(resultData, 0, dataSlice.Data, Rh850Rv40FConst.LOCK_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH);
 
                 // 3. OTP
-                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, 100, false, resultData, Rh850Rv40FConst.LB_LENGTH);
+                response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.OTP_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, resultData, Rh850Rv40FConst.LB_LENGTH);
                 if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                 Array.Copy(resultData, 0, dataSlice.Data, Rh850Rv40FConst.OTP_BIT_OFFSET, Rh850Rv40FConst.LB_LENGTH);
 
@@ -628,14 +629,14 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 // only if not blank 
                 if (_deviceData.ProtectionMode == IdAuthMode.CmdProt) // not DEFAULT_MODE
                 {
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_GET_CMD, null, 0, 100,
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_GET_CMD, null, 0, TIMEOUT_100_MSEC,
                         false, resultData, 1);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     resultData[0] = (byte)~resultData[0]; // bit inverted
                     Array.Copy(resultData, 0, dataSlice.Data, 0, 1);
 
                     // 5. ID code
-                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_GET_CMD, null, 0, 100, false,
+                    response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.IDCODE_GET_CMD, null, 0, TIMEOUT_100_MSEC, false,
                         resultData, Rh850Rv40FConst.ID_CODE_LENGTH);
                     if (response.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response.ResponseString}");
                     Array.Copy(resultData, 0, dataSlice.Data, Rh850Rv40FConst.ID_OFFSET, Rh850Rv40FConst.ID_CODE_LENGTH);

@@ -7,6 +7,7 @@ using AlgoPhy;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.ViperApi;
 using AlgoSerialDesignRtcRh850Rv40F;
+using static AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
 
 namespace AlgoRtcRh850Rv40F.Rh850Std
 {
@@ -98,7 +99,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             byte[] actualDeviceSignature = new byte[Rh850Rv40FConst.SIGNATURE_LENGTH];
             // The RD response fills the 58-byte buffer in the same layout as the reference built
             // above.
-            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, 100, false, actualDeviceSignature, Rh850Rv40FConst.SIGNATURE_LENGTH);
+            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.SIGNATURE_GET_CMD, null, 0, TIMEOUT_100_MSEC, false, actualDeviceSignature, Rh850Rv40FConst.SIGNATURE_LENGTH);
             if (mbResponse.Fail) throw new ViperExceptions.ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             _deviceData.DeviceName = new byte[Rh850Rv40FConst.DEVICE_NAME_LENGTH];

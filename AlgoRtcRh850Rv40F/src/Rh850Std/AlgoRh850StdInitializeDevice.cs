@@ -10,6 +10,7 @@ using DataIO.Viper.DriverInterface.ViperApi;
 using DataIO.Logger;
 
 using ViperExceptions;
+using static AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F;
 
 namespace AlgoRtcRh850Rv40F.Rh850Std
 {
@@ -104,7 +105,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
 
             // Read the PE ver. command. This command reads the type information (eight bytes) that identifies the device.
             _deviceData.DeviceType = new byte[Rh850Rv40FConst.DEVICE_TYPE_LENGTH];
-            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.DEVICE_TYPE_GET_CMD, null, 0, 100, true, _deviceData.DeviceType, Rh850Rv40FConst.DEVICE_TYPE_LENGTH);
+            MbApiResponse mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.DEVICE_TYPE_GET_CMD, null, 0, TIMEOUT_100_MSEC, true, _deviceData.DeviceType, Rh850Rv40FConst.DEVICE_TYPE_LENGTH);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             Logger.Info($"DUT{_params.DutId} Device type: {Rh850Rv40FHelper.ConvertByteArrayToString(_deviceData.DeviceType, ",0x")}");
@@ -117,18 +118,18 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             Rh850Rv40FHelper.ByteArrayFromUintBigEndian(_params.CpuFrequency, ref txBuf, 4);
 
             byte[] rxBuf = new byte[Rh850Rv40FConst.FREQ_INFO_LENGTH];
-            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.FREQUENCY_SET_CMD, txBuf, Rh850Rv40FConst.FREQ_INFO_LENGTH, 100, true, rxBuf, Rh850Rv40FConst.FREQ_INFO_LENGTH);
+            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.FREQUENCY_SET_CMD, txBuf, Rh850Rv40FConst.FREQ_INFO_LENGTH, TIMEOUT_100_MSEC, true, rxBuf, Rh850Rv40FConst.FREQ_INFO_LENGTH);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} CPU clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(rxBuf, 0)} Hz, COM clock: {Rh850Rv40FHelper.UintFromByteArrayBigEndian(rxBuf, 4)} Hz");
 
             // Write the WRITE command. (Erase the flash memory)
-            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.INQUIRY_CMD, null, 0, 1000, false, null, 0);
+            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.INQUIRY_CMD, null, 0, TIMEOUT_1_SEC, false, null, 0);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
             // Write the PRAS command with a request for non-reset mode. Check protection mode
             byte[] resp = new byte[4];
-            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTH_MODE_GET_CMD, null, 0, 100, false,
+            mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTH_MODE_GET_CMD, null, 0, TIMEOUT_100_MSEC, false,
                 resp, 1);
             if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
             Rh850Rv40FHelper.WriteDebugLine($"DUT{_params.DutId} Protection Mode: 0x{resp[0]:X2}.");
@@ -142,13 +143,13 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 // Reverse() yields a new array, so SerialPasswordId itself keeps MSB-first order
                 // for later runs.
                 mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ID_AUTH_CHECK_CMD, 
-                    SerialPasswordId.Reverse().ToArray(), (uint)SerialPasswordId.Length, 1000, false, null, 0);
+                    SerialPasswordId.Reverse().ToArray(), (uint)SerialPasswordId.Length, TIMEOUT_1_SEC, false, null, 0);
                 if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
             }
             else // ICU-S protection mode, read number of allowed attempts
             {
                 mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_GET_CMD, null, 0,
-                    100, false, resp, 1);
+                    TIMEOUT_100_MSEC, false, resp, 1);
                 if (mbResponse.Fail) throw new ViperException(ErrorCodes.SerialCommunicationError, $"DUT{_params.DutId} {mbResponse.ResponseString}");
 
                 // The attempts byte is stored inverted: a response of 0xFC gives ProtectionByte
@@ -162,7 +163,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             {
                 // First check if ICU-S mode is already selected.
                 resp[0] = 0xFF;
-                mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_MODE_CHECK_CMD, resp, 1, 1000, 
+                mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_MODE_CHECK_CMD, resp, 1, TIMEOUT_1_SEC, 
                     false, null, 0);
                 if (mbResponse.Fail) // Device has not been set to the ICU-S mode.
                 {
@@ -171,7 +172,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     // Check factory setting
                     resp[0] = 0x00;
                     mbResponse = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRh850Rv40F.DeviceCommands.ICU_S_MODE_CHECK_CMD, 
-                        resp, 1, 1000, false, null, 0);
+                        resp, 1, TIMEOUT_1_SEC, false, null, 0);
                     if (!mbResponse.Fail)
                         _deviceData.IcuSlaveMode = IcuSlaveMode.Valid;
                     else
