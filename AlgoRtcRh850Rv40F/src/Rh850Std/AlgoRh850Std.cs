@@ -419,7 +419,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                 if (sourceStream != null)
                 {
                     using BinaryReader br = new BinaryReader(sourceStream, System.Text.Encoding.UTF8, true);
-                    sourceStream.Position = Rh850Rv40FConst.CFG_AREA_START_IN_IMAGE;                 // area address, hardcoded is consistent with area query from device
+                    sourceStream.Position = Rh850Rv40FConst.CFG_AREA_START_IN_IMAGE;                 // area address, consistent with area query from device
                     _ = br.Read(buf);
 
                     // if any value different from 0xff is found, the ICU-S Function has been set.
