@@ -447,10 +447,10 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
             int jobProcess = Convert.ToInt32(JobProcessEnum);
 
             // "all regions" but the Flash Options one
-            var enR = enabledRegions?.SkipLast(1).ToArray();
-            // If enabledRegions is null or empty, lastReg is 0. The Contains checks below then
-            // guard against queuing region 0 on its own.
-            var lastReg = enabledRegions?.LastOrDefault() ?? 0;
+            var enabledRegionsExceptFlashOptions = enabledRegions?.SkipLast(1).ToArray();
+            // If enabledRegions is null or empty, flashOptionsRegionNumber is 0. The Contains checks
+            // below then guard against queuing region 0 on its own.
+            var flashOptionsRegionNumber = enabledRegions?.LastOrDefault() ?? 0;
 
             // Preregion operations, i.e. HW Init
             foreach (var op in PreRegionOperations)
@@ -472,31 +472,31 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     {
                         queue.Enqueue(new DriverOperation(DriverOperationType.RunOperationInGroupRunspace, EraseOperation));
                     }
-                    if (enR?.Length > 0)    // устанавливаем режим работы RunBlankCheck
+                    if (enabledRegionsExceptFlashOptions?.Length > 0)    // set the RunBlankCheck operating mode
                     {
-                        queue.Enqueue(new DriverOperation(DriverOperationType.RunBlankCheckImplicitRunspace, null, enR));
-                        queue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null, enR));
+                        queue.Enqueue(new DriverOperation(DriverOperationType.RunBlankCheckImplicitRunspace, null, enabledRegionsExceptFlashOptions));
+                        queue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null, enabledRegionsExceptFlashOptions));
                     }
-                    if (enabledRegions != null && enabledRegions.Contains(lastReg))
+                    if (enabledRegions != null && enabledRegions.Contains(flashOptionsRegionNumber))
                     {
                         queue.Enqueue(new DriverOperation(DriverOperationType.RunBlankCheckImplicitRunspace, null,
-                            new[] {lastReg}));
+                            new[] {flashOptionsRegionNumber}));
                         queue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null,
-                            new[] {lastReg}));
+                            new[] {flashOptionsRegionNumber}));
                     }
                 }
 
                 if (jobProcess == Convert.ToInt32(JobProgVerifyProcess.VerifyOnly))
                 {
-                    if (enR?.Length > 0)    // устанавливаем режим работы RunJobProcessImplicitRunspace
+                    if (enabledRegionsExceptFlashOptions?.Length > 0)    // set the RunJobProcessImplicitRunspace operating mode
                     {
-                        queue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null, enR));
+                        queue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null, enabledRegionsExceptFlashOptions));
                     }
 
-                    if (enabledRegions != null && enabledRegions.Contains(lastReg))
+                    if (enabledRegions != null && enabledRegions.Contains(flashOptionsRegionNumber))
                     {
                         queue.Enqueue(new DriverOperation(DriverOperationType.RunJobProcessImplicitRunspace, null,
-                            new[] {lastReg}));
+                            new[] {flashOptionsRegionNumber}));
                     }
                 }
             }

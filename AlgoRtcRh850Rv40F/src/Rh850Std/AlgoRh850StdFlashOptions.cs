@@ -384,7 +384,7 @@ namespace AlgoRtcRh850Rv40F.Rh850Std
                     }
                     else
                     {
-                        // Verify- normales Read für den Protection Byte
+                        // Verify: a normal read of the protection byte
                         var response1 = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(AlgoSerialDesignRtcRh850Rv40F.AlgoSerialDesignRh850Rv40F.DeviceCommands.PROTECTION_GET_CMD, null, 0,
                             TIMEOUT_100_MSEC, false, resultData, 1);
                         if (response1.Fail) throw new ViperExceptions.ViperException(ErrorCodes.AlgoSubError, $"DUT{_params.DutId} {response1.ResponseString}");
