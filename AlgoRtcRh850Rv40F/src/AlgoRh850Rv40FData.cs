@@ -23,19 +23,6 @@ namespace AlgoRtcRh850Rv40F
         public bool IcuSlaveAreaInitialized { get; set; }
 
         /// <summary>
-        /// Size of an area group as the user data of a memory range holds it.
-        /// </summary>
-        public struct AreaGroup
-        {
-            public uint areaSize;
-        }
-
-        /// <summary>
-        /// The flash-options (program capabilities) area group.
-        /// </summary>
-        public readonly AreaGroup fsPRGCaps = new AreaGroup { areaSize = Rh850Rv40FConst.CFG_AREA_SIZE };
-
-        /// <summary>
         /// Init stores the owning algo and clears all device state before marking the object
         /// usable.
         /// </summary>

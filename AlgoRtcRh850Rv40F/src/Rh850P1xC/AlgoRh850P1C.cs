@@ -19,11 +19,6 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
     [Serializable]
     public class AlgoRh850P1C : AlgoRh850Rv40F
     {
-        // Start of the flash-options data within its memory range's stream, and the offset of the
-        // ICU-S selection byte in it.
-        private const uint AreaGrpPrgCaps = 0;
-        private const uint PRGCAP_OFFSET_F_ICU_FINE_CTRL_SUPPORT = Rh850Rv40FConst.ICU_S_OFFSET;
-
         #region Public Properties  
         public byte[][] DeviceAreaSetup { get; set; }
 
@@ -439,17 +434,17 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                 {
                     using (var stream = new BinaryReader(userstream, Encoding.UTF8, true))
                     {
-                        // The stream is inspected only when its length equals the program
-                        // capabilities area size; any other length leaves
-                        // IcuSlaveFunctionSelectedByCustomer unchanged.
-                        if (userstream.Length == AlgoRh850Rv40FData.fsPRGCaps.areaSize)
+                        // The stream is inspected only when its length equals the flash-options
+                        // area size; any other length leaves IcuSlaveFunctionSelectedByCustomer
+                        // unchanged.
+                        if (userstream.Length == Rh850Rv40FConst.CFG_AREA_SIZE)
                         {
-                            userstream.Position = AreaGrpPrgCaps;
-                            byte[] EntireData = new byte[AlgoRh850Rv40FData.fsPRGCaps.areaSize];
+                            userstream.Position = 0;
+                            byte[] EntireData = new byte[Rh850Rv40FConst.CFG_AREA_SIZE];
                             stream.Read(EntireData);
-                            // A byte other than 0xFF at the ICU fine-control offset means the
+                            // A byte other than 0xFF at the ICU-S selection offset means the
                             // option was set, since 0xFF is taken as the unprogrammed value.
-                            if (EntireData[PRGCAP_OFFSET_F_ICU_FINE_CTRL_SUPPORT] != 0xFF)
+                            if (EntireData[Rh850Rv40FConst.ICU_S_OFFSET] != 0xFF)
                             {
                                 this.IcuSlaveFunctionSelectedByCustomer = true;
                             }
