@@ -107,7 +107,7 @@ namespace AlgoRtcRh850Rv40F.Rh850P1xC
                         }
                     }
 
-                    for (int iAreaInfo = 0; iAreaInfo < numberOfContinuousBlocks && !highestAddressPassed; iAreaInfo++)
+                    for (int iBlock = 0; iBlock < numberOfContinuousBlocks && !highestAddressPassed; iBlock++)
                     {
                         Rh850Rv40FHelper.ByteArrayFromUintBigEndian(addressCounter, ref payload, 0);
                         response = _params.AlgoSerialDesignRh850Rv40F.ExecuteCommand(DeviceCommands.ERASE_CMD, payload, (UInt32)payload.Length, TIMEOUT_10_SEC, false);
